@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Data;
-using Briraria.Utils;
 using Briraria.Delo.Common;
 using System.Diagnostics;
 using System.Collections;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Briraria.Utils;
 using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -250,7 +249,7 @@ namespace Search.Criterion
 									item = new RangeCrit(_left, _left, handler);
 									// A single value is stored as the range [v, v]; IsEqualBounds
 									// then turns it into Equal.
-									item.OperatorType = item.IsEqualBounds ? OperatorType.Equal : OperatorType.BetweenStrict;
+									item.OperatorType = item.IsEqualBounds ? OperatorType.Equal : OperatorType.Between;
 									item.LBound.OperandNodeType = ltype;
 									item.RBound.OperandNodeType = ltype;
 								}
@@ -290,7 +289,7 @@ namespace Search.Criterion
 							object _right = (rtype == typeof(ParameterNode)) ? rightStr : ConvertType(rightStr, dataType);
 
 							item = new RangeCrit(_left, _right, handler);
-							item.OperatorType = item.IsEqualBounds ? OperatorType.Equal : OperatorType.BetweenStrict;
+							item.OperatorType = item.IsEqualBounds ? OperatorType.Equal : OperatorType.Between;
 							item.LBound.OperandNodeType = ltype;
 							item.RBound.OperandNodeType = rtype;
 						}

@@ -306,7 +306,7 @@ namespace Search.Dictionary
                 if (i >= filter.Values.Count)
                     return;
 
-                CriterionDescriptor cd = new CriterionDescriptor(Dictionary, eColumn.Name, ValueType.Many | ValueType.Like | ValueType.Null | ValueType.Range);
+                CriterionDescriptor cd = new CriterionDescriptor(Dictionary, eColumn.Name, Criterion.ValueType.Many | Criterion.ValueType.Like | Criterion.ValueType.Null | Criterion.ValueType.Range);
                 cd.EntityColumns.Add(eColumn);
                 cd.DataType = eColumn.DataType;
 

@@ -20,6 +20,14 @@ namespace Search.Utils
         Null = 32,
         Not = 64,
         Eot = 128,
-        NotNull = 256
+        NotNull = 256,
+        /// <summary>
+        /// Tokens that may start a value condition; Not negates the token after it.
+        /// </summary>
+        Known = Phrase | Word | Prefix | Not,
+        /// <summary>
+        /// Tokens that test for an absent (SQL NULL) value.
+        /// </summary>
+        Unknown = Null | NotNull
     }
 }

@@ -4,16 +4,13 @@ using System.Data;
 using System.Data.Common;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Caching.Memory;
-using Briraria.Delo.ContentTypes;
 using Briraria.Delo.DB;
-using Briraria.Delo.ErrorHandling;
 using Briraria.Delo.ContentStorage;
 using Briraria.Delo.SearchEngine.Dictionary;
 using Briraria.Delo.Common;
 using Briraria.Delo.Utils;
 using Search;
 using Search.Dictionary;
-using Search.SearchDescriptors;
 using Briraria.Delo.Trace;
 using Briraria.Delo.Abstractions.DI;
 

@@ -7,14 +7,11 @@ using System.Data;
 using Briraria.Delo.Common;
 using Briraria.Delo.DB;
 using Search.Dictionary;
-using Search.SearchDescriptors;
 using Briraria.Delo.SearchEngine;
 using Briraria.Delo.SearchEngine.Dictionary;
 using System.IO;
 using Briraria.Delo.ContentStorage;
 using Briraria.Delo.Utils;
-using Briraria.Delo.Common.LogFormatters;
-using Briraria.Delo.Common.Cfg;
 using Npgsql;
 
 namespace Briraria.Delo.App

@@ -14,7 +14,7 @@ namespace Briraria.Delo.App
     /// default of 10 minutes, an entry unread for 10 minutes is dropped even if its absolute expiry
     /// is later.
     /// </summary>
-    static CfgValue<int> _SlidingExpirationMinutes = new CfgValue<int>("Briraria:Cache:SlidingExpirationMinutes", defVal: 10);
+    static CfgValue<int> _SlidingExpirationMinutes = new CfgValue<int>("Briraria:Cache:SlidingExpirationMinutes", defaultValue: 10);
 
     static MemoryCache mc = new MemoryCache(new MemoryCacheOptions());
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Text.RegularExpressions;
-using Briraria.Delo.Utils.Search;
 using Briraria.Delo.Common;
 using Search.Dictionary;
 using Briraria.Delo.DB;
@@ -420,9 +419,9 @@ namespace Briraria.Delo.App
       if (_head.Alias.DbId() == "ora")
         crit.BuildOption.Dbms = DbmsType.Oracle;
       else if (_head.Alias.DbId() == "mss")
-        crit.BuildOption.Dbms = DbmsType.MsSql;
+        crit.BuildOption.Dbms = DbmsType.MSSql;
       else
-        crit.BuildOption.Dbms = DbmsType.PostgreSql;
+        crit.BuildOption.Dbms = DbmsType.PgSql;
       crit.BuildOption.ConvertVariableToParameter = sa.UseBindParams;
 
       crit.SetValue("Result", sa.Result);

@@ -141,10 +141,10 @@ namespace Briraria.Delo.App
     /// </summary>
     public class CfgValue<T>
     {
-        public CfgValue(string path, T v2)
+        public CfgValue(string path, T defaultValue)
         {
             _path = path;
-            _def = v2;
+            _def = defaultValue;
         }
         T _Value;
         string _path;

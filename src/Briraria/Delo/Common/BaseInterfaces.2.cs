@@ -13,6 +13,11 @@ namespace Briraria.Delo.Common
         Table,
         Count,
         Exist,
+        /// <summary>
+        /// Только ссылки (ключи); сущности затем загружаются по ним через кэш.
+        /// </summary>
+        Refs,
+        Default = Full,
     }
 
     /// <summary>

@@ -122,7 +122,7 @@ namespace Briraria.Delo.Common
         /// соответствующий конструктор существует быстрее через 
         /// Reflection, ссылки по классу
         /// </summary>
-        private static Func<object> NoArgExp(Type type)
+        internal static Func<object> NoArgExp(Type type)
         {
             var ctorLong = type.GetConstructor(new Type[] { });
             //create expression

@@ -1,4 +1,3 @@
-using Briraria.Delo.Platform.Storage;
 using System;
 
 namespace Briraria.Delo.Common

@@ -338,7 +338,7 @@ public static class EntitiesFactory
     {
         // A value configured under Briraria:EntityCache takes precedence, and the argument is only
         // the fallback.
-        rules = DI.StaticServiceProvider.GetService<IConfiguration>().GetSection("Briraria").GetValue("EntityCache", rules);
+        rules = Abstractions.DI.StaticServiceProvider.GetService<IConfiguration>().GetSection("Briraria").GetValue("EntityCache", rules);
         if (string.IsNullOrEmpty(rules))
             return;
         // The expected format is "seconds:Name,Name;seconds:Name". For example,

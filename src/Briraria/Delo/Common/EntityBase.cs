@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Web.Script.Serialization;
 using System.Xml;
-using Briraria.Delo.Common.Internal;
 
 namespace Briraria.Delo.Common
 {

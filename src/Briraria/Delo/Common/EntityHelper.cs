@@ -1,7 +1,6 @@
 namespace Briraria.Delo.Common
 {
 	using System.Collections.Concurrent;
-	using Briraria.Utils;
 	using System;
 	using System.Collections;
 	using System.Collections.Generic;

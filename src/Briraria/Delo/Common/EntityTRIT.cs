@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Briraria.Delo.App;
-using Briraria.Delo.ORM;
 using System.Linq.Expressions;
 using System.Reflection;
 

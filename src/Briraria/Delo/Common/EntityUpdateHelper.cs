@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Briraria.Delo.App;
 using System.Data;
 using System.Linq.Expressions;
-using Briraria.Delo.Abstractions.Sql;
 
 namespace Briraria.Delo.Common
 {

@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using Briraria.Delo.App;
 using Briraria.Delo.Diagnostics;
-using Briraria.Delo.Storage;
-using Briraria.Delo.Storage.Fill;
 using System.Data.Common;using System.Threading.Tasks;
 namespace Briraria.Delo.Common
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Briraria.Delo.Entities;
-using Briraria.Delo.Common.MetaData;
 
 namespace Briraria.Delo.Common
 {

@@ -5,9 +5,6 @@ using System.Text;
 using System.Data.Common;
 using System.Runtime.Serialization;
 using Briraria.Delo.DB;
-using Briraria.Delo.Platform.Common.SessionInfo;
-using Briraria.Delo.SVC;
-using Briraria.Delo.SVC.DB;
 
 namespace Briraria.Delo.Common
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Briraria.Delo.Entities;
-using Briraria.Delo.Common.MetaData;
 using Briraria.Delo.DB;
 
 namespace Briraria.Delo.Common

@@ -21,7 +21,7 @@ namespace Briraria.Delo.Common
         /// </summary>
         public static string SerializeToXml(object o, XmlSerializerNamespaces xsn, Encoding encoding, XmlSerializationFlags parms = XmlSerializationFlags.None)
         {
-            return Utils.Xml.XmlSerializationHelper.SerializeToXml(o, xsn, encoding, parms);
+            return Utils.Xml.XmlSerializationHelper.SerializeToXml(o, xsn, encoding, (Utils.Xml.XmlSerializationFlags)parms);
         }
         public static string SerializeToXml(object o, XmlSerializerNamespaces xsn)
         {
@@ -60,11 +60,11 @@ namespace Briraria.Delo.Common
         }
         public static void SerializeToStream(object o, Stream stream, XmlSerializerNamespaces xsn, Encoding encoding, XmlSerializationFlags flags = XmlSerializationFlags.None)
         {
-            Utils.Xml.XmlSerializationHelper.SerializeToStream(o, stream, xsn, encoding, flags);
+            Utils.Xml.XmlSerializationHelper.SerializeToStream(o, stream, xsn, encoding, (Utils.Xml.XmlSerializationFlags)flags);
         }
         public static void SerializeToFile(object o, string filename, XmlSerializerNamespaces xsn, Encoding encoding, XmlSerializationFlags flags = XmlSerializationFlags.None)
         {
-            Utils.Xml.XmlSerializationHelper.SerializeToFile(o, filename, xsn, encoding, flags);
+            Utils.Xml.XmlSerializationHelper.SerializeToFile(o, filename, xsn, encoding, (Utils.Xml.XmlSerializationFlags)flags);
         }
         public static void SerializeToFile(object o, string filename, XmlSerializerNamespaces xsn)
         {

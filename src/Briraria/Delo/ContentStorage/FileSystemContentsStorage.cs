@@ -374,7 +374,7 @@ namespace Briraria.Delo.ContentStorage
                 // After the file is written it is also cloned through IFileStoreCloner and waited
                 // on synchronously; a failure in cloning goes through the catch below and the
                 // write is reported as failed while the file stays on disk.
-                IFileStoreCloner fileCloner = DI.StaticServiceProvider.ServiceProvider.GetService<IFileStoreCloner>(); 
+                IFileStoreCloner fileCloner = Abstractions.DI.StaticServiceProvider.ServiceProvider.GetService<IFileStoreCloner>(); 
 
                 fileCloner.CloneFileAsync(fullpath, null, "gr12").Wait();
 

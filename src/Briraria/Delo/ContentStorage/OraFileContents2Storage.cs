@@ -137,7 +137,7 @@ namespace Briraria.Delo.ContentStorage
         {
             string[] newNames;
             // The returned stream owns the reader; the caller must dispose it to release the row.
-            return new OraDbDataStream(WorkContext.Current.Head.GetDbDataStream(
+            return new OraDbDataStream((DbDataStream)WorkContext.Current.Head.GetDbDataStream(
                 "StorageFileContents2GetHandle",
                 new PositionedArguments(id, string.Empty),
                 out newNames));

@@ -72,7 +72,7 @@ namespace Briraria.Delo.DB {
 
 		public static void LoadFragmentXml(string name, string xml, string tag = "default", params string[] tags)
 		{
-			var list = XmlSerializationHelper.DeserializeFromXml<CmdDescBuilderList>(xml);
+			var list = Utils.Xml.XmlSerializationHelper.DeserializeFromXml<CmdDescBuilderList>(xml);
 			LoadFragmentDic(name, list, tag, tags);
 		}
 

@@ -38,6 +38,8 @@ namespace Briraria.Delo.DB
     {
         In,
         Out,
+        InOut,
+        ReturnValue,
         /// <summary>
         /// Inc, Sort and Context are special parameter kinds besides plain input and output.
         /// </summary>

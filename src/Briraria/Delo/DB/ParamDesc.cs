@@ -49,6 +49,9 @@ namespace Briraria.Delo.DB
 		public ParamDesc(string name, DataType dataType, ParamType paramType, int size) :
 			this(name, null, dataType, paramType, size) { }
 
+		public ParamDesc(string name, DataType dataType, ParamType paramType) :
+			this(name, null, dataType, paramType, 0) { }
+
 		public override string ToString()
 		{
 			return string.Format("Описание параметра: {{название {{{0}}}, тип {{{1}}}, тип данных {{{2}}}, размер {{{3}}}, версия {{{4}}}}}", Name, ParamType, DataType, Size, SourceVersion);

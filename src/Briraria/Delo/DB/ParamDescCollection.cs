@@ -79,6 +79,8 @@ namespace Briraria.Delo.DB
 			return (IndexOf(paramName) != -1);
 		}
 
+		public new IEnumerator<ParamDesc> GetEnumerator() => InnerList.Cast<ParamDesc>().GetEnumerator();
+
 		/// <summary>
 		/// Возвращает строку в формате {name}
 		/// </summary>

@@ -44,6 +44,8 @@ namespace Briraria.Delo.DB
 			}
 		}
 
+		public new IEnumerator<string> GetEnumerator() => InnerList.Cast<string>().GetEnumerator();
+
 		/// <summary>
 		/// Возвращает строку в формате {name}
 		/// </summary>

@@ -27,6 +27,8 @@ namespace Briraria.Delo.DB
 			get { return ((string)InnerList[index]); }
 		}
 
+		public new IEnumerator<string> GetEnumerator() => InnerList.Cast<string>().GetEnumerator();
+
 		/// <summary>
 		/// Возвращает строку в формате {name}
 		/// </summary>

@@ -86,7 +86,7 @@ namespace Briraria.Delo.SearchEngine.Dictionary
         /// <param name="tags">Дополнительные метки для раздельности группировки фрагментов словаря.</param>
         public static void LoadFragmentXml(string name, string xml, string tag = "default", params string[] tags)
         {
-            var dicElem = XmlSerializationHelper.DeserializeFromXml<DictionaryElem>(xml);
+            var dicElem = Utils.Xml.XmlSerializationHelper.DeserializeFromXml<DictionaryElem>(xml);
             LoadFragmentDic(name, dicElem, tag, tags);
         }
 
