@@ -1,0 +1,3 @@
+-- PostgreSQL schema of the back end: the tables, sequences and functions that the library's
+-- commands (db/pgs/commands.xml) and the example's model use. Load it into an empty database:
+--   psql -d delo -v ON_ERROR_STOP=1 -f db/pgs/schema.sql
