@@ -18,6 +18,7 @@ public static class ExampleHost
         services.AddLogging(b => b.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
         services.AddSingleton<ILoggerCtx, LoggerCtx>();
         services.AddSingleton<Briraria.Platform.Logging.ILogContext>(Briraria.Platform.Logging.LogContext.Current);
+        services.AddSingleton<Briraria.Delo.Platform.Abstractions.IGlobalDeloCacheInvalidator, Briraria.Delo.Common.GlobalDeloCacheInvalidator>();
         more?.Invoke(services);
         var provider = services.BuildServiceProvider();
         StaticServiceProvider.ServiceProvider = provider;

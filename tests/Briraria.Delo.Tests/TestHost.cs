@@ -31,10 +31,19 @@ public static class TestHost
     }
 
     /// <summary>
+    /// The host is started before any test runs, so the facade always finds the service provider.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartHost() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(TestHost).TypeHandle);
+
+    /// <summary>
     /// Services that only the tests register.
     /// </summary>
     static void ConfigureServices(IServiceCollection services)
     {
+        services.AddSingleton<Briraria.Platform.Fdulz.Abstractions.IFileStoreCloner>(new Briraria.Platform.Fdulz.FileStoreCloner(Path.Combine(Path.GetTempPath(), "briraria-clones")));
+        services.AddSingleton<Microsoft.Extensions.Logging.ILoggerProvider>(TraceTests.Captured);
+        services.AddSingleton<Briraria.Delo.Platform.Abstractions.IGlobalDeloCacheInvalidator>(EntityTests.Invalidations);
     }
 
     /// <summary>

@@ -53,8 +53,8 @@ namespace Search.Builder
 					if (crit.CriterionDescriptor.Name == "orderby")
 					{
 						// The orderby value holds column and direction pairs separated by "|" or a
-						// space, for example "Name|DESC|Date|ASC". An odd count makes values[i +
-						// 1] go out of range.
+						// space, for example "Name|DESC|Date|ASC". A last column without a
+						// direction sorts ascending.
 						string[] values = crit.Value.Split(new[] { '|', ' ' });
 
 						for (int i = 0; i < values.Length; i += 2)
@@ -68,7 +68,7 @@ namespace Search.Builder
 							query.OrderByList.AppendChild(
 								new AliasedNode(new ColumnNode(false, source.Alias, values[i]))
 							);
-							query.OrderByList.Descs.Add(values[i + 1] == "DESC");
+							query.OrderByList.Descs.Add(i + 1 < values.Length && values[i + 1] == "DESC");
 						}
 					}
 				}

@@ -663,11 +663,8 @@ namespace Search.Criterion
 
 		public static object StringHandler(object value, bool rbound)
 		{
-			if (value != null)
-			{
-				// Single quotes are doubled, since the values are inlined as SQL string literals.
-				value = value.ToString().Replace("'", "''");
-			}
+			// The value is kept as typed: the decorator doubles single quotes when it inlines the
+			// value as an SQL string literal (DecoreValue).
 			return value;
 		}
 

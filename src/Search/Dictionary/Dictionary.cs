@@ -246,10 +246,10 @@ namespace Search.Dictionary {
           operType = OperatorType.Equal;
         }
 
-        // The left column is always taken from the source and the right from the target, which the
-        // pattern guarantees by forcing opposite prefixes.
-        EntityColumn leftColumn = entity.EntityColumns[lpart];
-        EntityColumn rightColumn = relation.Target.EntityColumns[rpart];
+        // The left column is always taken from the source and the right from the target: the
+        // pattern forces opposite prefixes, and the s side may be written first or second.
+        EntityColumn leftColumn = entity.EntityColumns[lpfx == "s" ? lpart : rpart];
+        EntityColumn rightColumn = relation.Target.EntityColumns[lpfx == "s" ? rpart : lpart];
         relation.JoinConditions.Add(new JoinCondition(leftColumn, rightColumn, operType));
       }
 

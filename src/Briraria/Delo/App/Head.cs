@@ -258,8 +258,10 @@ namespace Briraria.Delo.App
         if (InDbTran)
         {
           _currTran.Commit();
-          // Handlers run only after a successful database commit. The finally block still clears
-          // the transaction and closes the connection even if a handler throws.
+          // Handlers run only after a successful database commit, outside the finished transaction,
+          // so their commands run on the still open connection. The finally block still closes the
+          // connection even if a handler throws.
+          _currTran = null;
           OnCommit?.Invoke(this, null);
           AppTrace.Info("Транзакция подтверждена.");
         }
@@ -623,6 +625,7 @@ namespace Briraria.Delo.App
           case ParamType.Out:
           case ParamType.InOut:
           case ParamType.ReturnValue:
+          case ParamType.Inc:
             // The ApiAlias key takes precedence over the parameter name. When neither key is
             // present, the parameter's default value is used.
             if (p.ApiAlias != null && namedArguments.ContainsKey(p.ApiAlias))

@@ -369,7 +369,7 @@ namespace Briraria.Delo.App
       string subselect = crit.GetSql(crit.BuildOption);
       //установить PartAlias
       if (sa.PartAlias != null)
-        subselect = subselect.Insert(subselect.IndexOf(" FROM"), String.Format("'{0}' PARTALIAS", sa.PartAlias));
+        subselect = subselect.Insert(subselect.IndexOf(" FROM"), String.Format(",'{0}' PARTALIAS", sa.PartAlias));
 
       //при построении запроса в режиме таблицы - выталкиваем в наружу определенные атрибуты прямых и непрямых сущностей =)
       if (sa.LoadMode == LoadMode.Table)

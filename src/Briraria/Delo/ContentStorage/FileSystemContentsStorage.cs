@@ -63,9 +63,9 @@ namespace Briraria.Delo.ContentStorage
             // spaces to reserve room for the output value.
             WorkContext.Current.Head.Execute("sp_briraria_copyfile", args);
 
-            // Success is exactly "0" followed by a NUL character; any other text, including an
-            // unpadded "0", is treated as a failure and echoed in the exception.
-            if ((string)args["ARESULT"] != "0\0")
+            // Success is "0", followed by a NUL character where the server gives one (PostgreSQL text
+            // cannot hold it); any other text is treated as a failure and echoed in the exception.
+            if (((string)args["ARESULT"]).TrimEnd('\0') != "0")
             {
                 throw AppTrace.Err("Ошибка при выполнении операции копирования файла из хранилища: {0}", args["ARESULT"]);
             }
@@ -108,7 +108,7 @@ namespace Briraria.Delo.ContentStorage
                                };
 
                 WorkContext.Current.Head.Execute("sp_briraria_copyfile", args);
-                if ((string)args["ARESULT"] != "0\0")
+                if (((string)args["ARESULT"]).TrimEnd('\0') != "0")
                 {
                     throw AppTrace.Err("Ошибка при выполнении операции копирования файла в хранилище: {0}", args["ARESULT"]);
                 }
@@ -151,7 +151,7 @@ namespace Briraria.Delo.ContentStorage
 
             WorkContext.Current.Head.Execute("sp_briraria_deletefile", args);
 
-            if ((string)args["ARESULT"] != "0\0")
+            if (((string)args["ARESULT"]).TrimEnd('\0') != "0")
             {
                 throw AppTrace.Err("Ошибка при выполнении операции удаления файла в хранилище: {0}", args["ARESULT"]);
             }
@@ -189,7 +189,7 @@ namespace Briraria.Delo.ContentStorage
 
             WorkContext.Current.Head.Execute("sp_briraria_copyfile", args);
 
-            if ((string)args["ARESULT"] != "0\0")
+            if (((string)args["ARESULT"]).TrimEnd('\0') != "0")
             {
                 throw AppTrace.Err("Ошибка при выполнении операции копирования файла из хранилища: {0}", args["ARESULT"]);
             }
@@ -494,7 +494,7 @@ namespace Briraria.Delo.ContentStorage
 
             try
             {
-                WorkContext.Current.Head.Fill(@"InverFCRead", TakeChunks, id);
+                WorkContext.Current.Head.Fill(@"InvertFCRead", TakeChunks, id);
             }
             finally
             {

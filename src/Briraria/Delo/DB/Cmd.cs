@@ -16,6 +16,7 @@ namespace Briraria.Delo.DB
         private object[] _paramValues;
         private ProviderSpecific _specific;
         private System.Threading.CancellationTokenRegistration _cancelReg;
+        private CheckCancelled _abortCheck;
 
         void Cancel() => _command.Cancel();
 
@@ -29,6 +30,8 @@ namespace Briraria.Delo.DB
             if (token != System.Threading.CancellationToken.None)
             {
                 _cancelReg = token.Register(Cancel);
+                _abortCheck = new CheckCancelled(() => token.IsCancellationRequested);
+                WorkContextAborter.Register(_abortCheck, Cancel);
             }
             _desc = desc;
             // One slot per ParamDesc including Inc and Sort, in ParamDescList order; every loop
@@ -289,6 +292,8 @@ namespace Briraria.Delo.DB
         public void Dispose()
         {
             _cancelReg.Unregister();
+            if (_abortCheck != null)
+                WorkContextAborter.Register(_abortCheck, null);
 
             if (_command != null)
             {

@@ -19,13 +19,13 @@ namespace Briraria.Delo.DB {
 		private bool writeDetail = true;
 		private readonly DateTime startAt = DateTime.Now;
 		/// <summary>
-		/// One shared monotonic clock; ticks are Stopwatch ticks, not DateTime ticks.
+		/// One shared monotonic clock; ticks are TimeSpan ticks of its elapsed time, as TimeSpan.FromTicks reads them.
 		/// </summary>
 		private static readonly Stopwatch _clock = Stopwatch.StartNew();
 		private long startTicks = NowTicks;
 		private long fetchTicks = NowTicks;
 
-		public static long NowTicks => _clock.ElapsedTicks;
+		public static long NowTicks => _clock.Elapsed.Ticks;
 
 		// скорее всего может быть null.
 		public object Result { get; internal set; }

@@ -1,0 +1,74 @@
+using Briraria.Delo.Common;
+using Npgsql;
+using Xunit;
+
+namespace Briraria.Delo.Tests;
+
+/// <summary>
+/// J6: additional fields read from ar_descript (dictionary_extention_section) into search criteria and the
+/// AR_* save commands; AR_RC_VALUE's fixed part is in the example's entities.xml.
+/// </summary>
+public class ArDictionaryTests
+{
+    static object Sql1(string sql, long? isn = null)
+    {
+        using var conn = new NpgsqlConnection(TestHost.Config["ConnectionStrings:Default"]);
+        conn.Open();
+        using var cmd = new NpgsqlCommand(sql, conn);
+        if (isn != null)
+            cmd.Parameters.AddWithValue("isn", isn.Value);
+        return cmd.ExecuteScalar();
+    }
+
+    /// <summary>
+    /// The SQL of a search over AR_RC_VALUE by one criterion, built in a new session (a session keeps the
+    /// search dictionary it first read).
+    /// </summary>
+    static string SearchSql(string criterion)
+    {
+        using var session = TestHost.Session();
+        var sa = new SearchArguments { Result = "AR_RC_VALUE" };
+        sa.Criteria[criterion] = "x";
+        TestHost.Head.Search(null, sa);
+        return (string)sa["sql"];
+    }
+
+    [Fact]
+    public void RunOnce_FieldsBecomeCriteria_AndUpdateCommandsWriteRow()
+    {
+        using (TestHost.Session())
+            ArDictionaryManager.RunOnce();
+        Assert.Contains("\"AR_NOTE\"", SearchSql("AR_RC_VALUE.AR_NOTE"));
+
+        using var session = TestHost.Session();
+        var isn = TestHost.Head.GetSeq("exm_doc_seq");
+        TestHost.Head.Execute("AR_RC_VALUE_Entity$Added", new CmdArguments("ISN_RC", isn, "RC_KIND", 1, "AR_NOTE", "first", "AR_SUM", 12.5m));
+        Assert.Equal(12.5m, Sql1("select \"AR_SUM\" from ar_rc_value where isn_rc = @isn", isn));
+        // $Modified sets every field: the ones not given become null.
+        TestHost.Head.Execute("AR_RC_VALUE_Entity$Modified", new CmdArguments("ISN_RC", isn, "AR_NOTE", "second", "AR_URGENT", 1));
+        Assert.Equal("second|1|", Sql1("select concat_ws('|', \"AR_NOTE\", \"AR_URGENT\", coalesce(\"AR_SUM\"::text, '')) from ar_rc_value where isn_rc = @isn", isn));
+    }
+
+    [Fact]
+    public void RefreshInterval_RemountsOnTimerThread_WithNewField()
+    {
+        Sql1("delete from ar_descript where field_name = 'AR_EXTRA'; alter table ar_rc_value drop column if exists \"AR_EXTRA\"");
+        Sql1("insert into ar_descript values ('R', 'AR_EXTRA', 'string'); alter table ar_rc_value add column \"AR_EXTRA\" varchar(100)");
+
+        // Each call fires one refresh now on a timer thread, which opens its own session to read the fields.
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            OneForAll<ArDictionaryManager>.RefreshInterval();
+            Thread.Sleep(100);
+            try
+            {
+                return SearchSql("AR_RC_VALUE.AR_EXTRA").Contains("\"AR_EXTRA\"");
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }, 10000));
+        OneForAll<ArDictionaryManager>.Stop();
+    }
+}
