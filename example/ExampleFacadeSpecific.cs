@@ -1,5 +1,7 @@
 using Briraria.Delo.App;
+using Briraria.Delo.Common;
 using Briraria.Delo.DB;
+using Briraria.Delo.SearchEngine.Dictionary;
 
 namespace Briraria.Delo.Example;
 
@@ -12,12 +14,12 @@ public partial class ExampleFacadeSpecific : FacadeSpecificBase
     {
         CmdDescManager.LoadFragmentRes(typeof(Facade).Assembly, "db.pgs.commands.xml");
         // The search dictionary (search.xml).
-        Briraria.Delo.SearchEngine.Dictionary.CriteriesManager.LoadFragmentRes(typeof(ExampleFacadeSpecific).Assembly, "search.xml");
+        CriteriesManager.LoadFragmentRes(typeof(ExampleFacadeSpecific).Assembly, "search.xml");
         // The entity model (ExampleModel.cs): types, then keys and sequences from its dictionary, which is
         // also the search fragment that EntityHelper.Load builds its commands from; documents are shared-cached.
-        Briraria.Delo.Common.EntitiesFactory.RegisterAll(typeof(ExampleFacadeSpecific).Assembly);
-        Briraria.Delo.Common.EntitiesFactory.RegisterColums(typeof(ExampleFacadeSpecific).Assembly, "entities.xml");
-        Briraria.Delo.SearchEngine.Dictionary.CriteriesManager.LoadFragmentRes(typeof(ExampleFacadeSpecific).Assembly, "entities.xml");
-        Briraria.Delo.Common.EntitiesFactory.RegisterCacheRules("600:EXM_DOC");
+        EntitiesFactory.RegisterAll(typeof(ExampleFacadeSpecific).Assembly);
+        EntitiesFactory.RegisterColums(typeof(ExampleFacadeSpecific).Assembly, "entities.xml");
+        CriteriesManager.LoadFragmentRes(typeof(ExampleFacadeSpecific).Assembly, "entities.xml");
+        EntitiesFactory.RegisterCacheRules("600:EXM_DOC");
     }
 }
