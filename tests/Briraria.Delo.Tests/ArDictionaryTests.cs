@@ -1,5 +1,4 @@
 using Briraria.Delo.Common;
-using Npgsql;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
@@ -10,16 +9,6 @@ namespace Briraria.Delo.Tests;
 /// </summary>
 public class ArDictionaryTests
 {
-    static object Sql1(string sql, long? isn = null)
-    {
-        using var conn = new NpgsqlConnection(TestHost.Config["ConnectionStrings:Default"]);
-        conn.Open();
-        using var cmd = new NpgsqlCommand(sql, conn);
-        if (isn != null)
-            cmd.Parameters.AddWithValue("isn", isn.Value);
-        return cmd.ExecuteScalar();
-    }
-
     /// <summary>
     /// The SQL of a search over AR_RC_VALUE by one criterion, built in a new session (a session keeps the
     /// search dictionary it first read).
@@ -43,17 +32,17 @@ public class ArDictionaryTests
         using var session = TestHost.Session();
         var isn = TestHost.Head.GetSeq("exm_doc_seq");
         TestHost.Head.Execute("AR_RC_VALUE_Entity$Added", new CmdArguments("ISN_RC", isn, "RC_KIND", 1, "AR_NOTE", "first", "AR_SUM", 12.5m));
-        Assert.Equal(12.5m, Sql1("select \"AR_SUM\" from ar_rc_value where isn_rc = @isn", isn));
+        Assert.Equal(12.5m, TestHost.Sql("select \"AR_SUM\" from ar_rc_value where isn_rc = $1", isn));
         // $Modified sets every field: the ones not given become null.
         TestHost.Head.Execute("AR_RC_VALUE_Entity$Modified", new CmdArguments("ISN_RC", isn, "AR_NOTE", "second", "AR_URGENT", 1));
-        Assert.Equal("second|1|", Sql1("select concat_ws('|', \"AR_NOTE\", \"AR_URGENT\", coalesce(\"AR_SUM\"::text, '')) from ar_rc_value where isn_rc = @isn", isn));
+        Assert.Equal("second|1|", TestHost.Sql("select concat_ws('|', \"AR_NOTE\", \"AR_URGENT\", coalesce(\"AR_SUM\"::text, '')) from ar_rc_value where isn_rc = $1", isn));
     }
 
     [Fact]
     public void RefreshInterval_RemountsOnTimerThread_WithNewField()
     {
-        Sql1("delete from ar_descript where field_name = 'AR_EXTRA'; alter table ar_rc_value drop column if exists \"AR_EXTRA\"");
-        Sql1("insert into ar_descript values ('R', 'AR_EXTRA', 'string'); alter table ar_rc_value add column \"AR_EXTRA\" varchar(100)");
+        TestHost.Sql("delete from ar_descript where field_name = 'AR_EXTRA'; alter table ar_rc_value drop column if exists \"AR_EXTRA\"");
+        TestHost.Sql("insert into ar_descript values ('R', 'AR_EXTRA', 'string'); alter table ar_rc_value add column \"AR_EXTRA\" varchar(100)");
 
         // Each call fires one refresh now on a timer thread, which opens its own session to read the fields.
         Assert.True(SpinWait.SpinUntil(() =>

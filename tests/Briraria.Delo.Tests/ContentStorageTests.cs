@@ -1,6 +1,5 @@
 using Briraria.Delo.Common;
 using Briraria.Delo.ContentStorage;
-using Npgsql;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
@@ -53,23 +52,13 @@ public class ContentStorageTests : IDisposable
         return dir;
     }
 
-    static void Sql(string text, params object[] values)
-    {
-        using var conn = new NpgsqlConnection(TestHost.Config["ConnectionStrings:Default"]);
-        conn.Open();
-        using var cmd = new NpgsqlCommand(text, conn);
-        foreach (var value in values)
-            cmd.Parameters.Add(new NpgsqlParameter { Value = value });
-        cmd.ExecuteNonQuery();
-    }
-
     [Fact]
     public void FileSystemStorage_WritesReadsCopiesMovesAndDeletesThroughTheDatabaseHost()
     {
         var gate = SharedDir("gate");
         var store = SharedDir("store");
-        Sql("delete from storage_filesystem_cfg");
-        Sql("insert into storage_filesystem_cfg (gate_dir, storage_dir) values ($1, $2)", gate, store);
+        TestHost.Sql("delete from storage_filesystem_cfg");
+        TestHost.Sql("insert into storage_filesystem_cfg (gate_dir, storage_dir) values ($1, $2)", gate, store);
         var storage = new FileSystemContentsStorage(gate);
         using (TestHost.Session())
         {

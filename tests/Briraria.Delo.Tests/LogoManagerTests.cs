@@ -1,5 +1,4 @@
 using Briraria.Delo.Wapi;
-using Npgsql;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
@@ -13,16 +12,6 @@ public class LogoManagerTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("briraria-logo-").FullName;
     readonly string _name = "logo_" + Guid.NewGuid().ToString("N") + ".png";
 
-    static void Sql(string text, params object[] values)
-    {
-        using var conn = new NpgsqlConnection(TestHost.Config["ConnectionStrings:Default"]);
-        conn.Open();
-        using var cmd = new NpgsqlCommand(text, conn);
-        foreach (var value in values)
-            cmd.Parameters.Add(new NpgsqlParameter { Value = value });
-        cmd.ExecuteNonQuery();
-    }
-
     [Fact]
     public void FileResource_IsOverriddenByItsDatabaseRowOnRefresh()
     {
@@ -32,12 +21,12 @@ public class LogoManagerTests : IDisposable
         var fileLink = LogoManager.GetImageLink(_name);
         Assert.StartsWith("CoreHost/FOP/Logo/" + _name + "/", fileLink);
 
-        Sql("insert into web_logo_templates (name, contents) values ($1, $2)", _name.ToUpper(), new byte[] { 4, 5 });
+        TestHost.Sql("insert into web_logo_templates (name, contents) values ($1, $2)", _name.ToUpper(), new byte[] { 4, 5 });
         LogoManager.Refresh();
         Assert.Equal([4, 5], LogoManager.GetImageItem(_name));
         Assert.NotEqual(fileLink, LogoManager.GetImageLink(_name));
 
-        Sql("delete from web_logo_templates where name = $1", _name.ToUpper());
+        TestHost.Sql("delete from web_logo_templates where name = $1", _name.ToUpper());
         LogoManager.Refresh();
         Assert.Equal([1, 2, 3], LogoManager.GetImageItem(_name));
         Assert.Equal(fileLink, LogoManager.GetImageLink(_name));

@@ -73,6 +73,8 @@ public class SessionTests
             {
                 var ex = Assert.Throws<InvalidOperationException>(() => TestHost.Head.FetchScalar("example_dbname"));
                 Assert.Equal("The ConnectionString property has not been initialized.", ex.Message);
+                // the library reports the failure with its own message before it rethrows
+                Assert.Contains(TraceTests.Captured.Entries, e => e.Message.Contains("Ошибка при подготовке нового соединения с БД для команды") && e.Message.Contains(ex.Message));
             }
         }
         finally

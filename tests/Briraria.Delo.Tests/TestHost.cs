@@ -58,6 +58,19 @@ public static class TestHost
 
     public static IHead Head => WorkContext.Current.Head;
 
+    /// <summary>
+    /// Runs SQL straight on the test database ($1, $2 … take the values); returns the first value.
+    /// </summary>
+    public static object Sql(string text, params object[] values)
+    {
+        using var conn = new Npgsql.NpgsqlConnection(Config["ConnectionStrings:Default"]);
+        conn.Open();
+        using var cmd = new Npgsql.NpgsqlCommand(text, conn);
+        foreach (var value in values)
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter { Value = value });
+        return cmd.ExecuteScalar();
+    }
+
     sealed class Dropper : IDisposable
     {
         public void Dispose() => WorkContext.DropCurrent();
