@@ -2,11 +2,11 @@
 -- commands (db/pgs/commands.xml) and the example's model use. Load it into an empty database:
 --   psql -d delo -v ON_ERROR_STOP=1 -f db/pgs/schema.sql
 
--- == i7: database-closed flag (CheckDbClosed reads it through the command IsDBClosed) ==
+-- == database-closed flag (CheckDbClosed reads it through the command IsDBClosed) ==
 -- At most one row; no row means the database is open (close level 0).
 CREATE TABLE db_close_level (close_level varchar(10) NOT NULL);
 
--- == i3: sessions and named commands (J1, J2): SetUserIsn, get_seq, getdblock, check_in_web / check_out_web ==
+-- == sessions and named commands: SetUserIsn, get_seq, getdblock, check_in_web / check_out_web ==
 -- SetUserIsn binds the user to the connection as the session setting delo.uisn; Npgsql resets the
 -- session (DISCARD ALL) when a connection goes back to the pool, so the binding never outlives it.
 -- get_seq takes nextval of the sequence named in asName; getdblock is a transaction-level advisory lock.
@@ -56,7 +56,7 @@ INSERT INTO example_item (id, kind, name) VALUES
   (nextval('example_seq'), 'letter', 'Gamma'),
   (nextval('example_seq'), 'order', 'Delta');
 
--- == i4: search (J3): the example's search dictionary example/search.xml is over these two tables ==
+-- == search: the example's search dictionary example/search.xml is over these two tables ==
 -- An organisation has many documents (relation DOC, capacity *); a document has one organisation
 -- (relation ORG, capacity 1). KIND of a document is the enumeration Incoming:1, Outgoing:2, Internal:3.
 CREATE TABLE srch_org (
@@ -85,7 +85,7 @@ INSERT INTO srch_doc (isn_doc, isn_org, reg_num, reg_date, pages, kind) VALUES
   (105, 3, 'C-1', '2023-12-31 17:45', 1, 1),
   (106, NULL, 'X-1', '2024-02-01 11:00', NULL, 3);
 
--- == i5: entities (J4), Sql.Read (J5) and additional fields (J6) ==
+-- == entities, Sql.Read and additional fields ==
 -- The example's entity model (example/ExampleModel.cs, example/entities.xml): a document EXM_DOC with a key
 -- from exm_doc_seq and its items EXM_DOC_ITEM (keys from exm_doc_item_seq), deleted with their document.
 CREATE SEQUENCE exm_doc_seq;
@@ -144,15 +144,22 @@ CREATE TABLE ar_prj_value (
 CREATE TABLE ar_rubric_value (isn_ref_rubric bigint PRIMARY KEY, "AR_NOTE" varchar(2000));
 CREATE TABLE ar_organiz_value (isn_node bigint PRIMARY KEY, "AR_NOTE" varchar(2000));
 CREATE TABLE ar_citizen_value (isn_citizen bigint PRIMARY KEY, "AR_NOTE" varchar(2000));
+-- The host tables that the $TableLoad commands join to (and the organisation commands find isn_node in by
+-- due), with only the columns that these commands name.
+CREATE TABLE doc_rc (isn_doc bigint PRIMARY KEY);
+CREATE TABLE ref_rubric (isn_ref_rubric bigint PRIMARY KEY);
+CREATE TABLE prj_rc (isn_prj bigint PRIMARY KEY);
+CREATE TABLE organiz_cl (isn_node bigint PRIMARY KEY, due varchar(48));
+CREATE TABLE citizen (isn_citizen bigint PRIMARY KEY);
 
--- == i4: search (J3): documents of the example's model (exm_doc above) that the search tests find ==
+-- == search: documents of the example's model (exm_doc above) that the search tests find ==
 -- Keys far above exm_doc_seq, dates in 2030, so the model's own rows and tests never meet them.
 INSERT INTO exm_doc (isn_doc, name, doc_date) VALUES
   (9001, 'Search sample alpha', '2030-01-15'),
   (9002, 'Search sample beta', '2030-02-20'),
   (9003, 'Search sample gamma', '2031-06-01');
 
--- == i6: content storage (J7) and logo templates (J8) ==
+-- == content storage and logo templates ==
 -- FileSystemContentsStorage: the folders on the database host. gate_dir is the gate folder that
 -- the application shares with the database host (files pass through it by bare name);
 -- storage_dir holds the stored files, storage_dir/<content id>. At most one row; with none,

@@ -4,7 +4,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J6: additional fields read from ar_descript (dictionary_extention_section) into search criteria and the
+/// Additional fields read from ar_descript (dictionary_extention_section) into search criteria and the
 /// AR_* save commands; AR_RC_VALUE's fixed part is in the example's entities.xml.
 /// </summary>
 public class ArDictionaryTests
@@ -36,6 +36,12 @@ public class ArDictionaryTests
         // $Modified sets every field: the ones not given become null.
         TestHost.Head.Execute("AR_RC_VALUE_Entity$Modified", new CmdArguments("ISN_RC", isn, "AR_NOTE", "second", "AR_URGENT", 1));
         Assert.Equal("second|1|", TestHost.Sql("select concat_ws('|', \"AR_NOTE\", \"AR_URGENT\", coalesce(\"AR_SUM\"::text, '')) from ar_rc_value where isn_rc = $1", isn));
+
+        // An organisation is addressed by its due: the insert finds its isn_node in organiz_cl.
+        var due = "0." + isn + ".";
+        TestHost.Sql("insert into organiz_cl (isn_node, due) values ($1, $2)", isn, due);
+        TestHost.Head.Execute("AR_ORGANIZ_VALUE_Entity$Added", new CmdArguments("DUE", due, "AR_NOTE", "organisation"));
+        Assert.Equal("organisation", TestHost.Sql("select \"AR_NOTE\" from ar_organiz_value where isn_node = $1", isn));
     }
 
     [Fact]

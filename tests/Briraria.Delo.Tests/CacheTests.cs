@@ -5,7 +5,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J11: the shared memory cache behind WorkContext.Cache and the global cache invalidation.
+/// The shared memory cache behind WorkContext.Cache and the global cache invalidation.
 /// </summary>
 public class CacheTests
 {
@@ -60,6 +60,25 @@ public class CacheTests
             Assert.Equal("1", WorkContext.Current.GetCached(key, () => (++calls).ToString()));
             Assert.Equal("1", WorkContext.Current.GetCached(key, () => (++calls).ToString()));
             Assert.Equal(1, calls);
+        }
+    }
+
+    [Fact]
+    public void ChangedMainConnectionString_ClearsCache()
+    {
+        var key = NewKey();
+        var main = TestHost.Config["ConnectionStrings:Default"];
+        using (TestHost.Session())
+            WorkContext.Current.Cache[key] = "v";
+        TestHost.Config["ConnectionStrings:Default"] = main + ";Application Name=CacheTests";
+        try
+        {
+            using (TestHost.Session())
+                Assert.Null(WorkContext.Current.Cache[key]);
+        }
+        finally
+        {
+            TestHost.Config["ConnectionStrings:Default"] = main;
         }
     }
 

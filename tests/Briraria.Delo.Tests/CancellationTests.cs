@@ -6,7 +6,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J10: request cancellation and time limits.
+/// Request cancellation and time limits.
 /// </summary>
 public class CancellationTests
 {

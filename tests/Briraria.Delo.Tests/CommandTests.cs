@@ -1,12 +1,13 @@
 using Briraria.Delo.App;
 using Briraria.Delo.Common;
+using Briraria.Delo.DB;
 using Npgsql;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J2: named commands of db/pgs/commands.xml through IHead, LockHelper and the clr command.
+/// Named commands of db/pgs/commands.xml through IHead, LockHelper and the clr command.
 /// </summary>
 public class CommandTests
 {
@@ -27,6 +28,26 @@ public class CommandTests
         var rows = new List<string>();
         TestHost.Head.Fill("example_items", (reader, names) => { while (reader.Read()) rows.Add(reader.GetString(1)); }, new CmdArguments("kind", "letter"));
         Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, rows);
+    }
+
+    [Fact]
+    public void SortArgumentPicksExpressionAndDirection()
+    {
+        CmdDescManager.LoadFragmentXml("CommandTests sort", """
+            <commands>
+              <command id="example_items_sorted" type="text">select name from example_item where kind = @kind
+                <arg name="kind" type="string"/><arg name="so" direction="sort" type="int"/><sort>name ASC</sort></command>
+            </commands>
+            """);
+        using var session = TestHost.Session();
+        List<string> Names(int so)
+        {
+            var rows = new List<string>();
+            TestHost.Head.Fill("example_items_sorted", (reader, names) => { while (reader.Read()) rows.Add(reader.GetString(0)); }, new CmdArguments("kind", "letter", "so", so));
+            return rows;
+        }
+        Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, Names(1));
+        Assert.Equal(new[] { "Gamma", "Beta", "Alpha" }, Names(-1));
     }
 
     [Fact]

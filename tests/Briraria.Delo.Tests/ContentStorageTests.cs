@@ -5,7 +5,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J7: content storages on PostgreSQL (FileSystemContentsStorage, InvertFC) and on files (InvertDirectFS),
+/// Content storages on PostgreSQL (FileSystemContentsStorage, InvertFC) and on files (InvertDirectFS),
 /// in a temp folder removed afterwards.
 /// </summary>
 public class ContentStorageTests : IDisposable

@@ -8,7 +8,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J12: the database clock and the date macros; J13: the database-closed flag.
+/// The database clock and the date macros; the database-closed flag.
 /// </summary>
 public class DateTests
 {
@@ -100,27 +100,6 @@ public class DateTests
     public void ConvertDate_GivesRangeOfEachMacro(string macro, string expected)
     {
         Assert.Equal(expected, new DateConverter(false).ConvertDate(macro));
-    }
-
-    /// <summary>
-    /// CriterionSerializationHelper is internal: its static methods are called by name.
-    /// </summary>
-    static string Criterion(string method, string value) =>
-        (string)typeof(DateConverter).Assembly.GetType("Briraria.Delo.Search.CriterionSerializationHelper")
-            .GetMethod(method).Invoke(null, new object[] { value });
-
-    [Fact]
-    public void CriterionSerialization_BothWays()
-    {
-        var y = DateTime.Today.Year;
-        // Control to stored form: a range macro keeps only its tag, the hand-made and n_ ones keep their dates.
-        Assert.Equal("date.cur_year", Criterion("ControlToSerializedValue", $"date.cur_year:01/01/{y}:31/12/{y}"));
-        Assert.Equal("date.hnd:01/02/2024:05/03/2024", Criterion("ControlToSerializedValue", "date.hnd:01/02/2024:05/03/2024"));
-        Assert.Equal("abc", Criterion("ControlToSerializedValue", "abc"));
-        // Stored form back to the control (user's culture) and to the search engine.
-        Assert.Equal("date.null", Criterion("SerializedToControlValue", "date.null"));
-        Assert.Equal(new DateConverter(true).ConvertDate("date.cur_year"), Criterion("SerializedToControlValue", "date.cur_year"));
-        Assert.Equal(D(new DateTime(y, 1, 1)) + ":" + D(new DateTime(y, 12, 31)) + "|isnull|<5|ab", Criterion("SerializedToSearchEngineValue", "date.cur_year|date.null|=|>5|a><b|"));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J4: the example's model (EXM_DOC with its EXM_DOC_ITEM list) loaded by reference and saved through Changes.
+/// The example's model (EXM_DOC with its EXM_DOC_ITEM list) loaded by reference and saved through Changes.
 /// </summary>
 public class EntityTests
 {
@@ -125,6 +125,25 @@ public class EntityTests
         // EXM_DOC has a cache rule, so another request gets the same instance from the shared cache.
         using (TestHost.Session())
             Assert.Same(shared, EntityHelper.Load<EXM_DOC_Entity>(new EXM_DOC_Ref(2)));
+    }
+
+    [Fact]
+    public void SharedCache_SkipsReadNearChange_KeepsLaterRead()
+    {
+        long isn;
+        using (TestHost.Session())
+            isn = SaveNewDoc("Cached later");
+        static EXM_DOC_Entity LoadInNewRequest(long isn)
+        {
+            using (TestHost.Session())
+                return EntityHelper.Load<EXM_DOC_Entity>(new EXM_DOC_Ref(isn));
+        }
+        // a read within ExpirationSeconds of the change stays out of the shared cache
+        Assert.NotSame(LoadInNewRequest(isn), LoadInNewRequest(isn));
+
+        Thread.Sleep(TimeSpan.FromSeconds(Briraria.Delo.Entities.EntitiesCache.EntitiesCachePrevent.ExpirationSeconds + 0.5));
+        var later = LoadInNewRequest(isn);
+        Assert.Same(later, LoadInNewRequest(isn));
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J8: logo and template resources from a temp folder and from web_logo_templates. Resource names are
+/// Logo and template resources from a temp folder and from web_logo_templates. Resource names are
 /// fresh per test because LogoManager keeps them for the whole process.
 /// </summary>
 public class LogoManagerTests : IDisposable

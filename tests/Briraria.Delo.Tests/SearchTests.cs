@@ -7,7 +7,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J3: search over the example's search dictionary (example/search.xml: srch_org with its documents srch_doc
+/// Search over the example's search dictionary (example/search.xml: srch_org with its documents srch_doc
 /// in db/pgs/schema.sql) on PostgreSQL, through the model's EXM_DOC for the typed calls, and the SQL text that
 /// the Oracle and SQL Server decorators build.
 /// </summary>
@@ -70,6 +70,23 @@ public class SearchTests
     {
         using var session = TestHost.Session();
         Assert.Equal(new long[] { 103, 106, 101 }, Keys(FirstQuarterNotOutgoing()));
+    }
+
+    [Fact]
+    public void Search_OnlyNegatedCriteria_ExcludeTheirRows()
+    {
+        using var session = TestHost.Session();
+        static SearchArguments Docs(params string[] pairs)
+        {
+            var sa = new SearchArguments { Result = "SRCH_DOC" };
+            for (int i = 0; i < pairs.Length; i += 2)
+                sa.Criteria[pairs[i]] = pairs[i + 1];
+            return sa;
+        }
+        Assert.Equal(new long[] { 103, 104, 105 }, Keys(Docs("SRCH_DOC.KIND", "^Outgoing", "SRCH_DOC.PAGES", "^3")).Order());
+        // Across the capacity-1 relation: the documents of the other organisations, with or without a positive criterion.
+        Assert.Equal(new long[] { 101, 102, 105 }, Keys(Docs("ORG.NAME", "^beta")).Order());
+        Assert.Equal(new long[] { 101, 102, 105 }, Keys(Docs("ORG.NAME", "^beta", "SRCH_DOC.PAGES", "1:10")).Order());
     }
 
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J1: open a session on the configured alias, bind the user, end it.
+/// Open a session on the configured alias, bind the user, end it.
 /// </summary>
 public class SessionTests
 {

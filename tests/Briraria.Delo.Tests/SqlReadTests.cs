@@ -4,7 +4,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J5: rows of a named command (exm_doc_list over the example's documents) mapped to plain objects.
+/// Rows of a named command (exm_doc_list over the example's documents) mapped to plain objects.
 /// </summary>
 public class SqlReadTests
 {

@@ -15,7 +15,7 @@ using Xunit;
 namespace Briraria.Delo.Tests;
 
 /// <summary>
-/// J9: tracing through the caller's ILoggerCtx, long-command warnings, stack keys, the shared XML log,
+/// Tracing through the caller's ILoggerCtx, long-command warnings, stack keys, the shared XML log,
 /// the trace wrappers and XmlAccessor.
 /// </summary>
 public class TraceTests : IDisposable

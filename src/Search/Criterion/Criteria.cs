@@ -1043,9 +1043,10 @@ namespace Search.Criterion
 					Queue negativeLevel = new Queue();
 					Relation relation = rl;
 					// Walks up from a negative leaf through negative or traversable parents, up to
-					// and including the first particular relation, which is joined negatively.
-					// Finding aggregates on the way cancels the whole discharge.
-					while (relation != null && (relation.Negative || relation.Traversable))
+					// and including the first particular relation below the root, which is joined
+					// negatively. Finding aggregates on the way, or no such relation, cancels the
+					// whole discharge, so the criteria keep their own negation.
+					while (relation != null && !relation.IsRoot && (relation.Negative || relation.Traversable))
 					{
 						if (relation.AggregateCriteria.Count != 0)
 						{
@@ -1060,6 +1061,7 @@ namespace Search.Criterion
 						}
 						relation = relation.ParentNode as Relation;
 					}
+					if (relation == null || !relation.NegativeJoin) negativeLevel.Clear();
 					while (negativeLevel.Count != 0)
 					{
 						(negativeLevel.Dequeue() as Relation).DischargeNegatives();

@@ -626,6 +626,7 @@ namespace Briraria.Delo.App
           case ParamType.InOut:
           case ParamType.ReturnValue:
           case ParamType.Inc:
+          case ParamType.Sort:
             // The ApiAlias key takes precedence over the parameter name. When neither key is
             // present, the parameter's default value is used.
             if (p.ApiAlias != null && namedArguments.ContainsKey(p.ApiAlias))

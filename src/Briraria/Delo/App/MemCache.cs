@@ -61,8 +61,9 @@ namespace Briraria.Delo.App
     object ICache.this[string key]
     {
       get => GetValue(key);
-      // Indexer writes always get an absolute expiration of 5 minutes.
-      set => Remember(key, value, TimeSpan.FromMinutes(5));
+      // Indexer writes always get an absolute expiration of 5 minutes; null under "$ALL" clears
+      // the entire cache, as in StaticCache.
+      set { if (key == "$ALL" && value == null) ClearAll(); else Remember(key, value, TimeSpan.FromMinutes(5)); }
     }
 
     void ICache.Insert(string key, object value, TimeSpan expiration) => Remember(key, value, expiration);

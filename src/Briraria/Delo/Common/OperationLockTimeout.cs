@@ -27,9 +27,9 @@ namespace Briraria.Delo.Common
         }
         public bool Locked(T key, DateTime consitentAt)
         {
-            // A key absent from the map is also reported as locked, as its history may already
-            // have been cleaned.
-            return !_locks.TryGetValue(key, out var expiredAt) || consitentAt < expiredAt;
+            // A key absent from the map has no recorded change; callers check ConsistentAfter
+            // for history that may already have been cleaned.
+            return _locks.TryGetValue(key, out var expiredAt) && consitentAt < expiredAt;
         }
         async Task CleanAsync()
         {

@@ -162,7 +162,7 @@ namespace Briraria.Delo.Entities
                     }
                     if (toCache2)
                     {
-                        if (EntitiesCachePrevent.Locked(entRef, consistentAt))
+                        if (!EntitiesCachePrevent.Locked(entRef, consistentAt))
                             entitiesCache.RememberInStatic(entRef, ent, loadOptions.CmdID, expiration.Value);
                     }
                 }
