@@ -103,7 +103,7 @@ public class TraceTests : IDisposable
             // The threshold is reread at most every two seconds.
             Thread.Sleep(2100);
             using (TestHost.Session())
-                TestHost.Head.FetchScalar("i7_trace_sleep", 1.5);
+                TestHost.Head.FetchScalar("i7_trace_sleep", 3.0);
 
             var warnings = Captured.Entries.Where(e => e.Category == "Briraria.Delo.DB" && e.Level == LogLevel.Warning
                 && e.Message.Contains("'i7_trace_sleep'")).Select(e => e.Message).ToArray();
@@ -111,7 +111,7 @@ public class TraceTests : IDisposable
             // the seconds spent and a stack key.
             Assert.Contains(warnings, m => m.Contains("Секунды = -1."));
             var ended = warnings.Single(m => Regex.IsMatch(m, "Стек=[0-9a-f]{32}"));
-            Assert.InRange(double.Parse(Regex.Match(ended, @"Секунды = ([\d.]+)\.").Groups[1].Value, CultureInfo.InvariantCulture), 1.5, 5);
+            Assert.InRange(double.Parse(Regex.Match(ended, @"Секунды = ([\d.]+)\.").Groups[1].Value, CultureInfo.InvariantCulture), 3, 6.5);
             var key = Regex.Match(ended, "Стек=([0-9a-f]{32})").Groups[1].Value;
 
             var path = Path.Combine(dir, "stacks.log");
