@@ -50,6 +50,7 @@ public class LogoManagerTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, name), "<logo><title>Дело</title></logo>");
         LogoManager.AddResource(name, _dir, xml: true);
         Assert.Equal("Дело", LogoManager.GetXMLNode(name, "title"));
+        Assert.Null(LogoManager.GetXMLNode(name, "subtitle"));
     }
 
     [Fact]

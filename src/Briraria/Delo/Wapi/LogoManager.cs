@@ -40,6 +40,7 @@ namespace Briraria.Delo.Wapi
         }
 
         internal static Dictionary<string, LogoResource> Resources = new Dictionary<string, LogoResource>(StringComparer.InvariantCultureIgnoreCase);
+        private static readonly object _resourcesLock = new object();
         private static Task _refreshTask = null;
 
         public class ContentsAndHash
@@ -164,6 +165,7 @@ namespace Briraria.Delo.Wapi
         }
         public static void AddResource(string resName, string defPath, bool xml = false)
         {
+            lock (_resourcesLock)
             if (!Resources.ContainsKey(resName))
             {
                 if (!xml)
@@ -174,6 +176,7 @@ namespace Briraria.Delo.Wapi
         }
         public static void ReplaceResource(string resName, string defPath)
         {
+            lock (_resourcesLock)
             if (Resources.ContainsKey(resName))
             {
                 Resources.Remove(resName);
@@ -207,11 +210,12 @@ namespace Briraria.Delo.Wapi
         }
         /// <summary>
         /// Builds a new dictionary and swaps it in at the end, so readers never see a half-updated
-        /// set.
+        /// set; resources added or replaced meanwhile wait for the swap and are kept.
         /// </summary>
         public static void Refresh()
         {
             using var ctx = GetLogContext();
+            lock (_resourcesLock)
             try
             {
                 var newResources = new Dictionary<string, LogoResource>(StringComparer.InvariantCultureIgnoreCase);
@@ -281,8 +285,8 @@ namespace Briraria.Delo.Wapi
             if (!Resources.ContainsKey(resName))
                 return "";
             var resourceDocument = (XmlDocument)Resources[resName].CurrObj;
-            // Returns null when the document is empty.
-            return resourceDocument?.SelectSingleNode("/logo/" + node).InnerText;
+            // Returns null when the document is empty or has no such node.
+            return resourceDocument?.SelectSingleNode("/logo/" + node)?.InnerText;
         }
 
         private static IDisposable GetLogContext()

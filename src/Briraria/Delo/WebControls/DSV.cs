@@ -69,9 +69,16 @@ namespace Briraria.Delo.WebControls
                     if (TestFilters(item))
                         res.Add(item);
             IEnumerable result = res;
-            // A sort expression from the grid overrides the configured default sort key.
+            // A sort expression from the grid overrides the configured default sort key; the grid
+            // appends " DESC" to the field name for a descending sort.
             if (!String.IsNullOrEmpty(arguments.SortExpression))
-                result = res.OrderBy(it => EntityDataSource.SortKey(it, arguments.SortExpression));
+            {
+                string[] sort = arguments.SortExpression.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (sort.Length > 1 && sort[1].Equals("DESC", StringComparison.OrdinalIgnoreCase))
+                    result = res.OrderByDescending(it => EntityDataSource.SortKey(it, sort[0]));
+                else
+                    result = res.OrderBy(it => EntityDataSource.SortKey(it, sort[0]));
+            }
             else if (_Settings.SortKey != null)
                 result = res.OrderBy(it => _Settings.SortKey(it, null));
 

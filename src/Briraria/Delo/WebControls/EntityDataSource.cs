@@ -192,7 +192,7 @@ namespace Briraria.Delo.WebControls
             ViewSettings Settings;
             // With UseParent, settings come from the parent's dictionary when absent locally; the
             // parent must exist or this throws.
-            if (!_Settings.TryGetValue(viewName, out Settings) || (UseParent && !FindParent()._Settings.TryGetValue(viewName, out Settings)))
+            if (!_Settings.TryGetValue(viewName, out Settings) && !(UseParent && FindParent()._Settings.TryGetValue(viewName, out Settings)))
             {
                 // The attribute name is the first space-separated word of the view name, e.g.
                 // "Items desc" gives "Items"; a null name gives null.

@@ -45,12 +45,13 @@ namespace Briraria.Delo.WebControls
                 // The cache key is the criteria text plus a suffix, so different searches get
                 // separate entries.
                 cacheKey = args.CriteriaToString() + "TreeNodes";
-                var tn = WorkContext.Current.Cache[cacheKey] as TreeNode;
+                var tn = WorkContext.Current.Cache[cacheKey] as TreeNode[];
                 tree = FindControl("Result") as TreeView;
                 if (tree != null && tn != null)
                 {
                     tree.Nodes.Clear();
-                    tree.Nodes.Add(tn);
+                    foreach (TreeNode node in tn)
+                        tree.Nodes.Add(node);
                     // Args is left unchanged on a cache hit.
                     return;
                 }
@@ -58,8 +59,12 @@ namespace Briraria.Delo.WebControls
             Args = args;
             FillData();
             Bind();
-            if (cacheKey != null && tree != null)
-                WorkContext.Current.Cache[cacheKey] = tree.Nodes[0];
+            if (cacheKey != null && tree != null && tree.Nodes.Count > 0)
+            {
+                TreeNode[] roots = new TreeNode[tree.Nodes.Count];
+                tree.Nodes.CopyTo(roots, 0);
+                WorkContext.Current.Cache[cacheKey] = roots;
+            }
         }
 
         /// <summary>
@@ -101,12 +106,12 @@ namespace Briraria.Delo.WebControls
         }
 
         /// <summary>
-        /// Calls the delegate property that by default points back to this method, so the default
-        /// recurses without end; assign __GetEnumeratorDelegate before binding.
+        /// The default delegate points to this method, so it yields no nodes; override it or assign
+        /// __GetEnumeratorDelegate to supply them.
         /// </summary>
         public virtual IEnumerator _GetEnumeratorDelegate(string viewPath)
         {
-            return __GetEnumeratorDelegate(viewPath);
+            return new object[0].GetEnumerator();
         }
 
         private IHierarchyData _GetHierarchyData(Object enumeratedItem)
