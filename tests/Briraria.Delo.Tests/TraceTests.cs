@@ -143,6 +143,19 @@ public class TraceTests : IDisposable
         Assert.Equal(new[] { "next=2" }, XDocumentItems(writer.LogFileName));
         var rolled = Directory.GetFiles(dir, "shared_*.xml").Single();
         Assert.Equal(3, XDocumentItems(rolled).Length);
+
+        // A bare file name is written in the current folder.
+        var bare = "i7-" + Guid.NewGuid().ToString("N") + ".xml";
+        try
+        {
+            new SharedLogWriter(bare).WriteItem(new Dictionary<string, object> { ["c"] = 3 });
+            Assert.Equal(new[] { "c=3" }, XDocumentItems(bare));
+        }
+        finally
+        {
+            File.Delete(bare);
+            File.Delete(bare + ".lock");
+        }
     }
 
     static string[] XDocumentItems(string path) =>
@@ -197,9 +210,17 @@ public class TraceTests : IDisposable
         acc["@a"] = null;
         Assert.Equal("v", acc["props/p/@name"]);
         Assert.Null(acc["@a"]);
+        // The XPath form with a slash before the at sign sets the attribute on the same container.
+        acc["props/p/@kind"] = "w";
+        Assert.Equal("w", acc["props/p/@kind"]);
+        Assert.Equal(1, acc.ItemsCount("props/p"));
         // A key that no item has creates a new item carrying it.
         Assert.Equal("z", acc.GetItem("items/item", "@k", "z")["@k"]);
         Assert.Equal(3, acc.ItemsCount("items/item"));
+        // A key value with an apostrophe is found again once created.
+        acc.GetItem("items/item", "@k", "O'Brien")[""] = "O";
+        Assert.Equal("O", acc.GetItem("items/item", "@k", "O'Brien").GetString(""));
+        Assert.Equal(4, acc.ItemsCount("items/item"));
     }
 }
 

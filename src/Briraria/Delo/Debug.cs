@@ -145,11 +145,12 @@ namespace Briraria.Delo
                     return;
                 }
 
-                // A path such as "props/p@name" splits at the first "@" into the container
-                // "props/p" and the property "@name". The container is found or created, and then
-                // the attribute is set. With no "@", the property is null and is ignored there.
+                // A path such as "props/p@name" or "props/p/@name" splits at the first "@" into the
+                // container "props/p" (a trailing "/" dropped) and the property "@name". The container
+                // is found or created, and then the attribute is set. With no "@", the property is
+                // null and is ignored there.
                 int separatorPosition = propertyName.IndexOf('@');
-                string containerName = separatorPosition > 0 ? propertyName.Substring(0, separatorPosition) : propertyName;
+                string containerName = separatorPosition > 0 ? propertyName.Substring(0, separatorPosition).TrimEnd('/') : propertyName;
                 string splittedPropertyName = separatorPosition > 0 ? propertyName.Substring(separatorPosition) : null;
                 Properties(containerName)[splittedPropertyName] = value;
             }
@@ -220,11 +221,11 @@ namespace Briraria.Delo
         /// <param name="keyValue">Значение ключа.</param>
         public XmlAccessor GetItem(string containerName, string keyName, string keyValue)
         {
-            // The key value is placed inside single quotes without escaping, so a value containing
-            // an apostrophe breaks the expression.
+            // The key value is written as an XPath concat() of quoted parts, each apostrophe as a
+            // part of its own in double quotes, so any value makes a valid expression.
             System.Xml.XmlElement result = (System.Xml.XmlElement)Element.SelectSingleNode(
-                                                                   string.Format("{0}[{1}='{2}']", 
-                                                                   containerName, keyName, keyValue));
+                                                                   string.Format("{0}[{1}=concat('{2}', '')]", 
+                                                                   containerName, keyName, keyValue?.Replace("'", "', \"'\", '")));
             if (result != null)
                 return new XmlAccessor(result);
 

@@ -170,7 +170,7 @@ namespace Briraria.Delo
         protected void CreateDirectoryIfNotExist()
         {
             string path = System.IO.Path.GetDirectoryName(LogFileName);
-            if (!System.IO.Directory.Exists(path))
+            if (!string.IsNullOrEmpty(path) && !System.IO.Directory.Exists(path))
                 System.IO.Directory.CreateDirectory(path);
         }
 

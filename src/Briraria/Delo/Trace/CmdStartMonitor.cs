@@ -25,10 +25,13 @@ namespace Briraria.Delo.Trace
             // same tracer again replaces its deadline.
             _warnAt[tracer] = DateTime.Now.AddMilliseconds(DBTrace.WarnMilliSeconds.GetValue() + 1000);
             // The polling loop starts only when none is running, and it stops once the map
-            // empties.
-            if (_start == null)
+            // empties; the check is made under the lock that the ending loop also takes.
+            lock (_warnAt)
             {
-                _start = Task.Run(WarnOnce);
+                if (_start == null)
+                {
+                    _start = Task.Run(WarnOnce);
+                }
             }
         }
 
@@ -58,7 +61,11 @@ namespace Briraria.Delo.Trace
                 }
             }
 
-            _start = null;
+            // A command registered while the loop was ending starts a new loop.
+            lock (_warnAt)
+            {
+                _start = _warnAt.Count != 0 ? Task.Run(WarnOnce) : null;
+            }
         }
     }
 }

@@ -94,8 +94,10 @@ namespace Briraria.Delo.Trace
                 // point schedules another write.
                 writer = null;
 
-                // Every known stack is written each time, not just the new ones.
-                Write(known.ToArray());
+                // Every known stack is written each time, not just the new ones; one write at a
+                // time, so two writers never open the file at once.
+                lock (known)
+                    Write(known.ToArray());
 
             });
         }
