@@ -12,10 +12,10 @@ namespace Briraria.Delo.Common
         private const string SOURCE_NAME = "Briraria.Delo.UI";
 
         /// <summary>
-        /// Record counts above this limit, 5000 by default, make NeedWarnQuantity true; the
+        /// Values above this limit, five seconds by default, make NeedWarnQuantity true; the
         /// setting is reread at most every two seconds.
         /// </summary>
-        public static CfgValue<long> WarnQuantityDfaRecords = new CfgValue<long>("Briraria:WarnQuantityDfaRecords", 5 * 1000);
+        public static CfgValue<long> WarnQuantityDfaRecords = new CfgValue<long>("Briraria:LongCmdWarnMilliSeconds", 5 * 1000);
 
         public static bool NeedWarn(string cmdID, double spentTime)
         {
