@@ -3,6 +3,7 @@ using Briraria.Delo.Common;
 using Briraria.Delo.Example;
 using Briraria.Delo.ExtProt;
 using Briraria.Delo.Platform.Abstractions;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
@@ -54,7 +55,36 @@ public class EntityTests
         public void WriteBuf(ExtProtInfo[] buf, OperResult result, string comment) => Written.Add((buf, result));
     }
 
-    static EntityTests() => ExtProtBuffer.Register(new DocProtBuilder());
+    /// <summary>
+    /// A later builder that asks for documents to be rendered; DocProtBuilder has no opinion.
+    /// </summary>
+    sealed class RenderBuilder : ExtProtInfoBuilder
+    {
+        public override bool? NeedProtRender(EntityBase entity) => entity is EXM_DOC_Entity;
+    }
+
+    static EntityTests()
+    {
+        ExtProtBuffer.Register(new DocProtBuilder());
+        ExtProtBuffer.Register(new RenderBuilder());
+    }
+
+    /// <summary>
+    /// A caller's TRIT helper that numbers items through the base class.
+    /// </summary>
+    sealed class ItemsTrit : EntityTRIT
+    {
+        ItemsTrit() : base(null, null)
+        {
+        }
+
+        public static void Number1(List<EXM_DOC_ITEM_Entity> items) => AdjustOrdernum1(items, nameof(EXM_DOC_ITEM_Entity.ORDERNUM));
+    }
+
+    public class XmlHolder
+    {
+        public XmlAnyElement Data;
+    }
 
     /// <summary>
     /// Records whether the document's temporary key is already replaced when the rule saves.
@@ -249,6 +279,7 @@ public class EntityTests
         Assert.Equal((isn, ExtProtOperation.Add), (prot.Isn, prot.Oper));
         Assert.Contains("EXM_DOC", Invalidations.Reasons);
         Assert.Null(WorkContext.Current.Cache["EntityTests"]);
+        Assert.True(new ExtProtBuffer().NeedProtRender(FromDb(isn)));
     }
 
     [Fact]
@@ -273,5 +304,52 @@ public class EntityTests
         var saved = FromDb(isn);
         Assert.Equal("Kept", saved.NAME);
         Assert.Equal(new[] { "one" }, saved.EXM_DOC_ITEM_List.Select(i => i.NOTE));
+    }
+
+    [Fact]
+    public void KeepPutOrder_MoveBefore_KeptOriginals_TempKeys()
+    {
+        using var session = TestHost.Session();
+        var changes = new Changes { KeepPutOrder = true, KeepOriginals = true };
+        Assert.Null(changes.Original<EXM_DOC_Entity>(new EXM_DOC_Ref(-1)));
+        changes.SequenceMap.Register(-10001L);
+        var docs = new[] { "a", "b", "c", "d" }.Select(name => NewDoc(changes, name)).ToArray();
+
+        changes.MoveBefore(docs[3], docs[2]);
+        Assert.Equal(new[] { "a", "b", "d", "c" }, changes.Proposed.Cast<EXM_DOC_Entity>().Select(d => d.NAME));
+        changes.Save();
+        // an int-typed temporary key finds its fixed value too
+        Assert.True(changes.SequenceMap.TryGetFixed((int)docs[3].ISN_DOC, out var isn));
+        Assert.Equal("d", FromDb((long)isn).NAME);
+    }
+
+    [Fact]
+    public void Clone_HasOwnDirtyFields_SameAsComparesValues_IntOrderNumbers()
+    {
+        using var session = TestHost.Session();
+        var doc = NewDoc(new Changes(), "Clone", "a", "b", "c");
+        var clone = (EXM_DOC_Entity)doc.Clone();
+        clone.DOC_DATE = new DateTime(2024, 5, 1);
+        Assert.False(doc.IsDirty(nameof(EXM_DOC_Entity.DOC_DATE)));
+        clone.DOC_DATE = null;
+        Assert.True(clone.SameAs(doc));
+
+        var items = doc.EXM_DOC_ITEM_List;
+        (items[0].ORDERNUM, items[1].ORDERNUM, items[2].ORDERNUM) = (3, 2, 2);
+        ItemsTrit.Number1(items);
+        Assert.Equal(new int?[] { 3, 1, 2 }, items.Select(i => i.ORDERNUM));
+        items[0].ORDERNUM = 1;
+        ItemsTrit.Number1(items);
+        Assert.Equal(new int?[] { 1, 2, 2 }, items.Select(i => i.ORDERNUM));
+    }
+
+    [Fact]
+    public void XmlAnyElement_RoundTripKeepsValue()
+    {
+        var serializer = new XmlSerializer(typeof(XmlHolder));
+        var text = new StringWriter();
+        serializer.Serialize(text, new XmlHolder { Data = new XmlAnyElement { Value = "<a>1</a>" } });
+        var back = (XmlHolder)serializer.Deserialize(new StringReader(text.ToString()));
+        Assert.Equal("<a>1</a>", back.Data.Value);
     }
 }

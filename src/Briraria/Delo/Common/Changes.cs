@@ -71,8 +71,8 @@ namespace Briraria.Delo.Common
 			{
 				entity = EntityHelper.LoadForEdit<T>(refa);
 				// A loaded entity is cached only when KeepOriginals is on, so otherwise every call
-				// reloads.
-				if (KeepOriginals) _originals.Add(entity);
+				// reloads; a missing record (null) is never cached.
+				if (KeepOriginals && entity != null) _originals.Add(entity);
 			}
 			return (T)entity;
 		}
@@ -157,10 +157,9 @@ namespace Briraria.Delo.Common
 			if (idx1 > idx2)
 			{
 				_changed.RemoveAt(idx1);
-				// Insert at idx2-1 puts the entity in front of the element just before before.
-				// Example: [a,b,c,d], moving d before c gives [a,b,d,c]... wait, idx2=2 so index 1
-				// gives [a,d,b,c].
-				_changed.Insert(Math.Max(0,idx2-1), entity);// если сделать idx2 то это будет MoveAfter
+				// Removing a later entity leaves idx2 in place, so inserting at idx2 puts it just in
+				// front of before: [a,b,c,d], moving d before c gives [a,b,d,c].
+				_changed.Insert(idx2, entity);
 			}
 			//else ничего не делаем. уже сохранится после before по определению.
 		}

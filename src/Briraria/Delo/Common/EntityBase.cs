@@ -300,8 +300,9 @@ namespace Briraria.Delo.Common
 #endregion
 
 		/// <summary>
-		/// Records of different runtime types are never equal. Fields whose names end in "_List"
-		/// are compared item by item in order, using SameAs on each child.
+		/// Records of different runtime types are never equal. Only fields are compared, not the
+		/// system slots (_State, _DirtyFields). Fields whose names end in "_List" are compared item
+		/// by item in order, using SameAs on each child.
 		/// </summary>
 		public bool SameAs( EntityBase e )
 		{
@@ -309,7 +310,7 @@ namespace Briraria.Delo.Common
 				return
 					false;
 
-			foreach ( var key in GetAttributesDictKeys( true ) )
+			foreach ( var key in GetAttributesDictKeys() )
 			{
 				var value = this[ key ];
 				if ( key.EndsWith( "_List", StringComparison.Ordinal ) )
@@ -439,6 +440,9 @@ namespace Briraria.Delo.Common
 
 			// Copy all fields
 			Array.Copy( _values, newEnt._values, _values.Length );
+			// The clone gets its own copy of the dirty-field set, so writes to it leave the source clean
+			var dirty = GetDirtyFildsInternal();
+			newEnt._values[ (int)Fld._DirtyFields ] = dirty == null ? null : new HashSet<string>( dirty, StringComparer.OrdinalIgnoreCase );
 
 			// Restore states
 			for ( int i = 0; i != saveChildren.Length; i++ )
@@ -501,8 +505,11 @@ namespace Briraria.Delo.Common
 		PropertyDescriptorCollection ICustomTypeDescriptor.GetProperties()
 		{
 			// The first request for a type builds and caches its descriptors, and later requests
-			// reuse them.
-			if ( !known.TryGetValue( GetType(), out var pdc ) )
+			// reuse them; the cache is read under the same lock as its writes.
+			PropertyDescriptorCollection? pdc;
+			lock ( known )
+				known.TryGetValue( GetType(), out pdc );
+			if ( pdc == null )
 				pdc = MountPD( GetType() );
 			return pdc;
 		}

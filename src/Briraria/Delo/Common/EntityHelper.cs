@@ -155,7 +155,7 @@ namespace Briraria.Delo.Common
 			{
 				T entity = default(T);
 				var cmdId = loadOptions == null ? null : loadOptions.CmdID;
-				if ((entity = (T)cache.Get<EntityBase>(entityRef, cmdId)) != null)
+				if ((entity = cache.Get<EntityBase>(entityRef, cmdId) as T) != null)
 					return entity;
 			}
 
@@ -263,7 +263,7 @@ namespace Briraria.Delo.Common
 				// read instead of being returned.
 				if (!loadOptions.ForceReload)
 				{
-					EntityBase ent = entCache.Get<EntityBase>(refer, loadCmdId);
+					EntityBase ent = entCache?.Get<EntityBase>(refer, loadCmdId);
 					if (ent != null)
 					{
 						if (ent.GetType() != entType)
@@ -360,7 +360,7 @@ namespace Briraria.Delo.Common
 
 			#region Занести результат в кэш
 
-			entCache.AppendToCache(result, loadOptions, fillCount, tm_0);
+			entCache?.AppendToCache(result, loadOptions, fillCount, tm_0);
 					
 			#endregion
 

@@ -342,13 +342,13 @@ namespace Briraria.Delo.Common
                         !ch.IsState(EntityStateEnum.Deleted))
                     .OrderBy(ch => Convert.ToInt64(ch[propName])).FirstOrDefault();
                 if (firstCh != null)
-                    firstCh.SetVal(propName, IsLongProperty<TChild>(propName) ? 1L : 1);
+                    firstCh.SetVal(propName, IsLongProperty<TChild>(propName) ? (object)1L : 1);
             }
             else
             {
                 if (ch.Length > 1)
                     for (int i = 1; i < ch.Length; i++)
-                        ch[i].SetVal(propName, IsLongProperty<TChild>(propName) ? 2L : 2);
+                        ch[i].SetVal(propName, IsLongProperty<TChild>(propName) ? (object)2L : 2);
             }
         }
         
@@ -389,8 +389,8 @@ namespace Briraria.Delo.Common
                 else
                 {
                     var value = entity[testFld];
-                    // A field missing from the original counts as modified.
-                    if (!original.TryGetValue(testFld, out var originalValue) || !Equals(value, originalValue))
+                    // A field missing from the original, or an entity without one, counts as modified.
+                    if (original == null || !original.TryGetValue(testFld, out var originalValue) || !Equals(value, originalValue))
                         return true;
                 }
             }

@@ -142,16 +142,16 @@ namespace Briraria.Delo.Common
 
             if (regex.Matches(str).Count > 0)
             {
-                // Double quotes become apostrophes so they are not confused with the quotes
+                // Double quotes become a control character so they are not confused with the quotes
                 // inserted around operators, and they are restored as doubled quotes after the
-                // split.
-                str = str.Trim().Replace(@"""", "'");
+                // split; apostrophes in the text stay as they are.
+                str = str.Trim().Replace(@"""", "\u0001");
                 logicCharList.ForEach(s =>
                 {
                     string[] arrStr = str.Split(s);
                     str = string.Join("\" " + s + "\"", arrStr.Select(e => e.Trim()).ToArray());
                 });
-                str = str.Replace(@"""""", "").Replace("'", @"""""");
+                str = str.Replace(@"""""", "").Replace("\u0001", @"""""");
                 // A leading operator leaves an opening quote fragment, so that quote is dropped
                 // and a closing one added; otherwise the whole text is quoted. For example, a&b
                 // becomes "a" &"b".

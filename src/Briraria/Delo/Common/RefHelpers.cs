@@ -350,12 +350,14 @@ namespace Briraria.Delo.Common
 					ri.argPos[i] = -1;
 					continue;
 				}
-				// Extra columns are only logged here; the following index into refKeyCols then
-				// throws IndexOutOfRangeException.
+				// Extra columns are logged and then skipped like DONT_LOAD__ ones, since the key
+				// has no position for them.
 				if (ac >= ri.argLen)
 				{
 					AppTrace.Err("EntityRefFillHelper. лишняя колонка результата {0}.{1}",
 						entityRefType.FullName, fname);
+					ri.argPos[i] = -1;
+					continue;
 				}
 				ri.argPos[i] = ac++;
 				// The declared key type wins over the reader's type, so an int key read as decimal

@@ -25,8 +25,11 @@ namespace Briraria.Delo.Common
         internal long GetSequence()
         {
             // Temp keys count down from -10000 by map size: with three entries the next one is
-            // -10003. A null value marks a key that is reserved but not yet fixed.
+            // -10003, or the next lower key not yet registered. A null value marks a key that is
+            // reserved but not yet fixed.
             long seq = -10000 - _map.Count;
+            while (_map.ContainsKey(seq))
+                seq--;
             _map[seq] = null;
             return seq;
         }
@@ -252,6 +255,8 @@ namespace Briraria.Delo.Common
         /// <returns></returns>
         public bool TryGetFixed(Object tempId, out Object fixedId)
         {
+            if (tempId is int)
+                tempId = Convert.ToInt64(tempId);
             // A pending identity key reports false but still hands itself back as fixedId.
             if (TempValueWaitingIdentity == tempId)
             {

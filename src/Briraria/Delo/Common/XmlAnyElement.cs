@@ -6,7 +6,8 @@ namespace Briraria.Delo.Common
 
 
     /// <summary>
-    /// Keeps an element's XML as raw text; the text is written back unchanged and is not escaped.
+    /// Keeps an element's inner XML as raw text; the text is written back unchanged and is not
+    /// escaped, inside the element that the serializer writes itself.
     /// </summary>
     [Serializable]
     public class XmlAnyElement : IXmlSerializable
@@ -18,7 +19,7 @@ namespace Briraria.Delo.Common
         }
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            this.Value = reader.ReadOuterXml();
+            this.Value = reader.ReadInnerXml();
         }
         public void WriteXml(System.Xml.XmlWriter writer)
         {

@@ -210,7 +210,7 @@ namespace Briraria.Delo.ExtProt
 
     public virtual bool? NeedProtRender(EntityBase entity)
     {
-      return false;
+      return null;
     }
 
   }
