@@ -66,4 +66,39 @@ public class ArDictionaryTests
         }, 10000));
         OneForAll<ArDictionaryManager>.Stop();
     }
+
+    [Fact]
+    public void Current_ReadersWaitingOnAFailedFirstBuild_GetItsError()
+    {
+        TestHost.Sql("delete from ar_descript where field_name = 'AR_BAD'; insert into ar_descript values ('R', 'AR_BAD', 'money')");
+        OneForAll<ArDictionaryManager>.Current = null;
+        Task<ArDictionaryManager> Read() => Task.Factory.StartNew(() =>
+        {
+            using (TestHost.Session())
+                return OneForAll<ArDictionaryManager>.Current;
+        }, TaskCreationOptions.LongRunning);
+        // A lock on ar_descript holds the first reader's build until the others wait for it.
+        using var conn = new Npgsql.NpgsqlConnection(TestHost.Config["ConnectionStrings:Default"]);
+        conn.Open();
+        var tran = conn.BeginTransaction();
+        new Npgsql.NpgsqlCommand("lock table ar_descript", conn, tran).ExecuteNonQuery();
+        try
+        {
+            var readers = new[] { Read(), null, null };
+            Assert.True(SpinWait.SpinUntil(() => (long)TestHost.Sql("select count(*) from pg_locks l join pg_database d on d.oid = l.database where d.datname = current_database() and relation = 'ar_descript'::regclass and not granted") > 0, 10000));
+            readers[1] = Read();
+            readers[2] = Read();
+            Thread.Sleep(200);
+            tran.Rollback();
+
+            // The unknown data type fails the build; each waiting reader then builds itself and fails alike.
+            Assert.True(SpinWait.SpinUntil(() => readers.All(r => r.IsCompleted), 10000));
+            Assert.All(readers, r => Assert.Equal("unknown datatype", r.Exception?.InnerException?.Message));
+        }
+        finally
+        {
+            tran.Dispose();
+            TestHost.Sql("delete from ar_descript where field_name = 'AR_BAD'");
+        }
+    }
 }

@@ -42,6 +42,25 @@ public class CancellationTests
     }
 
     [Fact]
+    public void AbortActionThatThrows_LeavesWatcherRunning()
+    {
+        WorkContextAborter.Start();
+        try
+        {
+            bool failed = false, aborted = false;
+            WorkContextAborter.Register(new CheckCancelled(() => true), () => { failed = true; throw new InvalidOperationException("cancel failed"); });
+            Assert.True(SpinWait.SpinUntil(() => failed, 5000));
+            // The request cancelled after that failure is still aborted by the watcher.
+            WorkContextAborter.Register(new CheckCancelled(() => true), () => aborted = true);
+            Assert.True(SpinWait.SpinUntil(() => aborted, 5000));
+        }
+        finally
+        {
+            WorkContextAborter.Stop();
+        }
+    }
+
+    [Fact]
     public void OperationLockTimeout_TellsSnapshotBeforeChangeFromOneAfter()
     {
         var changes = new OperationLockTimeout<string>();

@@ -28,6 +28,22 @@ public class SqlReadTests
         Assert.All(rows, r => Assert.Equal("unset", r.NotAColumn));
     }
 
+    public enum DocNo { First = 1, Second = 2 }
+
+    public class DocNoRow
+    {
+        public DocNo Isn_Doc { get; set; }
+    }
+
+    [Fact]
+    public void Read_FillsEnumPropertyFromIntegerColumn()
+    {
+        using var session = TestHost.Session();
+        var rows = Sql.Read<DocNoRow>("exm_doc_list", new CmdArguments("prefix", ""));
+
+        Assert.Equal(new[] { DocNo.First, DocNo.Second }, rows.Take(2).Select(r => r.Isn_Doc));
+    }
+
     [Fact]
     public void Cursor_PassesPositionAndPrevious_StopsOnFalse()
     {

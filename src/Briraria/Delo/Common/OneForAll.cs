@@ -36,12 +36,14 @@ namespace Briraria.Delo.Common
 		private static void Mount()
 		{
 			// One thread builds; others wait only while no instance exists yet, otherwise they
-			// keep the old one.
+			// keep the old one. If the build fails and leaves none, a waiting thread builds itself.
 			int r = Interlocked.CompareExchange(ref _inRefresh, 1, 0);
 			if (r == 1)
 			{
-				while(_current == null)
+				while(_current == null && Volatile.Read(ref _inRefresh) == 1)
 					Task.Delay(1).GetAwaiter().GetResult();
+				if (_current == null)
+					Mount();
 				return;
 			}
 			try

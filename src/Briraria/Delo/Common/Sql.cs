@@ -57,9 +57,12 @@ namespace Briraria.Delo.Common
                     Action<T, object> setter = (Action<T, object>)CreateSetterByDynamicMethod(propInfo, true);
                     // Other value types go through Convert.ChangeType first, because the emitted
                     // setter unboxes to the exact property type. For example, a decimal column can
-                    // fill a double property. Reference types are passed as they are and cast
+                    // fill a double property, and an integer column an enum property through its
+                    // underlying type. Reference types are passed as they are and cast
                     // inside the setter, so an incompatible value throws InvalidCastException.
-                    if (destType.IsValueType)
+                    if (destType.IsEnum)
+                        PropertySetters[propInfo.Name] = (context, o) => setter(context, Enum.ToObject(destType, Convert.ChangeType(o, Enum.GetUnderlyingType(destType))));
+                    else if (destType.IsValueType)
                         PropertySetters[propInfo.Name] = (context, o) => setter(context, Convert.ChangeType(o, destType));
                     else
                         PropertySetters[propInfo.Name] = (context, o) => setter(context, o);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
@@ -11,24 +12,43 @@ namespace Briraria.Delo.Common
   /// </summary>
   static class StringCorrector
   {
+    /// <summary>
+    /// The copies made so far in the outer call, so an object reached again, e.g. through a back
+    /// reference to its parent, gets its existing copy.
+    /// </summary>
+    [ThreadStatic]
+    private static Dictionary<object, object> _clones;
+
     public static object Clone4Serializing(object source, int indent = 0)
     {
-      return CloneAny(source);
+      if (_clones != null) return CloneAny(source);
+      _clones = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+      try
+      {
+        return CloneAny(source);
+      }
+      finally
+      {
+        _clones = null;
+      }
     }
 
     /// <summary>
     /// Creates the same list type through its parameterless constructor, so the list type must have
-    /// one; each item is cloned in turn.
+    /// one (an array is created with the same length); each item is cloned in turn.
     /// </summary>
     private static IList CloneList(IList sourceList, int indent = 0)
     {
       var t = sourceList.GetType();
 
-      var target = (IList) Activator.CreateInstance(t);
+      var target = t.IsArray ? Array.CreateInstance(t.GetElementType(), sourceList.Count) : (IList) Activator.CreateInstance(t);
+      _clones[sourceList] = target;
+      int i = 0;
       foreach (var source in sourceList)
       {
         var item = Clone4Serializing(source, indent);
-        target.Add(item);
+        if (t.IsArray) target[i++] = item;
+        else target.Add(item);
       }
 
       return target;
@@ -37,6 +57,7 @@ namespace Briraria.Delo.Common
     private static object CloneAny(object source)
     {
       if (source == null) return source;
+      if (_clones.TryGetValue(source, out var copy)) return copy;
       var t = source.GetType();
       if (t == typeof(string)) return CorrectString(source as string);
       // Value types are returned as they are, since assigning them already copies them.
@@ -46,6 +67,11 @@ namespace Briraria.Delo.Common
         var sourceAsList = source as IList;
         if (sourceAsList != null)
           return CloneList(sourceAsList);
+        var sourceAsDictionary = source as IDictionary;
+        if (sourceAsDictionary != null)
+          return CloneDictionary(sourceAsDictionary);
+        // Other collections have no common way to be filled, so they are kept as they are.
+        if (source is IEnumerable) return source;
       }
 
       if (t.IsClass) return CloneObject(source);
@@ -53,11 +79,25 @@ namespace Briraria.Delo.Common
       return source;
     }
 
+    /// <summary>
+    /// Like CloneList; the values are cloned, the keys are kept as they are.
+    /// </summary>
+    private static IDictionary CloneDictionary(IDictionary sourceDictionary)
+    {
+      var target = (IDictionary) Activator.CreateInstance(sourceDictionary.GetType());
+      _clones[sourceDictionary] = target;
+      foreach (DictionaryEntry entry in sourceDictionary)
+        target.Add(entry.Key, CloneAny(entry.Value));
+
+      return target;
+    }
+
     private static object CloneObject(object source)
     {
       var t = source.GetType();
       // The type needs a public parameterless constructor, otherwise this throws.
       var target = Activator.CreateInstance(t);
+      _clones[source] = target;
 
       var props = t.GetProperties(BindingFlags.SetProperty | BindingFlags.Instance | BindingFlags.Public)
           .Where(x => x.CanRead && x.CanWrite)
@@ -76,12 +116,11 @@ namespace Briraria.Delo.Common
 
         if (value != null)
         {
-          // Array elements are cloned in place inside the source's own array, and the target
-          // receives that same array instance.
+          // Array elements are cloned into a copy of the source's array, which the target receives.
           if (propInfo.PropertyType.IsArray)
           {
-            var array = (object[]) value;
-            for (int i = 0; i < array.Length; i++) array[i] = CloneAny(array[i]);
+            var array = (Array) ((Array) value).Clone();
+            for (int i = 0; i < array.Length; i++) array.SetValue(CloneAny(array.GetValue(i)), i);
             propInfo.SetValue(target, array);
           }
           else

@@ -77,7 +77,7 @@ namespace Briraria.Delo.Common
                     var head = _head as App.Head;
                     AppTrace.Warn("Соединение с БД в текущем контексте уже открыто. {0}", head?._lastUse);
                     _head.Rollback();
-                    head.Close();
+                    _head.Dispose();
                 }
                 _head = value;
             }

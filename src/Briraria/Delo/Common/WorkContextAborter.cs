@@ -74,17 +74,25 @@ namespace Briraria.Delo.Common
         private static void DoCancel(Action act)
         {
             AppTrace.Err("Прерывание команды из-за отсоединения клиента");
-            act();
+            // A failing action is only logged, so the watcher goes on with the others.
+            try
+            {
+                act();
+            }
+            catch (Exception ex)
+            {
+                AppTrace.Err("Ошибка прерывания команды: {0}", ex);
+            }
         }
 
         /// <summary>
         /// Основной поток - проверка, что можно прервать
         /// </summary>
-        private static async Task<int> Cicle()
+        private static async Task<int> Cicle(CancellationToken token)
         {
-            // The loop ends when Stop clears the source; the token passed to Task.Run only stops a
-            // task that has not yet begun.
-            while (_Stoper != null)
+            // The loop ends when Stop cancels the source it was started with; the token passed to
+            // Task.Run only stops a task that has not yet begun.
+            while (!token.IsCancellationRequested)
             {
                 using (DeloTraceContext.Enter(null, "WorkContextAborter"))
                 {
@@ -121,7 +129,8 @@ namespace Briraria.Delo.Common
             // source.
             Stop();
             _Stoper = new CancellationTokenSource();
-            _ = Task.Run(Cicle, _Stoper.Token);
+            var token = _Stoper.Token;
+            _ = Task.Run(() => Cicle(token), token);
         }
     }
 }
