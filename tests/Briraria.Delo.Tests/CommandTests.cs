@@ -1,7 +1,10 @@
 using Briraria.Delo.App;
 using Briraria.Delo.Common;
 using Briraria.Delo.DB;
+using Microsoft.Data.SqlClient;
 using Npgsql;
+using Oracle.ManagedDataAccess.Client;
+using Oracle.ManagedDataAccess.Types;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
@@ -173,5 +176,87 @@ public class CommandTests
         {
             TestHost.Config["ConnectionStrings:Reports"] = null;
         }
+    }
+
+    [Fact]
+    public void DictionaryTakesCdataTextRegexForAllDatabasesAndMultiloadStringColumn()
+    {
+        CmdDescManager.LoadFragmentXml("CommandTests dictionary", """
+            <commands>
+              <command id="example_cdata" type="text"><![CDATA[select 2 > 1]]></command>
+              <command id="example_regex" type="text">select 'left'::text<regex pattern="left">right</regex></command>
+              <command id="example_multiload" type="text">multiload
+                --pgs:select tisn from @t t order by 1
+                <arg name="id" type="string"/><arg name="ids" type="string"/></command>
+            </commands>
+            """);
+        using var session = TestHost.Session();
+        Assert.Equal(true, TestHost.Head.FetchScalar("example_cdata"));
+        Assert.Equal("right", TestHost.Head.FetchScalar("example_regex"));
+        var rows = new List<string>();
+        TestHost.Head.Fill("example_multiload", (reader, names) => { while (reader.Read()) rows.Add(reader.GetString(0)); }, new CmdArguments("id", null, "ids", "b|a"));
+        Assert.Equal(new[] { "a", "b" }, rows);
+    }
+
+    [Fact]
+    public void DuplicateKeyIsFlaggedAsPrimaryKey()
+    {
+        using var session = TestHost.Session();
+        var args = new CmdArguments("id", TestHost.Head.GetSeq("example_seq"), "kind", "dup", "name", "x");
+        TestHost.Head.Execute("example_item_add", args);
+        var ex = Assert.ThrowsAny<Exception>(() => TestHost.Head.Execute("example_item_add", args));
+        Assert.True(DBExceptionInfo.GetCommonDbException(ex)?.IsPrimaryKey);
+    }
+
+    [Fact]
+    public void FillReadsRowOfProcedureWithoutCursors()
+    {
+        using var session = TestHost.Session(1);
+        var args = new CmdArguments("asid", "sid-fill", "akind", "example", "aisn", TestHost.Head.GetSeq("example_seq"), "auisn", 0L, "ares", 0);
+        var row = new List<long>();
+        TestHost.Head.Fill("check_in_web", (reader, names) => { while (reader.Read()) { row.Add(reader.GetInt64(0)); row.Add(reader.GetInt32(1)); } }, args);
+        TestHost.Head.Execute("check_out_web", args);
+        Assert.Equal(new[] { 1L, 1L }, row);
+    }
+
+    [Fact]
+    public void FailedStreamRequestKeepsNoConnection()
+    {
+        CmdDescManager.LoadFragmentXml("CommandTests failing", """<commands><command id="example_fails" type="text">select 1/0</command></commands>""");
+        using var session = TestHost.Session(1);
+        Assert.ThrowsAny<Exception>(() => TestHost.Head.GetDbDataStream("example_fails", new CmdArguments(), out _));
+        // The next command opens its own connection for the user bound now.
+        Facade.SetUserIsn(2);
+        Assert.Equal("2", TestHost.Head.FetchScalar("example_whoami"));
+    }
+
+    [Fact]
+    public void OracleAndSqlServerParameters()
+    {
+        // A NULL RAW output value comes back as null.
+        var command = new OracleCommand();
+        command.Parameters.Add(new OracleParameter("sign", OracleDbType.Raw) { Value = OracleBinary.Null });
+        Assert.Null(new OracleDataProviderSpecific().GetParameterValue(command, new ParamDesc("sign", DataType.Bin, ParamType.Out)));
+
+        // A large BLOB of a procedure goes through a temporary LOB, which needs a transaction.
+        var proc = new CmdDescBuilder { CmdType = CmdType.Proc, CmdText = "put_file" };
+        proc.ParamDescList.Add(new ParamDesc("data", DataType.Blob, ParamType.In));
+        using (TestHost.Session())
+        using (var cmd = new Cmd(new OracleConnection(), proc.ToCmdDesc("ora")))
+        {
+            cmd["data"] = new byte[40000];
+            var ex = Assert.ThrowsAny<Exception>(() => cmd.ExecuteNonQuery(null));
+            Assert.Equal("Выполнение данной команды требует наличия транзакции.", ex.Message);
+        }
+
+        // SQL Server: an empty string goes out as NULL on a VarChar parameter; an untyped one takes any value.
+        var sql = new SqlClientSpecific();
+        var varchar = new SqlParameter();
+        sql.SetParamDataType(varchar, DataType.String);
+        sql.SetParamValue(varchar, "");
+        Assert.Equal(DBNull.Value, varchar.Value);
+        var untyped = new SqlParameter();
+        sql.SetParamValue(untyped, 5);
+        Assert.Equal(5, untyped.Value);
     }
 }

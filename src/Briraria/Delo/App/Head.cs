@@ -226,6 +226,7 @@ namespace Briraria.Delo.App
       catch (Exception e)
       {
         AppTrace.Err("Закрытие соединения выполнено с ошибкой: {0}", e);
+        CloseConnection();
       }
     }
 
@@ -412,8 +413,8 @@ namespace Briraria.Delo.App
           ct.BeginExecute(cmd, _currTran != null);
 
           // The reader is not disposed here. It and the connection are handed to DbDataStream,
-          // which also gets the newConn flag. If execution fails, a newly opened connection is not
-          // closed in this method.
+          // which also gets the newConn flag. If execution fails, a newly opened connection is
+          // closed in the catch block below.
           reader = cmd.ExecuteReader(_currTran);
           resultDesc = cmd.Desc.ResultNameList.Names;
 
@@ -427,6 +428,10 @@ namespace Briraria.Delo.App
       catch (Exception ex)
       {
         ct.Error(ex);
+        if (newConn)
+        {
+          CloseConnection();
+        }
         throw;
       }
 
@@ -477,8 +482,8 @@ namespace Briraria.Delo.App
       try
       {
         // Retry applies only to a connection this call opened itself, never to one inside a
-        // transaction, and allows at most two attempts. After the second retriable error the loop
-        // ends with no exception and returns -1.
+        // transaction, and allows at most two attempts. The second retriable error is traced and
+        // thrown like any other.
         while (attempt != 2)
         {
           // On a retry the connection is impersonated again before the command is repeated.
@@ -504,7 +509,7 @@ namespace Briraria.Delo.App
           catch (Exception ex)
           {
             DBExceptionInfo ie = DBExceptionInfo.GetCommonDbException(ex);
-            if (ie != null && ie.IsRetriable && newConn)
+            if (ie != null && ie.IsRetriable && newConn && attempt == 0)
             {
               attempt++;
               AppTrace.Warn("Возникла ошибка при выполнении команды. Будет сделана повторная попытка ее выполнения. CmdID = '{CmdId}'. {Exception}", cmdID, ex);

@@ -146,7 +146,7 @@ namespace Briraria.Delo.ContentStorage
                            {
                                { "AFILEFROM", FullPath + "?" },
                                { "AOWNER", "?" },
-                               { "ARESULT", String.Empty }
+                               { "ARESULT", "".PadRight(255) }
                            };
 
             WorkContext.Current.Head.Execute("sp_briraria_deletefile", args);

@@ -51,11 +51,11 @@ namespace Briraria.Delo.DB
 
 
         // An explicitly declared parameter with the column name wins over the one derived from the
-        // column type.
+        // column type; the first loop has already added it, so it is not added twice.
         ParamDesc pd = ParamDescList.Contains(column.ColumnName) ?
           ParamDescList[column.ColumnName] :
           new ParamDesc(column.ColumnName, GetParamDataType(column), ParamType.In, 0);
-        workDesc.ParamDescList.Add(pd);
+        if (!workDesc.ParamDescList.Contains(pd)) workDesc.ParamDescList.Add(pd);
       }
 
       workDesc.CmdText = CmdText;
@@ -111,7 +111,7 @@ namespace Briraria.Delo.DB
         ParamDesc pd = ParamDescList.Contains(colName) ?
           ParamDescList[colName] :
           new ParamDesc(colName, GetParamDataType(entityColumn.DataType), ParamType.In, 0, DataRowVersion.Default, "[null]");
-        workDesc.ParamDescList.Add(pd);
+        if (!workDesc.ParamDescList.Contains(pd)) workDesc.ParamDescList.Add(pd);
       }
 
       workDesc.CmdText = CmdText;

@@ -150,7 +150,7 @@ namespace Briraria.Delo.DB
             }
 
             // regex
-            foreach (CmdDescReplace replace in ReplaceList.Where(r => r.DbId == dbId))
+            foreach (CmdDescReplace replace in ReplaceList.Where(r => r.DbId == null || r.DbId == dbId))
             {
                 this.ReplaceCmdTextAndSort(replace.Pattern, replace.Text, ref cmdText, sorts);
             }
@@ -199,9 +199,10 @@ namespace Briraria.Delo.DB
                 else
                 {
                     // For string ids the pgs text keeps "tisn" column names, which are renamed to
-                    // "tdue" only when a "--pgs:" marker is still present; that rename touches
-                    // cmdText and not the sort expressions.
-                    if (Regex.IsMatch(cmdText, "--pgs:"))
+                    // "tdue" only when the command's own text has a "--pgs:" marker (Transform has
+                    // already removed it from cmdText); that rename touches cmdText and not the
+                    // sort expressions.
+                    if (Regex.IsMatch(this.CmdText, "--pgs:"))
                     {
                         cmdText = Regex.Replace(cmdText, @"\btisn\b", "tdue", RegexOptions.IgnoreCase);
                     }
@@ -307,7 +308,7 @@ namespace Briraria.Delo.DB
                             SpecialParms.Add(new SpecialParm(dbId, name, value));
                         }
                     }
-                    else if (reader.NodeType == XmlNodeType.Text)
+                    else if (reader.NodeType == XmlNodeType.Text || reader.NodeType == XmlNodeType.CDATA)
                     {
                         // Text may arrive in several pieces around child elements; the pieces are
                         // concatenated and trimmed once at the end.

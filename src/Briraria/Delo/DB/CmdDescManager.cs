@@ -36,7 +36,7 @@ namespace Briraria.Delo.DB {
 				// Any child of commands other than a command element stops an attached debugger,
 				// since the deserializer would drop such elements without notice.
 				var lostStuff = doc.SelectNodes("/commands/*[not(self::command)]");
-				if (lostStuff!.Count > 0)
+				if (lostStuff!.Count > 0 && Debugger.IsAttached)
 				{
 					Debugger.Break();
 				}

@@ -180,7 +180,7 @@ namespace Briraria.Delo.DB
 				pgEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsDeloLogic = true, UserMessage = pgEx.MessageText };
 				return;
 			}
-			if (pgEx.SqlState == "23000") // Integrity constraint violation
+			if (pgEx.SqlState == "23505") // Unique violation (primary key or unique constraint)
 			{
 				pgEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsPrimaryKey = true };
 				return;
@@ -223,7 +223,7 @@ namespace Briraria.Delo.DB
 		public override DbDataReader ExecuteReader(DbCommand command, CmdDesc desc)
 		{
 			NpgsqlDataReader reader;
-			if (command.CommandType == CommandType.StoredProcedure)
+			if (command.CommandType == CommandType.StoredProcedure && desc.ResultNameList.Count > 0)
 			{
 				// В postgreSQL "выходные" refcursor-параметры хранимых процедур клиенской частью предлагается 
 				// обрабатывать точно таким же способом, как и у обычных функций, что приводит к проблемам 

@@ -56,8 +56,8 @@ namespace Briraria.Delo.DB
 			// Unlike the Npgsql path, DBNull is not checked here; it reaches p.Value unchanged
 			// through the final assignment.
 			if (value == null || value.ToString() == "") { p.Value = DBNull.Value; return; }
-			if (p.OracleDbType == OracleDbType.Blob && value is byte[]) { p.Value = value; return; }
-			if (p.OracleDbType == OracleDbType.Clob && value is string) { p.Value = value; return; }
+			if (p.OracleDbType == OracleDbType.Blob && value is byte[]) { p.Value = RegisterLobParam(p, value); return; }
+			if (p.OracleDbType == OracleDbType.Clob && value is string) { p.Value = RegisterLobParam(p, value); return; }
 
 			p.Value = value;
 		}
@@ -194,7 +194,7 @@ namespace Briraria.Delo.DB
 					case OracleDbType.Varchar2: if (((OracleString)prm.Value).IsNull) ret = null; else ret = (string)((OracleString)prm.Value); break;
 					case OracleDbType.Date: if (((OracleDate)prm.Value).IsNull) ret = null; else ret = (System.DateTime)((OracleDate)prm.Value); break;
 					case OracleDbType.Byte: if (((OracleDecimal)prm.Value).IsNull) ret = null; else ret = (byte)((OracleDecimal)prm.Value); break;
-					case OracleDbType.Raw: ret = (byte[])((OracleBinary)prm.Value); break;
+					case OracleDbType.Raw: if (((OracleBinary)prm.Value).IsNull) ret = null; else ret = (byte[])((OracleBinary)prm.Value); break;
 					case OracleDbType.TimeStamp: if (((OracleTimeStamp)prm.Value).IsNull) ret = null; else ret = (DateTime)((OracleTimeStamp)prm.Value); break;
 					default: ret = prm.Value; break;
 				}
@@ -236,7 +236,7 @@ namespace Briraria.Delo.DB
 				oraEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsForeignKey = true };
 			}
 
-			if (oraEx.Number == 2261)		// Unique or primary key already exists
+			if (oraEx.Number == 1)		// Unique or primary key already exists
 			{
 				oraEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsPrimaryKey = true };
 			}

@@ -61,7 +61,7 @@ namespace Briraria.Delo.DB
 			{
 				sqlPrm.Value = DBNull.Value;
 			}
-			else if (sqlPrm.DbType == DbType.String && (string)value == "")
+			else if ((sqlPrm.DbType == DbType.String || sqlPrm.DbType == DbType.AnsiString) && value is "")
 			{
 				sqlPrm.Value = DBNull.Value;
 			}
