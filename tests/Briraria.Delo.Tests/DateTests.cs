@@ -103,6 +103,23 @@ public class DateTests
     }
 
     [Fact]
+    public void ConvertDate_FixedPattern_UnderCultureWithOtherSeparator()
+    {
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.DateSeparator = ".";
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = culture;
+        try
+        {
+            Assert.Equal("01/02/2024:05/03/2024", new DateConverter(false).ConvertDate("date.hnd:05/03/2024:01/02/2024"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
+    }
+
+    [Fact]
     public void CheckDbClosed_ReadsIsDBClosed()
     {
         using (TestHost.Session())

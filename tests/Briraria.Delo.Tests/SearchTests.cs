@@ -2,6 +2,9 @@ using Briraria.Delo.App;
 using Briraria.Delo.Common;
 using Briraria.Delo.Example;
 using Briraria.Delo.SearchEngine.Dictionary;
+using Search.Criterion;
+using Search.Intf;
+using Search.Nodes;
 using Xunit;
 
 namespace Briraria.Delo.Tests;
@@ -217,5 +220,95 @@ public class SearchTests
         var sa = new SearchArguments { Result = "SRCH_ORG" };
         sa.Criteria["SRCH_ORG.NAME"] = "\"o'hara\"";
         Assert.Equal(new long[] { 4 }, Keys(sa));
+    }
+
+    [Fact]
+    public void LoadFragmentRes_FullResourceName()
+    {
+        // The full name, as the parameter's doc shows it, loads the example's search dictionary again.
+        CriteriesManager.LoadFragmentRes(typeof(ExampleFacadeSpecific).Assembly, "Briraria.Delo.Example.search.xml");
+        using var session = TestHost.Session();
+        Assert.Equal(new long[] { 103, 106, 101 }, Keys(FirstQuarterNotOutgoing()));
+    }
+
+    [Fact]
+    public void Search_AggregateOverEnumCriterion()
+    {
+        // Count takes the number, not a name of the KIND enumeration: organisations with two documents.
+        using var session = TestHost.Session();
+        var sa = new SearchArguments { Result = "SRCH_ORG" };
+        sa.Criteria["Count(DOC.KIND)"] = "2";
+        Assert.Equal(new long[] { 1, 2 }, Keys(sa).Order());
+    }
+
+    [Fact]
+    public void Criteria_GetSqlTwice_GivesTheSameText()
+    {
+        using var session = TestHost.Session();
+        var crit = new Criteria(CriteriesManager.GetDictionary("default")) { BuildOption = new BuildSqlOptions { Dbms = DbmsType.PgSql } };
+        crit.SetValue("Result", "SRCH_DOC");
+        crit.SetValue("SRCH_DOC.PAGES", "3|5");
+        Node._nextID = 0;
+        var first = crit.GetSql(crit.BuildOption);
+        Node._nextID = 0;
+        Assert.Equal(first, crit.GetSql(crit.BuildOption));
+    }
+
+    [Fact]
+    public void AliasedNode_Clone_KeepsValueAndAlias()
+    {
+        var clone = new AliasedNode(new ValueTextNode(1), "ONE").Clone();
+        Assert.Equal("1 AS ONE", clone.Decorate(new BuildSqlOptions { Dbms = DbmsType.PgSql }.GetDecorator()));
+    }
+
+    /// <summary>
+    /// A free number (its text, else its number column), nodes with their children, and a rate.
+    /// </summary>
+    const string Fragment = @"<dictionary><entities>
+  <entity name=""FRAG_NUM""><columns>
+    <column name=""ISN_NUM"" type=""System.Int64"" primaryKey=""true""/>
+    <column name=""FREE_NUM"" type=""System.String""/>
+    <column name=""ORDER_NUM"" type=""System.Int32""/>
+    <column name=""RATE"" type=""System.Double""/></columns></entity>
+  <entity name=""FRAG_NODE""><columns>
+    <column name=""ISN_NODE"" type=""System.Int64"" primaryKey=""true""/>
+    <column name=""ISN_PARENT"" type=""System.Int64""/>
+    <column name=""KIND"" type=""System.Int32""/></columns>
+    <relations><relation name=""CHILD"" capacity=""*"" target=""FRAG_NODE"" join=""s.ISN_NODE eq t.ISN_PARENT""/></relations>
+  </entity></entities>
+  <criteries><critery name=""FRAG_NUM.FREE"" mask=""Many, Range, Like"" type=""System.String"" route=""FRAG_NUM/(ISN_NUM, FREE_NUM, ORDER_NUM)"" onParse=""ParseFreeNum""/></criteries>
+</dictionary>";
+
+    [Fact]
+    public void Sql_FragmentCriteria()
+    {
+        CriteriesManager.LoadFragmentXml("SearchTests fragment", Fragment);
+        using var session = TestHost.Session();
+        // A free number up to 5 compares the number column.
+        var upTo = new SearchArguments { Result = "FRAG_NUM" };
+        upTo.Criteria["FRAG_NUM.FREE"] = "null:5";
+        Assert.EndsWith("WHERE FRAG_NUM6.ORDER_NUM <= 5", Sql(upTo));
+        // Past the labelled node, each bracketed set joins a child of its own: nodes with children of kinds 1 and 2.
+        var children = new SearchArguments { Result = "FRAG_NODE" };
+        children.Criteria["FRAG_NODE.KIND:n # CHILD.KIND"] = "(1)(2)";
+        Assert.Equal(2, Sql(children).Split("EXISTS").Length - 1);
+    }
+
+    [Fact]
+    public void Sql_SqlServer_KeepsAllDecimals()
+    {
+        CriteriesManager.LoadFragmentXml("SearchTests fragment", Fragment);
+        TestHost.Config["Briraria:DbProvider"] = "SQLServer";
+        try
+        {
+            using var session = TestHost.Session();
+            var sa = new SearchArguments { Result = "FRAG_NUM" };
+            sa.Criteria["FRAG_NUM.RATE"] = "1.0625";
+            Assert.EndsWith("WHERE FRAG_NUM6.RATE = 1.0625", Sql(sa));
+        }
+        finally
+        {
+            TestHost.Config["Briraria:DbProvider"] = "PostgreSQL";
+        }
     }
 }

@@ -134,8 +134,9 @@ namespace Search.Builder
 					if (!AttachJoinNode(query.JoinMode, query.WhereClause.JoinNode, joinBranch))
 					{
 						thisQuery.Tag = joinBranch;
-						useExistingQuery = true;
 					}
+					// The join branch is on the outer query or on the subquery, never on the inner relation.
+					useExistingQuery = true;
 
 					foreach (Criterion.Criterion ac in source.AggregateCriteria)
 					{

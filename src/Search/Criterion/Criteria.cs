@@ -294,12 +294,12 @@ namespace Search.Criterion
 								routeList.Add(route[r]);
 								branchList.Add(branch);
 							}
-							if (!reverberator)
+							if (!reverberator && branch.Length > 0)
 							{
-								// Records where the labelled segment's route ends; bracketed sets
-								// with more than one entry overwrite the branch ids from this
-								// index on.
-								position = h;
+								// Records where the labelled segment's route ends in the branch
+								// list; bracketed sets with more than one entry overwrite the
+								// branch ids from this index on.
+								position = branchList.Count;
 							}
 							route = new string[routeList.Count];
 							routeList.CopyTo(route, 0);
@@ -459,6 +459,9 @@ namespace Search.Criterion
 				foreach (Criterion criterion in lc)
 				{
 					if (criterion.CriterionDescriptor.Route == null) continue;
+					// The nodes of an earlier call are dropped, so they are built once more, not appended again.
+					criterion.ConditionNode = null;
+					criterion.ColumnNodes.Clear();
 					string v = criterion.CriterionDescriptor.ParseFunctionName;
 					if (!string.IsNullOrEmpty(v))
 						ParseFreeNum(this, criterion);
@@ -504,7 +507,7 @@ namespace Search.Criterion
 					{
 						rcNum.Add(rcx);
 					}
-					else if (rcx.RangeType == RangeType.LessOrEqual && reB.IsMatch(rcx.LBound.Value.ToString()))
+					else if (rcx.RangeType == RangeType.LessOrEqual && reB.IsMatch(rcx.RBound.Value.ToString()))
 					{
 						rcNum.Add(rcx);
 					}

@@ -185,6 +185,7 @@ namespace Search.Criterion
     private void ParseRoute()
     {
       this._parsedRoute.Clear();
+      this._entityColumns.Clear();
 
       Entity currentEntity = null;
       Relation relation = null;
@@ -211,8 +212,8 @@ namespace Search.Criterion
           //может или колонка или комбинация колонок
           if (currentEntity.EntityColumns.ContainsKey(et[i]))
           {
-            // Columns are appended without clearing first, so setting the route again adds to the
-            // earlier columns.
+            // The columns of an earlier route were cleared above, so setting the route again
+            // replaces them.
             this.EntityColumns.Add(
               currentEntity.EntityColumns[et[i]]);
           }

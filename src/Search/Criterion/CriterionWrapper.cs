@@ -141,16 +141,16 @@ namespace Search.Criterion
     }
 
     /// <summary>
-    /// The input as it goes into the query. Enum values are mapped to their stored value, embedded
-    /// expressions pass unchanged, and strings get the descriptor's case rule before escapes are
-    /// removed.
+    /// The input as it goes into the query, by the criterion's value type (a function's one, where it
+    /// overrides the descriptor's). Enum values are mapped to their stored value, embedded
+    /// expressions pass unchanged, and strings get the case rule before escapes are removed.
     /// </summary>
     public string Value
     {
       get
       {
         string value;
-        if ((this._cd.ValueType & ValueType.Enum) == ValueType.Enum)
+        if ((this._valueType & ValueType.Enum) == ValueType.Enum)
         {
           // A leading '^' marks a negated value. It is removed before the lookup and put back on
           // the mapped result, so "^Open" returns "^" plus the value stored for Open.
@@ -183,7 +183,7 @@ namespace Search.Criterion
         }
         else
         {
-          if ((this._cd.ValueType & ValueType.EmbeddedExpr) == ValueType.EmbeddedExpr)
+          if ((this._valueType & ValueType.EmbeddedExpr) == ValueType.EmbeddedExpr)
           {
             return this._input;
           }
@@ -194,22 +194,22 @@ namespace Search.Criterion
             // UpperCase, UpperCaseData, LowerCase, LowerCaseData.
             if (this._dataType == typeof (string))
             {
-              if ((this._cd.ValueType & ValueType.UpperCase) ==
+              if ((this._valueType & ValueType.UpperCase) ==
                   ValueType.UpperCase)
               {
                 value = this._input.ToUpper(CultureInfo.InvariantCulture);
               }
-              else if ((this._cd.ValueType & ValueType.UpperCaseData) ==
+              else if ((this._valueType & ValueType.UpperCaseData) ==
                        ValueType.UpperCaseData)
               {
                 value = this._input.ToUpper(CultureInfo.InvariantCulture);
               }
-              else if ((this._cd.ValueType & ValueType.LowerCase) ==
+              else if ((this._valueType & ValueType.LowerCase) ==
                        ValueType.LowerCase)
               {
                 value = this._input.ToLower(CultureInfo.InvariantCulture);
               }
-              else if ((this._cd.ValueType & ValueType.LowerCaseData) ==
+              else if ((this._valueType & ValueType.LowerCaseData) ==
                        ValueType.LowerCaseData)
               {
                 value = this._input.ToLower(CultureInfo.InvariantCulture);

@@ -144,12 +144,12 @@ namespace Search.Criterion
 						data = re3.Split(rangeStr);
 
 					// A leading "^" negates the option. Only the left operand is checked for it,
-					// and it is removed before the macro is expanded.
+					// and it is removed, with any whitespace before it, before the macro is expanded.
 					negative = data[0].Trim().StartsWith("^");
 					
 					if (negative)
 					{
-						data[0] = data[0].Substring(1);
+						data[0] = data[0].TrimStart().Substring(1);
 					}
 
 					string leftStr = re4.Replace(ExpandMacro(data[0], c.CriterionDescriptor.DataType), "${sym}");

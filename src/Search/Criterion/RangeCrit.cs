@@ -148,7 +148,7 @@ namespace Search.Criterion
     }
 
     /// <summary>
-    /// Equality uses CompareTo, while GetHashCode stays the reference hash.
+    /// Equality uses CompareTo, and GetHashCode follows the value, so equal wrappers hash alike.
     /// </summary>
     public override bool Equals(object obj)
     {
@@ -157,7 +157,7 @@ namespace Search.Criterion
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return this._value == null ? 0 : this._value.GetHashCode();
     }
 
     public int CompareTo(object obj)

@@ -58,9 +58,8 @@ namespace Search.Decorator
                 }
                 else if (value.GetType() == typeof(float) || value.GetType() == typeof(double))
                 {
-                    // "F" keeps two decimals, so 1.23456 is written as 1.23 and the extra digits
-                    // are lost.
-                    return Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString("F", new CultureInfo("en-US", false));
+                    // "G" keeps full round-trip precision, so 1.23456 stays 1.23456.
+                    return Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString("G", new CultureInfo("en-US", false));
                 }
                 else if (value.GetType() == typeof(Guid)) {
                     return string.Format("'{0}'", value.ToString().ToUpper(System.Globalization.CultureInfo.InvariantCulture));

@@ -51,8 +51,7 @@ namespace Search.Decorator
                     return string.Format("to_date('{0}','dd/mm/yyyy hh24 mi ss')", ((DateTime)value).ToString("dd/MM/yyyy HH mm ss", new CultureInfo("en-GB", false)));
                 }
                 else if (value.GetType() == typeof(float) || value.GetType() == typeof(double)) {
-                    // "G" keeps full round-trip precision, so 1.23456 stays 1.23456, unlike the
-                    // two-decimal SQL Server output.
+                    // "G" keeps full round-trip precision, so 1.23456 stays 1.23456.
                     return Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString("G", new CultureInfo("en-GB", false));
                 }
                 else if (value.GetType() == typeof(Guid))

@@ -19,7 +19,7 @@ namespace Search.Dictionary
 
 		public Dictionary LoadDictionary( string name, System.IO.Stream content )
 		{
-            // Loads are serialised on this instance, but the indexer reads without a lock.
+            // Loads and the indexer's reads are serialised on this instance.
             lock (this)
             {
                 return InternalLoadDictionary(name, new XmlTextReader(content));
@@ -30,7 +30,8 @@ namespace Search.Dictionary
 		{
             lock (this)
             {
-                return InternalLoadDictionary(name, new XmlTextReader(filename));
+                using (XmlTextReader reader = new XmlTextReader(filename))
+                    return InternalLoadDictionary(name, reader);
             }
 		}
 
@@ -68,9 +69,12 @@ namespace Search.Dictionary
 				// Both a null and an empty name throw; an unknown name returns null.
 				if( name == null || name == string.Empty )
 					throw( new ArgumentNullException( "name" ) );
-				if( _dictionaries.ContainsKey( name ) )
-					return _dictionaries[ name ];
-				return null;
+				lock (this)
+				{
+					if( _dictionaries.ContainsKey( name ) )
+						return _dictionaries[ name ];
+					return null;
+				}
 			}
 		}
 

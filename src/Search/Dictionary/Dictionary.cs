@@ -197,10 +197,10 @@ namespace Search.Dictionary {
         if(!m.Success) {
           throw new InvalidOperationException(string.Format("Invalid syntax '{0}'", cond));
         }
-        string lpfx = m.Groups["lpfx"].Value;
+        string lpfx = m.Groups["lpfx"].Value.ToLower();
         string lpart = m.Groups["lpart"].Value;
         string oper = m.Groups["operation"].Value.ToLower();
-        string rpfx = m.Groups["rpfx"].Value;
+        string rpfx = m.Groups["rpfx"].Value.ToLower();
         string rpart = m.Groups["rpart"].Value;
 
         Entity lEntity;
@@ -326,10 +326,12 @@ namespace Search.Dictionary {
       CriterionDescriptor cr;
       // use Explicit Synonim
       if(!string.IsNullOrEmpty(col.Synonim)) {
-        // The synonym is tried bare first, then qualified by the entity name; the plain
-        // Entity.Column key is the last resort.
-        if(Criteria.TryGetValue(col.Synonim, out cr)) return cr;
-        if(Criteria.TryGetValue(col.Entity.Name+"."+col.Synonim, out cr)) return cr;
+        // Each comma-separated synonym is tried bare first, then qualified by the entity name; the
+        // plain Entity.Column key is the last resort.
+        foreach(string s in col.Synonim.Split(',')) {
+          if(Criteria.TryGetValue(s, out cr)) return cr;
+          if(Criteria.TryGetValue(col.Entity.Name+"."+s, out cr)) return cr;
+        }
       }
 
       // substitute for Entity.Column

@@ -88,7 +88,7 @@ namespace Search.Dictionary {
         string result = "None";
         if(DataType == typeof(string)) {
           // String columns whose name contains DUE omit UpperCase and Text from the derived mask.
-          result = (this.Name.Contains("DUE")) ? "Many,Like,Null" : "Many,Like,UpperCase,Text,Null";
+          result = (this.Name != null && this.Name.Contains("DUE")) ? "Many,Like,Null" : "Many,Like,UpperCase,Text,Null";
         }
         else if(DataType == typeof(int)) {
           result = "Many, Range, Null";

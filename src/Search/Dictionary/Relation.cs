@@ -199,7 +199,11 @@ namespace Search.Dictionary
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from the join columns, which Equals compares, so equal relations hash alike.
+            int hash = 0;
+            foreach (JoinCondition jc in _joinConditions)
+                hash = hash * 31 + (jc.SourceColumn.GetHashCode() ^ jc.TargetColumn.GetHashCode());
+            return hash;
         }
 
         public bool IsParticular

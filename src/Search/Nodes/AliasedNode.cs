@@ -48,6 +48,18 @@ namespace Search.Nodes
     }
 
     /// <summary>
+    /// Клонирование
+    /// </summary>
+    public override Node CloneNode(string branch, bool deepCopy)
+    {
+      // The wrapped node is cloned with this node; the base clone copies the alias.
+      var xn = base.CloneNode(branch, deepCopy) as AliasedNode;
+      if (_valueNode != null)
+        xn._valueNode = _valueNode.Clone(branch, deepCopy);
+      return xn;
+    }
+
+    /// <summary>
     /// Декорирование
     /// </summary>
     public override string Decorate(IDecorator decorator)

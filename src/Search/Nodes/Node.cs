@@ -213,10 +213,11 @@ namespace Search.Nodes
       if (ci == null) { return null; }
 
       Node node = ci.Invoke(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[0], System.Globalization.CultureInfo.InvariantCulture) as Node;
-      // Only the node type and branch are copied here. Subclasses copy their own fields in their
-      // overrides.
+      // Only the node type, branch and explicit alias are copied here. Subclasses copy their own
+      // fields in their overrides.
       node._nodeType = this.NodeType;
       node._branch = branch;
+      node._alias = this._alias;
 
       return node;
     }

@@ -171,8 +171,8 @@ namespace Search.Nodes
         case OperatorType.EmbeddedExpr:
           var s2 = ChildNodes[0].Decorate(decorator);
           // Operand i replaces every "$i" in the first child's text, so "$1" stands for the second
-          // child.
-          for (int i = 1; i < ChildNodes.Count; i++)
+          // child. The highest number goes first, so "$1" does not rewrite the start of "$10".
+          for (int i = ChildNodes.Count - 1; i >= 1; i--)
           {
             var s3 = ChildNodes[i].Decorate(decorator);
             s2 = s2.Replace(string.Format("${0}", i), s3);

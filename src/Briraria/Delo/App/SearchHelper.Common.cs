@@ -121,6 +121,7 @@ namespace Briraria.Delo.App
       }
 
       bool needFillPage = pageCmd == null && _Args.RecordsPerPage > 0;
+      int totalRecords = -1;
 
       if (pageCmd == null || pageCmd.ParamDescList.Contains("subselect") || pageCmd.ParamDescList.Contains("critselect"))
       {
@@ -136,6 +137,8 @@ namespace Briraria.Delo.App
           _Args["ids"] = GetPageIds(listCmd);
           _Args["total_ids_count"] = _Args.TotalRecords;
         }
+        // the count of the ids stays, unless the page command returns its own
+        totalRecords = _Args.TotalRecords;
 
         if (string.IsNullOrEmpty((string)_Args["ids"]))
           return;
@@ -148,8 +151,8 @@ namespace Briraria.Delo.App
       if (pageCmd.ParamDescList.Contains("RecordsPerPage"))
         _Args["RecordsPerPage"] = _Args.RecordsPerPage;
 
-      _Args["TotalRecords"] = -1;
-      _Args.TotalRecords = -1;
+      _Args["TotalRecords"] = totalRecords;
+      _Args.TotalRecords = totalRecords;
       _Args["InaccessibleCount"] = -1;
       _Args.InaccessibleCount = -1;
 
@@ -500,7 +503,7 @@ namespace Briraria.Delo.App
             foreach (var joinc in r.JoinConditions)
             {
 
-              if (!wildcards.Exists(j => j.TargetColumn.Entity.Name.ToUpper().Equals(joinc.TargetColumn.Entity.Name.ToUpper())))
+              if (!firstParam || !wildcards.Exists(j => j.TargetColumn.Entity.Name.ToUpper().Equals(joinc.TargetColumn.Entity.Name.ToUpper())))
               {
                 joins += String.Format(firstParam ? " left join {0} on {0}.{1}={2}.{3}" : " and {0}.{1}={2}.{3}",
                     joinc.TargetColumn.Entity.Name, joinc.TargetColumn.Name, lastResult, joinc.SourceColumn.Name);

@@ -30,8 +30,8 @@ namespace Briraria.Delo.Search
             else
             {
                 // Without the user's culture, dates use a fixed dd/MM/yyyy pattern so the output
-                // does not depend on locale.
-                DefDateFrmt = "dd/MM/yyyy";
+                // does not depend on locale: the slashes are quoted, so no culture separator replaces them.
+                DefDateFrmt = "dd'/'MM'/'yyyy";
             }
         }
 

@@ -14,14 +14,13 @@ namespace Briraria.Delo.Search
 
 		/// <summary>
 		/// Adds entities and criteria missing from _main. Columns and relations of an entity
-		/// already present are added to every main entity that lacks them.
+		/// already present are added to that main entity when it lacks them.
 		/// </summary>
-		public static void MergeDictionaries(global::Search.Dictionary.Dictionary _main, global::Search.Dictionary.Dictionary _add)
+		public static void MergeDictionaries(ref global::Search.Dictionary.Dictionary _main, global::Search.Dictionary.Dictionary _add)
 		{
 			if(_main == null)
 			{
-				// This assigns only to the parameter; a caller passing a null main still has null
-				// afterwards.
+				// The caller's reference is set, so a caller passing a null main gets _add.
 				_main = _add;
 				return;
 			}
@@ -39,7 +38,7 @@ namespace Briraria.Delo.Search
 				{
 					foreach(System.Collections.Generic.KeyValuePair<string, global::Search.Dictionary.Entity> mainEntity in _main.Entities)
 					{
-						if (!mainEntity.Value.EntityColumns.ContainsKey(column.Key))
+						if (0 == String.Compare(mainEntity.Key, entity.Key, true) && !mainEntity.Value.EntityColumns.ContainsKey(column.Key))
 						{
 							mainEntity.Value.AddEntityColumn(column.Value);
 						}						
@@ -50,7 +49,7 @@ namespace Briraria.Delo.Search
 				{
 					foreach(System.Collections.Generic.KeyValuePair<string, global::Search.Dictionary.Entity> mainEntity in _main.Entities)
 					{
-						if (!mainEntity.Value.Relations.ContainsKey(relation.Key))
+						if (0 == String.Compare(mainEntity.Key, entity.Key, true) && !mainEntity.Value.Relations.ContainsKey(relation.Key))
 						{
 							mainEntity.Value.AddRelation(relation.Value);
 						}						

@@ -61,8 +61,8 @@ namespace Briraria.Delo.SearchEngine.Dictionary
         /// <param name="tags">Дополнительные метки для раздельности группировки фрагментов словаря.</param>
         public static void LoadFragmentRes(Assembly fromAssembly, string resourceName, string tag = "default", params string[] tags)
         {
-            // The resource name gets the assembly's simple name as a prefix.
-            var fullResName = fromAssembly.GetName().Name + "." + resourceName;
+            // The resource name gets the assembly's simple name as a prefix, unless it already is a full name.
+            var fullResName = fromAssembly.GetManifestResourceNames().Contains(resourceName) ? resourceName : fromAssembly.GetName().Name + "." + resourceName;
 
             using (var stream = fromAssembly.GetManifestResourceStream(fullResName))
             {
@@ -131,9 +131,9 @@ namespace Briraria.Delo.SearchEngine.Dictionary
                 if (dc != null)
                 {
                     // Cached dictionaries for the affected tags are dropped so the next
-                    // GetDictionary rebuilds them. The Contains check here is case-sensitive.
+                    // GetDictionary rebuilds them. Tags are matched ignoring case, as the cache keys are.
                     foreach (var item in dc.Keys)
-                        if (!tags.Contains(item))
+                        if (!tags.Contains(item, StringComparer.InvariantCultureIgnoreCase))
                             newCache.Add(item, dc[item]);
                 }
                 _dictionaryCache = newCache;
