@@ -107,11 +107,11 @@ namespace Briraria.Delo.Common
         /// </summary>
         private static Func<T, object> OneArgExp<T>(Type type)
         {
-            var ctorLong = type.GetConstructor(new Type[] { typeof(T) });
+            var ctorInfo = type.GetConstructor(new Type[] { typeof(T) });
             //new param
             var param = Expression.Parameter(typeof(T));
             //create expression
-            var exp = Expression.New(ctorLong, param);
+            var exp = Expression.New(ctorInfo, param);
             var ctor = Expression.Lambda<Func<T, object>>(exp, param).Compile();
             return ctor;
         }
@@ -124,9 +124,9 @@ namespace Briraria.Delo.Common
         /// </summary>
         internal static Func<object> NoArgExp(Type type)
         {
-            var ctorLong = type.GetConstructor(new Type[] { });
+            var ctorInfo = type.GetConstructor(new Type[] { });
             //create expression
-            var exp = Expression.New(ctorLong);
+            var exp = Expression.New(ctorInfo);
             var ctor = Expression.Lambda<Func<object>>(exp).Compile();
             return ctor;
         }

@@ -200,15 +200,15 @@ public static class EntitiesFactory
         // A column counts as integer when scale is 0 and precision is at most 10, or when scale is
         // 127 with precision 38. For example, (10,0) gives true, while (11,0) and (10,2) give
         // false. A missing or DBNull scale or precision gives false.
-        var val2 = scale != null && precision != null
+        var isInt = scale != null && precision != null
             && scale != DBNull.Value
             && precision != DBNull.Value
             && ((Convert.ToInt32(scale) == 0 && Convert.ToInt32(precision) <= 10)
             || ((Convert.ToInt32(scale) == 127 && Convert.ToInt32(precision) == 38)));//oracle numbers without scale
         // TryAdd keeps the first value stored for a key, so an earlier RegisterIntField or
         // RegisterDecimalField for the same key takes precedence over the schema result.
-        _IntFields.TryAdd(key, val2);
-        return val2;
+        _IntFields.TryAdd(key, isInt);
+        return isInt;
     }
     /// <summary>
     /// Костыль под переход NUMBER -> long

@@ -423,7 +423,7 @@ namespace Briraria.Delo.Common
 			var newEnt = _EAD.Ctor.Invoke() as EntityBase;
 
 			// Save States
-			var saveChildren = _fooCloneList;
+			var saveChildren = _noChildren;
 			// The new record's own child lists are kept aside before the bulk copy overwrites them
 			// and are put back afterwards, so the clone never shares list instances with the
 			// source.
@@ -471,7 +471,7 @@ namespace Briraria.Delo.Common
 		/// <summary>
 		/// Empty array so the restore loop runs zero times when the type has no child lists.
 		/// </summary>
-		private static readonly object[] _fooCloneList = new object[ 0 ];
+		private static readonly object[] _noChildren = new object[ 0 ];
 		private static readonly Dictionary<Type, PropertyDescriptorCollection> known = new();
 
 		/// <summary>

@@ -212,7 +212,7 @@ namespace Briraria.Delo.Common
 		/// <returns>Коллекция сущностей.</returns>
 		private static IEnumerable<T> _Load<T>(IEnumerable<EntityBaseRef> refs, LoadOptions loadOptions) where T : EntityBase
 		{
-			var tm_0 = DateTime.Now;
+			var loadStart = DateTime.Now;
 			// The refs are materialized first because they are enumerated several times below: for
 			// the count, the type, the fill loop and the final matching. Null refs are dropped, so
 			// a collection holding only nulls returns an empty list.
@@ -360,7 +360,7 @@ namespace Briraria.Delo.Common
 
 			#region Занести результат в кэш
 
-			entCache?.AppendToCache(result, loadOptions, fillCount, tm_0);
+			entCache?.AppendToCache(result, loadOptions, fillCount, loadStart);
 					
 			#endregion
 

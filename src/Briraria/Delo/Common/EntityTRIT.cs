@@ -318,14 +318,14 @@ namespace Briraria.Delo.Common
             // the current maximum, in list order. Example: live orders 3, 0, 5, 0 become 3, 6, 5,
             // 7.
             if (!children.Any()) return;
-            var chRock =
+            var unnumbered =
                 children.Where(ch => !ch.IsState(EntityStateEnum.Deleted) &&
                                      Convert.ToInt64(ch[propName]).Equals(0L)).ToArray();
-            if (!chRock.Any()) return;
+            if (!unnumbered.Any()) return;
             // Deleted children are excluded from the maximum so their numbers may be reused.
             long max = children.Where(ch => !ch.IsState(EntityStateEnum.Deleted)).Select(ch => Convert.ToInt64(ch[propName])).DefaultIfEmpty().Max();
-            for (int i = 0; i < chRock.Length; i++)
-                chRock[i].SetVal(propName, IsLongProperty<TChild>(propName) ? (object)(max + i + 1) : Convert.ToInt32(max) + i + 1);
+            for (int i = 0; i < unnumbered.Length; i++)
+                unnumbered[i].SetVal(propName, IsLongProperty<TChild>(propName) ? (object)(max + i + 1) : Convert.ToInt32(max) + i + 1);
         }
 
         protected static void AdjustOrdernum1<TChild>(IEnumerable<TChild> children,

@@ -5,12 +5,12 @@ namespace Briraria.Delo.Common
     /// </summary>
     public class TILContext
     {
-        private TransactionItemList ei;
+        private TransactionItemList _til;
 
         public TransactionItemList TIL
         {
-            get { return ei; }
-            set { ei = value; }
+            get { return _til; }
+            set { _til = value; }
         }
 
         public static TILContext Current

@@ -315,8 +315,8 @@ namespace Briraria.Delo.Entities
       int pa = -1;
 
       var ead = EAD.GetEAD(eType);
-      var end = ead.Reader;
-      bool firstRec = end != null;
+      var fieldReader = ead.Reader;
+      bool firstRec = fieldReader != null;
 
       long warnQuant = UiTrace.WarnQuantityDfaRecords.GetValue();
 
@@ -383,21 +383,21 @@ namespace Briraria.Delo.Entities
         {
           // Only the first row checks the cached plan; rows after it use the plan that was checked
           // or rebuilt.
-          if (!end.CheckNames(reader, ead)) end = null;
+          if (!fieldReader.CheckNames(reader, ead)) fieldReader = null;
         }
         firstRec = false;
 
-        if (end == null)
+        if (fieldReader == null)
         {
-          end = new DfaDBreader();
-          end.Prepare(reader, dfa);
+          fieldReader = new DfaDBreader();
+          fieldReader.Prepare(reader, dfa);
           ead = EAD.GetEAD(eType);
           // The rebuilt plan is published atomically so other loaders of the same type pick it up.
-          Interlocked.Exchange(ref ead.Reader, end);
+          Interlocked.Exchange(ref ead.Reader, fieldReader);
         }
 
 
-        end.ReadFields(reader, dfa);
+        fieldReader.ReadFields(reader, dfa);
 
         // проставляем EntityState в unchgd
         ((EntityBase)dfa)._State = EntityStateEnum.Unchanged;

@@ -138,10 +138,10 @@ namespace Briraria.Delo.Entities
         internal void AppendToCache<T>(IEnumerable<T> resultList, LoadOptions loadOptions, long readedCount, DateTime consistentAt) where T : EntityBase
         {
             // Result sets of 20000 rows or more are never put in the shared cache.
-            bool toCache2 = !loadOptions.NonCachable && readedCount < 20000L && consistentAt > EntitiesCachePrevent.ConsistentAfter;
+            bool toCache = !loadOptions.NonCachable && readedCount < 20000L && consistentAt > EntitiesCachePrevent.ConsistentAfter;
             Type classType = null;
             TimeSpan? expiration = null;
-            if (loadOptions.WriteToLoaded || toCache2)
+            if (loadOptions.WriteToLoaded || toCache)
             {
                 var entitiesCache = WorkContext.Current.EntitiesCache;
                 foreach (var ent in resultList)
@@ -158,9 +158,9 @@ namespace Briraria.Delo.Entities
                         // это проверить медленнее, чем загрузить, надо закешировать тип.
                         classType = entRef.GetType();
                         expiration = EntitiesFactory.GetCacheExpiration(classType);
-                        toCache2 = toCache2 && expiration != null;
+                        toCache = toCache && expiration != null;
                     }
-                    if (toCache2)
+                    if (toCache)
                     {
                         if (!EntitiesCachePrevent.Locked(entRef, consistentAt))
                             entitiesCache.RememberInStatic(entRef, ent, loadOptions.CmdID, expiration.Value);
