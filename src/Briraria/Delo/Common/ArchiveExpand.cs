@@ -39,7 +39,7 @@ namespace Briraria.Delo.Common
         private ushort GetInt(byte[] compressed, int pos)
         {
             // Codes are 16-bit little-endian pairs. Example: bytes 0x02,0x01 give 2+256*1=258.
-            return (ushort) (compressed[pos*2] + 256*(ushort) compressed[pos*2 + 1]);
+            return (ushort) (compressed[pos*2] + 256*compressed[pos*2 + 1]);
         }
 
         /// <summary>

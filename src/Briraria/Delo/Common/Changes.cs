@@ -130,7 +130,7 @@ namespace Briraria.Delo.Common
 			// time.
 			if (!EntityHelper.IsEmptyPK(entity))
 			{
-				var refa = (EntityBaseRef) entity.Ref;
+				var refa = entity.Ref;
 				if (_changed.Any(ent => refa.SameAs(ent)))
 					throw AppTrace.Err("В Changes нельзя регистрировать разные экземпляры одной сущности. Entity: {0}", entity);
 			}

@@ -41,7 +41,7 @@ namespace Briraria.Delo.Common
 			if ( value is string )
 			{
 				var trimmedString = ( (string)value ).TrimEnd();
-				value = trimmedString == string.Empty ? null : (object)trimmedString;
+				value = trimmedString == string.Empty ? null : trimmedString;
 			}
 
 			// An equal value leaves the slot and _State untouched.
@@ -69,7 +69,7 @@ namespace Briraria.Delo.Common
 			if ( value is string )
 			{
 				string trimmedString = ( (string)value ).TrimEnd();
-				value = trimmedString == string.Empty ? null : (object)trimmedString;
+				value = trimmedString == string.Empty ? null : trimmedString;
 			}
 
 			if ( Object.Equals( _values[ pos ], value ) )

@@ -81,7 +81,7 @@ namespace Briraria.Delo.Common
                 original = EntityHelper.Load<T>(refa, LoadOptions.Reload);
                 TIL.Originals.Add(original);
             }
-            return (T)(object)original;
+            return (T)original;
         }
 
         public EntityTRIT(EntityBase entity, EntityBase original)

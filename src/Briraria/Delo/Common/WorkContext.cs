@@ -145,7 +145,7 @@ namespace Briraria.Delo.Common
                     _changedWaitTransaction = new List<EntityBaseRef>();
                     // Handlers are attached only when the list is first created, so one context
                     // subscribes once per list.
-                    if ((Head as IHeadTransacted) is IHeadTransacted head)
+                    if (Head is IHeadTransacted head)
                     {
                         head.OnCommit += OnCommit;
                         head.OnRollback += OnRollback;
