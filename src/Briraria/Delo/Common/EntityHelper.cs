@@ -128,9 +128,7 @@ namespace Briraria.Delo.Common
 
 		public static int Compare(object x, object y)
 		{
-			var x1 = MakeComparable(x);
-			var y1 = MakeComparable(y);
-			return Comparer.DefaultInvariant.Compare(x1, y1);
+			return Comparer.DefaultInvariant.Compare(MakeComparable(x), MakeComparable(y));
 		}
 
 		#endregion

@@ -33,8 +33,7 @@ namespace Briraria.Delo.Common
                 throw new ArgumentException("Недопустимый тип.", "entityType");
             // Instance is made through CtorFactory; its state and defaults come from the entity
             // type.
-            var result = CtorFactory.Create<EntityBase>(entityType);
-            return result;
+            return CtorFactory.Create<EntityBase>(entityType);
         }
 
         /// <summary>

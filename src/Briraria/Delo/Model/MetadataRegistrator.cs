@@ -62,9 +62,7 @@ namespace Briraria.Delo.Model
       // Key properties are matched by name, so a key found on the ref type also hides a same-named
       // entity property. EntityStateEnum properties are excluded even though enums otherwise count
       // as primitive.
-      var batch = entityType.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(pd => !pkProps.Any(pkp => pkp.Name == pd.Name)).Where(pd => pd.PropertyType != typeof(EntityStateEnum)).Where(pd => IsPrimitivePropertiType(pd.PropertyType));
-
-      return batch;
+      return entityType.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(pd => !pkProps.Any(pkp => pkp.Name == pd.Name)).Where(pd => pd.PropertyType != typeof(EntityStateEnum)).Where(pd => IsPrimitivePropertiType(pd.PropertyType));
     }
 
     /// <summary>
@@ -73,9 +71,7 @@ namespace Briraria.Delo.Model
     /// <param name="propertyType"></param>
     public virtual bool IsPrimitivePropertiType(Type propertyType)
     {
-      var r = primitives.Contains(propertyType) || propertyType.IsEnum || IsNullableEnum(propertyType);
-
-      return r;
+      return primitives.Contains(propertyType) || propertyType.IsEnum || IsNullableEnum(propertyType);
     }
 
     /// <summary>
