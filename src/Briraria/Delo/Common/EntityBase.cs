@@ -475,7 +475,7 @@ namespace Briraria.Delo.Common
 		private static readonly Dictionary<Type, PropertyDescriptorCollection> known = new();
 
 		/// <summary>
-		/// МнONTирует PDC
+		/// Монтирует PDC
 		/// </summary>
 		public static PropertyDescriptorCollection MountPD( Type who )
 		{
