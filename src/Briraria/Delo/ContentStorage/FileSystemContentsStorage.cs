@@ -533,25 +533,25 @@ namespace Briraria.Delo.ContentStorage
             byte[] buffer = new byte[CHUNK_SIZE];
             int chunkNum = 1;
 
-            int i;
+            int length;
             do
             {
-                i = ReadFullBuffer(source, buffer);
+                length = ReadFullBuffer(source, buffer);
 
-                if (i == 0) break;
+                if (length == 0) break;
 
                 // The last partial chunk is trimmed so the stored value has no trailing zeros; the
                 // shorter buffer also makes the loop condition end the loop.
-                if (i < buffer.Length)
+                if (length < buffer.Length)
                 {
-                    Array.Resize(ref buffer, i);
+                    Array.Resize(ref buffer, length);
                 }
 
                 head.Execute(@"InvertFCInsert", id, chunkNum, 0, buffer);
-                totalBytesCount += i;
+                totalBytesCount += length;
                 chunkNum++;
 
-            } while (i >= buffer.Length);
+            } while (length >= buffer.Length);
 
             AppTrace.Verbose("В БД записан файл размером {0} байт. TotalChunks = {1}.", totalBytesCount, chunkNum - 1);
 
@@ -838,7 +838,7 @@ namespace Briraria.Delo.ContentStorage
     public class OraInvertFC2 : IContentStorage
     {
         private Oracle.ManagedDataAccess.Types.OracleBlob _odpLob;
-        private Stream s;
+        private Stream _destination;
         /// <summary>
         /// _odpLob is set only when the reader is an OracleDataReader; with any other provider it
         /// stays null and the caller fails when using it.
@@ -867,7 +867,7 @@ namespace Briraria.Delo.ContentStorage
 
         public void ReadToStream(String id, Stream destination)
         {
-            this.s = destination;
+            this._destination = destination;
 
             IHead head = WorkContext.Current.Head;
 

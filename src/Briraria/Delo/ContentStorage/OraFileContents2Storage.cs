@@ -42,7 +42,7 @@ namespace Briraria.Delo.ContentStorage
 
         public void ReadToStream(string id, Stream destination)
         {
-            s = destination;
+            _destination = destination;
             IHead head = WorkContext.Current.Head;
             // The empty string is passed as the second argument where writes pass "for update", so
             // reading takes no row lock.
@@ -78,7 +78,7 @@ namespace Briraria.Delo.ContentStorage
             }, id, string.Empty);
         }
 
-        private Stream s;
+        private Stream _destination;
 
         public string WriteFromStream(Stream source, string ext, string oldID)
         {
@@ -135,12 +135,12 @@ namespace Briraria.Delo.ContentStorage
 
         public Stream GetStream(string id)
         {
-            string[] newNames;
+            string[] resultNames;
             // The returned stream owns the reader; the caller must dispose it to release the row.
             return new OraDbDataStream((DbDataStream)WorkContext.Current.Head.GetDbDataStream(
                 "StorageFileContents2GetHandle",
                 new PositionedArguments(id, string.Empty),
-                out newNames));
+                out resultNames));
         }
     }
 }
