@@ -206,9 +206,9 @@ namespace Briraria.Delo
             // The full log is renamed to name_yyyyMMdd_HHmmss.ext. If that name already exists
             // within the same second, the move is skipped and writing continues into the current
             // file.
-            string tmpLogFileName = Path.Combine(Path.GetDirectoryName(LogFileName), sName);
-            if (!File.Exists(tmpLogFileName))
-                File.Move(LogFileName, tmpLogFileName);
+            string rolledLogFileName = Path.Combine(Path.GetDirectoryName(LogFileName), sName);
+            if (!File.Exists(rolledLogFileName))
+                File.Move(LogFileName, rolledLogFileName);
         }
         #endregion Internal Methods
     }

@@ -105,8 +105,8 @@ namespace Briraria.Delo.Trace
         static void Write(KeyValuePair<string, string>[] keyValuePairs)
         {
             var cfg = StaticServiceProvider.GetService<IConfiguration>();
-            var testDir = cfg.GetValue("Briraria:BaseLogsDirPath", "");
-            var pth = Path.Combine(testDir, "stacks.log");
+            var logsDir = cfg.GetValue("Briraria:BaseLogsDirPath", "");
+            var pth = Path.Combine(logsDir, "stacks.log");
 
             // OpenOrCreate does not truncate the file, so a shorter write leaves old bytes at the
             // end.
@@ -122,7 +122,7 @@ namespace Briraria.Delo.Trace
                         sw.WriteLine(p.Value);
 
                         // Each stack sits between two marker lines that both carry its key.
-                        MyStack(p.Key, sw);
+                        WriteStack(p.Key, sw);
 
                         sw.Write("--");
                         sw.Write(p.Value);
@@ -135,9 +135,9 @@ namespace Briraria.Delo.Trace
             }
         }
 
-        static void MyStack(string t, StreamWriter sw)
+        static void WriteStack(string stack, StreamWriter sw)
         {
-            using (StringReader sr = new StringReader(t))
+            using (StringReader sr = new StringReader(stack))
             {
                 bool skip = false;
                 while (true)

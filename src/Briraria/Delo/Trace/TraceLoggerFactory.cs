@@ -57,10 +57,10 @@ namespace Briraria.Delo.Trace
                 }
             }
 
-            var i1 = Array.IndexOf(sources, categoryName);
-            if (i1 == -1)
-                i1 = 4;
-            return _loggers[i1];
+            var index = Array.IndexOf(sources, categoryName);
+            if (index == -1)
+                index = 4;
+            return _loggers[index];
         }
         public void Dispose()
         { }
