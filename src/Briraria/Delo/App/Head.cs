@@ -93,10 +93,10 @@ namespace Briraria.Delo.App
       Execute("get_seq", args);
       // "airet" is an output parameter written back into args by PopArguments. A value of zero or
       // less, including the initial 0 left unchanged, counts as failure.
-      long l = Convert.ToInt64(args["airet"]);
-      if (l <= 0)
+      long seq = Convert.ToInt64(args["airet"]);
+      if (seq <= 0)
         throw AppTrace.Err("Значение идентификатора из последовательности {0} не получено.", SeqName);
-      return l;
+      return seq;
     }
 
     private static System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();

@@ -229,7 +229,7 @@ namespace Briraria.Delo.DB
         private void PrepareCommand(DbTransaction tx)
         {
             string cmdText = _desc.CmdText;
-            StringBuilder sortCondition = null;
+            StringBuilder cmdTextBuilder = null;
             for (int i = 0; i < _paramValues.Length; i++)
             {
                 ParamDesc paramDesc = _desc.ParamDescList[i];
@@ -239,8 +239,8 @@ namespace Briraria.Delo.DB
                     // parameters, so whatever GetIncString returns ends up in the statement
                     // verbatim.
                     string incString = _specific.GetIncString(_paramValues[i]);
-                    sortCondition = sortCondition ?? new StringBuilder(cmdText);
-                    sortCondition.Replace("{" + paramDesc.Name + "}", incString);
+                    cmdTextBuilder = cmdTextBuilder ?? new StringBuilder(cmdText);
+                    cmdTextBuilder.Replace("{" + paramDesc.Name + "}", incString);
                 }
                 else if (paramDesc.ParamType == ParamType.Sort)
                 {
@@ -251,10 +251,10 @@ namespace Briraria.Delo.DB
                     int sortNo = (int)_paramValues[i];
                     if (sortNo != 0)
                     {
-                        sortCondition = sortCondition ?? new StringBuilder(cmdText);
+                        cmdTextBuilder = cmdTextBuilder ?? new StringBuilder(cmdText);
                         // Each nonzero Sort parameter appends its own " order by ", so a command
                         // with two active Sort parameters gets two clauses.
-                        sortCondition.Append(" order by ");
+                        cmdTextBuilder.Append(" order by ");
 
                         string sortExpr = _desc.SortExprList[Math.Abs(sortNo) - 1];
                         if (sortNo < 0)
@@ -267,7 +267,7 @@ namespace Briraria.Delo.DB
                                                .Replace(" ASC", " DESC")
                                                .Replace(" xxx", " ASC");
                         }
-                        sortCondition.Append(sortExpr);
+                        cmdTextBuilder.Append(sortExpr);
                     }
                 }
                 else
@@ -277,9 +277,9 @@ namespace Briraria.Delo.DB
                     _specific.SetParamValue(_command.Parameters[paramDesc.Name], _paramValues[i]);
                 }
             }
-            if (sortCondition != null)
+            if (cmdTextBuilder != null)
             {
-                cmdText = sortCondition.ToString();
+                cmdText = cmdTextBuilder.ToString();
             }
             if (_command.CommandText == null || _command.CommandText != cmdText)
             {

@@ -98,7 +98,7 @@ namespace Briraria.Delo.DB {
 
 			foreach (var dicId in dbsByTags.ToArray()) {
 				var entry = new CmdDictionaryEntry {
-					CdmDesc = new Lazy<CmdDesc>(() => {
+					Desc = new Lazy<CmdDesc>(() => {
 						var res = cmdDescBuilder.ToCmdDesc(dicId.DbId);
 						res.CmdID = cmdDescBuilder.Id;
 						res.InDic = true;
@@ -115,7 +115,7 @@ namespace Briraria.Delo.DB {
 				var entryId = new CmdDictionaryEntryId(cmdId, dicId.Tag + " " + dicId.DbId);
 				// Replacement rules: an override always wins, a reload of the same fragment
 				// replaces its own entry, and otherwise the existing entry is kept.
-				var m = _dictionary.AddOrUpdate(
+				var stored = _dictionary.AddOrUpdate(
 					entryId,
 					entry,
 					(id, oldEntry) => bOverride ? entry
@@ -123,10 +123,10 @@ namespace Briraria.Delo.DB {
 						: oldEntry);
 				// The kept entry is not ours, so another fragment already owns this id for this
 				// tag and engine.
-				if(!bOverride && !ReferenceEquals(m.CdmDesc, entry.CdmDesc)) {
+				if(!bOverride && !ReferenceEquals(stored.Desc, entry.Desc)) {
 					throw AppTrace.Err("Команда уже существует в другом фрагменте словаря. " +
 						"id = '{0}', tag = '{1}', db = '{2}', fragment = '{3}', fragment2 = '{4}'.",
-					  cmdDescBuilder.Id, dicId.Tag, dicId.DbId, entry.FragmentName, m.FragmentName);
+					  cmdDescBuilder.Id, dicId.Tag, dicId.DbId, entry.FragmentName, stored.FragmentName);
 				}
 			}
 		}
@@ -135,7 +135,7 @@ namespace Briraria.Delo.DB {
 			if (!_dictionary.TryGetValue(new CmdDictionaryEntryId(cmdId, dicId), out var result))
 				return null;
 			// First access runs the builder; later lookups return the same description instance.
-			return result.CdmDesc.Value;
+			return result.Desc.Value;
 		}
 
 		static readonly ConcurrentDictionary<CmdDictionaryEntryId, CmdDictionaryEntry> _dictionary =
@@ -143,7 +143,7 @@ namespace Briraria.Delo.DB {
 		static readonly string[] DBMSs = new[] { "ora", "mss", "pgs" };
 
 		struct CmdDictionaryEntry {
-			public Lazy<CmdDesc> CdmDesc { get; set; }
+			public Lazy<CmdDesc> Desc { get; set; }
 			public string FragmentName { get; set; }
 		}
 

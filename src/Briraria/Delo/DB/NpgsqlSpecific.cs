@@ -290,13 +290,13 @@ namespace Briraria.Delo.DB
 		{
 			if (command.CommandType == CommandType.Text)
 			{
-				List<NpgsqlParameter> cis = null;
+				List<NpgsqlParameter> outParams = null;
 				foreach (NpgsqlParameter p in ((NpgsqlCommand)command).Parameters.ToList())
 				{
 					if (p.Direction == ParameterDirection.InputOutput || p.Direction == ParameterDirection.Output)
 					{
-						if (cis == null) cis = new List<NpgsqlParameter>(command.Parameters.Count);
-						cis.Add(p);
+						if (outParams == null) outParams = new List<NpgsqlParameter>(command.Parameters.Count);
+						outParams.Add(p);
 						// Output parameters are taken off the command and InputOutput ones are
 						// sent as Input. The values are then read back from the first row of the
 						// reader.
@@ -305,21 +305,21 @@ namespace Briraria.Delo.DB
 					}
 				}
 
-				if (cis != null)
+				if (outParams != null)
 				{
 					using (var reader = (NpgsqlDataReader)ExecuteReader(command, desc))
 					{
 						int ret = 0;
 						// Original directions are restored before the reader is read, so the
 						// caller sees the parameters as it set them.
-						foreach (NpgsqlParameter p in cis) { if (p.Direction == ParameterDirection.Output) command.Parameters.Add(p); else p.Direction = ParameterDirection.InputOutput; }
+						foreach (NpgsqlParameter p in outParams) { if (p.Direction == ParameterDirection.Output) command.Parameters.Add(p); else p.Direction = ParameterDirection.InputOutput; }
 						if (reader.HasRows && reader.Read())
 						{
 							ret = 1;
 							// Columns map to the output parameters by position, so their counts
 							// must match.
-							if (reader.FieldCount != cis.Count) throw DBTrace.Err("Количество возвращаемых значений отличается от количества параметров.");
-							for (int i = 0; i < reader.FieldCount; i++) cis[i].Value = reader[i];
+							if (reader.FieldCount != outParams.Count) throw DBTrace.Err("Количество возвращаемых значений отличается от количества параметров.");
+							for (int i = 0; i < reader.FieldCount; i++) outParams[i].Value = reader[i];
 						}
 
 						// Returns 1 when a row came back and 0 when none did, rather than the
