@@ -46,11 +46,11 @@ namespace Briraria.Delo.App
         {
             switch (_providerName)
             {
-            case "Oracle.ManagedDataAccess.Client":
+            case OracleDataProviderSpecific.PROVIDER_NAME:
                 return "ora";
-            case "Microsoft.Data.SqlClient":
+            case SqlClientSpecific.PROVIDER_NAME:
                 return "mss";
-            case "Npgsql":
+            case NpgsqlSpecific.PROVIDER_NAME:
                 return "pgs";
             default:
                 throw AppTrace.Err("Не известный провайдер данных для определения идентификатора СУБД: {0}", _providerName);
@@ -61,11 +61,11 @@ namespace Briraria.Delo.App
             switch (dbProvider)
             {
             case "Oracle":
-                return "Oracle.ManagedDataAccess.Client";
+                return OracleDataProviderSpecific.PROVIDER_NAME;
             case "PostgreSQL":
-                return "Npgsql";
+                return NpgsqlSpecific.PROVIDER_NAME;
             case "SQLServer":
-                return "Microsoft.Data.SqlClient";
+                return SqlClientSpecific.PROVIDER_NAME;
             default:
                 throw AppTrace.Err("Не известный провайдер данных в конфигурации: {0}", dbProvider);
             }

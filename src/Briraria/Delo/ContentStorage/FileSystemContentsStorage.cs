@@ -547,7 +547,7 @@ namespace Briraria.Delo.ContentStorage
                     Array.Resize(ref buffer, length);
                 }
 
-                head.Execute(@"InvertFCInsert", id, chunkNum, 0, buffer);
+                head.Execute(@"InvertFCInsert", id, chunkNum, (int)StoragedDataCompression.NO_COMPRESSION, buffer);
                 totalBytesCount += length;
                 chunkNum++;
 

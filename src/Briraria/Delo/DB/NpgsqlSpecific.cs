@@ -177,17 +177,17 @@ namespace Briraria.Delo.DB
 			if (pgEx == null) return;
 			if (pgEx.SqlState == "P0001") // PL/pgSQL raise exception [USING MESSAGE = 'текст']
 			{
-				pgEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsDeloLogic = true, UserMessage = pgEx.MessageText };
+				pgEx.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsDeloLogic = true, UserMessage = pgEx.MessageText };
 				return;
 			}
 			if (pgEx.SqlState == "23505") // Unique violation (primary key or unique constraint)
 			{
-				pgEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsPrimaryKey = true };
+				pgEx.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsPrimaryKey = true };
 				return;
 			}
 			if (pgEx.SqlState == "23503") // Foreign key
 			{
-				pgEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsForeignKey = true };
+				pgEx.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsForeignKey = true };
 			}
 		}
 

@@ -223,22 +223,22 @@ namespace Briraria.Delo.DB
 				var msg = oraEx.Message.Substring(10);
 				var idx = msg.IndexOf("ORA");
 				msg = (idx >= 0 ? msg.Remove(idx) : msg).Trim();
-				exception.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo {IsDeloLogic = true, UserMessage = msg};
+				exception.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo {IsDeloLogic = true, UserMessage = msg};
 			}
 			if (oraEx.Number == 4068)
 			{
 				// Retrying can succeed once the recompiled package state is reloaded.
-				oraEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsRetriable = true /* пакет пересобран, измение бизнес-логики */ };
+				oraEx.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsRetriable = true /* пакет пересобран, измение бизнес-логики */ };
 			}
 
 			if (oraEx.Number == 2292)	// Dependent record exists
 			{
-				oraEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsForeignKey = true };
+				oraEx.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsForeignKey = true };
 			}
 
 			if (oraEx.Number == 1)		// Unique or primary key already exists
 			{
-				oraEx.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsPrimaryKey = true };
+				oraEx.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsPrimaryKey = true };
 			}
 		}
 

@@ -21,13 +21,13 @@ namespace Briraria.Delo.DB
 			Type cType = conn.GetType();
 			string cName = cType.FullName;
 
-			if (cName.StartsWith("Microsoft.Data.SqlClient"))
+			if (cName.StartsWith(SqlClientSpecific.PROVIDER_NAME))
 				return new SqlClientSpecific();
 
-			if (cName.StartsWith("Oracle.ManagedDataAccess.Client"))
+			if (cName.StartsWith(OracleDataProviderSpecific.PROVIDER_NAME))
 				return new OracleDataProviderSpecific();
 
-			if (cName.StartsWith("Npgsql"))
+			if (cName.StartsWith(NpgsqlSpecific.PROVIDER_NAME))
 				return new NpgsqlSpecific();
 
 			// Any other provider throws, so a new provider needs a branch here, in
@@ -41,11 +41,11 @@ namespace Briraria.Delo.DB
 			// enough here.
 			switch (providerName)
 			{
-				case "Microsoft.Data.SqlClient":
+				case SqlClientSpecific.PROVIDER_NAME:
 					return SqlClientSpecific.CreateConnection();
-				case "Oracle.ManagedDataAccess.Client":
+				case OracleDataProviderSpecific.PROVIDER_NAME:
 					return OracleDataProviderSpecific.CreateConnection();
-				case "Npgsql":
+				case NpgsqlSpecific.PROVIDER_NAME:
 					return NpgsqlSpecific.CreateConnection();
 			}
 			throw DBTrace.Err("Не поддерживаемый провайдер данных '{0}'", providerName);
@@ -59,19 +59,19 @@ namespace Briraria.Delo.DB
 			Type cType = conn.GetType();
 			string cName = cType.FullName;
 
-			if (cName.StartsWith("Microsoft.Data.SqlClient"))
+			if (cName.StartsWith(SqlClientSpecific.PROVIDER_NAME))
 			{
 				SqlClientSpecific.ClearPool(conn);
 				return;
 			}
 
-			if (cName.StartsWith("Oracle.ManagedDataAccess.Client"))
+			if (cName.StartsWith(OracleDataProviderSpecific.PROVIDER_NAME))
 			{
 				OracleDataProviderSpecific.ClearPool(conn);
 				return;
 			}
 
-			if (cName.StartsWith("Npgsql"))
+			if (cName.StartsWith(NpgsqlSpecific.PROVIDER_NAME))
 			{
 				NpgsqlSpecific.ClearPool(conn);
 				return;

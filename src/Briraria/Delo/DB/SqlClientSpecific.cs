@@ -154,16 +154,16 @@ namespace Briraria.Delo.DB
 			// Error number 50000 is the one RAISERROR gives for a custom message, so the first
 			// error's text is passed on as the user message.
 			if (sqlException.Number == 50000)
-				sqlException.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsDeloLogic = true, UserMessage = sqlException.Errors[0].Message };
+				sqlException.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsDeloLogic = true, UserMessage = sqlException.Errors[0].Message };
 
 			// 547 is a constraint violation, treated here as a foreign key conflict.
 			if (sqlException.Number == 547)
-				sqlException.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsForeignKey = true };
+				sqlException.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsForeignKey = true };
 
 			// 2627 is a unique or primary key violation; a duplicate on a unique index (2601) is
 			// not mapped.
 			if (sqlException.Number == 2627)
-				sqlException.Data["COMMON_DB_EXCEPTION_INFO"] = new DBExceptionInfo { IsPrimaryKey = true };
+				sqlException.Data[DBExceptionInfo.COMMON_DB_EXCEPTION_INFO] = new DBExceptionInfo { IsPrimaryKey = true };
 		}
 
 		/// <summary>
