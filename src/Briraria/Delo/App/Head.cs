@@ -99,8 +99,6 @@ namespace Briraria.Delo.App
       return seq;
     }
 
-    private static System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
-
     private void CreateAndOpenConnection(bool useRO = false)
     {
       // The duration is measured with CmdTracer ticks and rounded to two decimals, so 1.234 s is
@@ -575,7 +573,6 @@ namespace Briraria.Delo.App
       _lastUse.CmdId = cmdID;
 
       object result = null;
-      long startTick = _clock.ElapsedTicks;
       var desc = Alias.DescribeCmd(cmdID);
       bool useRO = !desc.NeedImpersonation && UseReadOnlyDB(namedArguments);
       bool newConn = OpenConnectionPerOperation(desc.NeedImpersonation, useRO);

@@ -36,9 +36,7 @@ namespace Briraria.Delo.ContentStorage
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			int c = 0;
-
-			c = _odpLob.Read(buffer, offset, count);
+			int c = _odpLob.Read(buffer, offset, count);
 
 			position += c;
 			if (c == 0)

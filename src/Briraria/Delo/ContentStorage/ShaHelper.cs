@@ -28,8 +28,7 @@ namespace Briraria.Delo.ContentStorage
         {            
             using (SHA1Managed shaM = new SHA1Managed())
             {
-              var data = shaM.ComputeHash(inputStream);
-              return ToHexString(data);
+              return ToHexString(shaM.ComputeHash(inputStream));
             }
         }
 

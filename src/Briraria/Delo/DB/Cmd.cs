@@ -91,8 +91,7 @@ namespace Briraria.Delo.DB
                 PrepareCommand(tx);
                 try
                 {
-                    var result = _specific.ExecuteReader(_command, _desc);
-                    return result;
+                    return _specific.ExecuteReader(_command, _desc);
                 }
                 catch (Exception ex)
                 {

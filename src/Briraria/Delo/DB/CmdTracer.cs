@@ -83,8 +83,7 @@ namespace Briraria.Delo.DB {
 				if (!fromWatcher)
 				{
 					// Skips two frames so the stack starts at the caller of Finish.
-					var debug_stack = new StackTrace(2, fNeedFileInfo: true);
-					stack = new StackSer(debug_stack);
+					stack = new StackSer(new StackTrace(2, fNeedFileInfo: true));
 				}
 				else
 				{
@@ -171,14 +170,13 @@ namespace Briraria.Delo.DB {
 
 		internal static CmdTracer Create(string cmdId, IDictionary<string, object> namedArguments, string db)
 		{
-			var tracer = new CmdTracer()
+			return new CmdTracer()
 			{
 				NamedArguments = namedArguments,
 				CmdId = cmdId,
 				DB = db,
 				_context = ExecutionContext.Capture()
 			};
-			return tracer;
 		}
 	}
 }

@@ -18,8 +18,7 @@ namespace Briraria.Delo.DB
 		{
 			// The provider is chosen by the namespace prefix of the connection's type name, so any
 			// connection class from these libraries matches.
-			Type cType = conn.GetType();
-			string cName = cType.FullName;
+			string cName = conn.GetType().FullName;
 
 			if (cName.StartsWith(SqlClientSpecific.PROVIDER_NAME))
 				return new SqlClientSpecific();
@@ -56,8 +55,7 @@ namespace Briraria.Delo.DB
 		/// </summary>
 		public static void ClearConnectionPool(DbConnection conn)
 		{
-			Type cType = conn.GetType();
-			string cName = cType.FullName;
+			string cName = conn.GetType().FullName;
 
 			if (cName.StartsWith(SqlClientSpecific.PROVIDER_NAME))
 			{

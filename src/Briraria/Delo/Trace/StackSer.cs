@@ -30,8 +30,7 @@ namespace Briraria.Delo.Trace
         public override string ToString()
         {
             // The text returned is the short key that Register assigns, not the stack itself.
-            var ret = StackSerKnown.Register(this);
-            return ret;
+            return StackSerKnown.Register(this);
         }
 
         public string Stack2string()
