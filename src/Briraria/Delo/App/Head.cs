@@ -506,8 +506,8 @@ namespace Briraria.Delo.App
           }
           catch (Exception ex)
           {
-            DBExceptionInfo ie = DBExceptionInfo.GetCommonDbException(ex);
-            if (ie != null && ie.IsRetriable && newConn && attempt == 0)
+            DBExceptionInfo exInfo = DBExceptionInfo.GetCommonDbException(ex);
+            if (exInfo != null && exInfo.IsRetriable && newConn && attempt == 0)
             {
               attempt++;
               AppTrace.Warn("Возникла ошибка при выполнении команды. Будет сделана повторная попытка ее выполнения. CmdID = '{CmdId}'. {Exception}", cmdID, ex);

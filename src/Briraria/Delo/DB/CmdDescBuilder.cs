@@ -17,7 +17,7 @@ namespace Briraria.Delo.DB
         static readonly Regex _reCommentPgs = new Regex(@"--(pgs|orapgs|msspgs):", RegexOptions.Compiled);
         static readonly Regex _reTable = new Regex(@" @t ", RegexOptions.Compiled);
         static readonly Regex _reMultiload = new Regex(@"^\s*multiload", RegexOptions.None);
-        static readonly Dictionary<string, string> _reMultiloadDic = new Dictionary<string, string>()
+        static readonly Dictionary<string, string> _multiloadPreambles = new Dictionary<string, string>()
         {
             { "multiload int ora", @"
 		declare ids_coll id_t; begin
@@ -184,7 +184,7 @@ namespace Briraria.Delo.DB
             // A type or database missing from the table throws KeyNotFoundException.
             ParamDesc paramDesc = this.ParamDescList[0];
             string argType = paramDesc.DataType.ToString().ToLower();
-            string ddl = _reMultiloadDic["multiload " + argType + " " + dbId]
+            string ddl = _multiloadPreambles["multiload " + argType + " " + dbId]
                 .Replace("{arg}", paramDesc.Name);
 
             // Replaces only the leading "multiload" word with the preamble; the rest of the text
