@@ -93,13 +93,11 @@ namespace Briraria.Delo.App
       Execute("get_seq", args);
       // "airet" is an output parameter written back into args by PopArguments. A value of zero or
       // less, including the initial 0 left unchanged, counts as failure.
-      long l = Convert.ToInt64(args["airet"]);
-      if (l <= 0)
+      long seq = Convert.ToInt64(args["airet"]);
+      if (seq <= 0)
         throw AppTrace.Err("Значение идентификатора из последовательности {0} не получено.", SeqName);
-      return l;
+      return seq;
     }
-
-    private static System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 
     private void CreateAndOpenConnection(bool useRO = false)
     {
@@ -508,8 +506,8 @@ namespace Briraria.Delo.App
           }
           catch (Exception ex)
           {
-            DBExceptionInfo ie = DBExceptionInfo.GetCommonDbException(ex);
-            if (ie != null && ie.IsRetriable && newConn && attempt == 0)
+            DBExceptionInfo exInfo = DBExceptionInfo.GetCommonDbException(ex);
+            if (exInfo != null && exInfo.IsRetriable && newConn && attempt == 0)
             {
               attempt++;
               AppTrace.Warn("Возникла ошибка при выполнении команды. Будет сделана повторная попытка ее выполнения. CmdID = '{CmdId}'. {Exception}", cmdID, ex);
@@ -575,7 +573,6 @@ namespace Briraria.Delo.App
       _lastUse.CmdId = cmdID;
 
       object result = null;
-      long startTick = _clock.ElapsedTicks;
       var desc = Alias.DescribeCmd(cmdID);
       bool useRO = !desc.NeedImpersonation && UseReadOnlyDB(namedArguments);
       bool newConn = OpenConnectionPerOperation(desc.NeedImpersonation, useRO);

@@ -18,16 +18,15 @@ namespace Briraria.Delo.DB
 		{
 			// The provider is chosen by the namespace prefix of the connection's type name, so any
 			// connection class from these libraries matches.
-			Type cType = conn.GetType();
-			string cName = cType.FullName;
+			string cName = conn.GetType().FullName;
 
-			if (cName.StartsWith("Microsoft.Data.SqlClient"))
+			if (cName.StartsWith(SqlClientSpecific.PROVIDER_NAME))
 				return new SqlClientSpecific();
 
-			if (cName.StartsWith("Oracle.ManagedDataAccess.Client"))
+			if (cName.StartsWith(OracleDataProviderSpecific.PROVIDER_NAME))
 				return new OracleDataProviderSpecific();
 
-			if (cName.StartsWith("Npgsql"))
+			if (cName.StartsWith(NpgsqlSpecific.PROVIDER_NAME))
 				return new NpgsqlSpecific();
 
 			// Any other provider throws, so a new provider needs a branch here, in
@@ -41,11 +40,11 @@ namespace Briraria.Delo.DB
 			// enough here.
 			switch (providerName)
 			{
-				case "Microsoft.Data.SqlClient":
+				case SqlClientSpecific.PROVIDER_NAME:
 					return SqlClientSpecific.CreateConnection();
-				case "Oracle.ManagedDataAccess.Client":
+				case OracleDataProviderSpecific.PROVIDER_NAME:
 					return OracleDataProviderSpecific.CreateConnection();
-				case "Npgsql":
+				case NpgsqlSpecific.PROVIDER_NAME:
 					return NpgsqlSpecific.CreateConnection();
 			}
 			throw DBTrace.Err("Не поддерживаемый провайдер данных '{0}'", providerName);
@@ -56,22 +55,21 @@ namespace Briraria.Delo.DB
 		/// </summary>
 		public static void ClearConnectionPool(DbConnection conn)
 		{
-			Type cType = conn.GetType();
-			string cName = cType.FullName;
+			string cName = conn.GetType().FullName;
 
-			if (cName.StartsWith("Microsoft.Data.SqlClient"))
+			if (cName.StartsWith(SqlClientSpecific.PROVIDER_NAME))
 			{
 				SqlClientSpecific.ClearPool(conn);
 				return;
 			}
 
-			if (cName.StartsWith("Oracle.ManagedDataAccess.Client"))
+			if (cName.StartsWith(OracleDataProviderSpecific.PROVIDER_NAME))
 			{
 				OracleDataProviderSpecific.ClearPool(conn);
 				return;
 			}
 
-			if (cName.StartsWith("Npgsql"))
+			if (cName.StartsWith(NpgsqlSpecific.PROVIDER_NAME))
 			{
 				NpgsqlSpecific.ClearPool(conn);
 				return;
