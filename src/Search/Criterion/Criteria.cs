@@ -53,14 +53,14 @@ namespace Search.Criterion
 		static Regex reSet = new Regex(@"(?<!\\) \( (?<set> ([^\)]|\\\))+?) (?<!\\) \)", _RegexOpt);
 		static Regex reEmbedded = new Regex(@"^embed:[^\S]*(?<emb>.+)$", _RegexOpt);
 		static Regex reSym = new Regex(@"\\(?<sym>;)", _RegexOpt);
-		static Regex re1 = new Regex(@"\\(?<sym>\#)", _RegexOpt);
-		static Regex re2 = new Regex(@"\s* (?<!\\)\# \s*", _RegexOpt);
-		static Regex re3 = new Regex(@"\s* \/ \s*", _RegexOpt);
+		static Regex reEscapedHash = new Regex(@"\\(?<sym>\#)", _RegexOpt);
+		static Regex reHashSplit = new Regex(@"\s* (?<!\\)\# \s*", _RegexOpt);
+		static Regex reSlashSplit = new Regex(@"\s* \/ \s*", _RegexOpt);
 
 		static Regex reTable = new Regex(@"(?<table>\w+)(?:\s*\(\s*(?<column>[^)]+)\s*\))?", _RegexOpt);
 
 		static RegexOptions _regexOpts = RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace;
-		static Regex reB = new Regex(@"^\d+$", _regexOpts);
+		static Regex reDigits = new Regex(@"^\d+$", _regexOpts);
 		static Regex reSub = new Regex(@"\B\$0\b", _RegexOpt);
 
 		internal Criteria(Dictionary.Dictionary d)
@@ -233,12 +233,12 @@ namespace Search.Criterion
 					List<string> routeList = new List<string>();
 					List<string> branchList = new List<string>();
 
-					String[] path = re2.Split(cname1);
-					bool reverberator = true;
+					String[] path = reHashSplit.Split(cname1);
+					bool noBranchYet = true;
 					int position = 0;
 					for (int n = 0; n < path.Length; ++n)
 					{
-						string pathPart = re1.Replace(path[n], "${sym}");
+						string pathPart = reEscapedHash.Replace(path[n], "${sym}");
 						m = reCriterionName.Match(pathPart);
 						string cname2 = m.Groups["cname"].Value,
 							branch = m.Groups["branch"].Value;
@@ -255,9 +255,9 @@ namespace Search.Criterion
 						// Only the first non-empty branch label counts: it is back-filled into
 						// every branch already collected, and later labels apply only to their own
 						// segments.
-						if (reverberator && branch != null && branch.Length > 0)
+						if (noBranchYet && branch != null && branch.Length > 0)
 						{
-							reverberator = false;
+							noBranchYet = false;
 							for (int i = 0; i < branchList.Count; ++i) branchList[i] = branch;
 						}
 
@@ -267,7 +267,7 @@ namespace Search.Criterion
 						}
 						else
 						{
-							String[] route = re3.Split(cd.Route);
+							String[] route = reSlashSplit.Split(cd.Route);
 							int l, h;
 							// Path segments share their boundary entity: the first segment keeps
 							// all route parts except its last (unless it is the only segment),
@@ -294,7 +294,7 @@ namespace Search.Criterion
 								routeList.Add(route[r]);
 								branchList.Add(branch);
 							}
-							if (!reverberator && branch.Length > 0)
+							if (!noBranchYet && branch.Length > 0)
 							{
 								// Records where the labelled segment's route ends in the branch
 								// list; bracketed sets with more than one entry overwrite the
@@ -462,8 +462,7 @@ namespace Search.Criterion
 					// The nodes of an earlier call are dropped, so they are built once more, not appended again.
 					criterion.ConditionNode = null;
 					criterion.ColumnNodes.Clear();
-					string v = criterion.CriterionDescriptor.ParseFunctionName;
-					if (!string.IsNullOrEmpty(v))
+					if (!string.IsNullOrEmpty(criterion.CriterionDescriptor.ParseFunctionName))
 						ParseFreeNum(this, criterion);
 					else
 						ParseCriterion(criterion);
@@ -491,7 +490,7 @@ namespace Search.Criterion
 					// Pure digit values go to the numeric list too, except for
 					// ParseNotRcNumCriterion; every exact value also stays in the LIKE list, so a
 					// number matches both as text and as a number.
-					if (reB.IsMatch(rcx.LBound.Value.ToString())
+					if (reDigits.IsMatch(rcx.LBound.Value.ToString())
 					    && criterion.CriterionDescriptor.ParseFunctionName != "ParseNotRcNumCriterion")
 						rcNum.Add(rcx);
 					// Отрицательный критерий (Not) складывается с исходным.
@@ -503,17 +502,17 @@ namespace Search.Criterion
 					{
 						rcLike.Add(rcx);
 					}
-					else if (rcx.RangeType == RangeType.GreatOrEqual && reB.IsMatch(rcx.LBound.Value.ToString()))
+					else if (rcx.RangeType == RangeType.GreatOrEqual && reDigits.IsMatch(rcx.LBound.Value.ToString()))
 					{
 						rcNum.Add(rcx);
 					}
-					else if (rcx.RangeType == RangeType.LessOrEqual && reB.IsMatch(rcx.RBound.Value.ToString()))
+					else if (rcx.RangeType == RangeType.LessOrEqual && reDigits.IsMatch(rcx.RBound.Value.ToString()))
 					{
 						rcNum.Add(rcx);
 					}
 				}
 				else if (rcx.RangeType == RangeType.Range
-					&& reB.IsMatch(rcx.LBound.Value.ToString()) && reB.IsMatch(rcx.RBound.Value.ToString()))
+					&& reDigits.IsMatch(rcx.LBound.Value.ToString()) && reDigits.IsMatch(rcx.RBound.Value.ToString()))
 				{
 					rcNum.Add(rcx);
 				}
@@ -547,13 +546,13 @@ namespace Search.Criterion
 				else
 				{
 					OperatorNode opNode;
-					EntityColumn kecx;
-					kecx = criterion.CriterionDescriptor.EntityColumns[0];
+					EntityColumn keyColumn;
+					keyColumn = criterion.CriterionDescriptor.EntityColumns[0];
 
 					// With both kinds present the condition is "key IN (subquery on text column
 					// UNION subquery on number column)".
 					opNode = new OperatorNode(OperatorType.List, false);
-					criterion.AddColumnNode(BuildColumnNode(opNode, FunctionType.None, kecx.Quoted, 0));
+					criterion.AddColumnNode(BuildColumnNode(opNode, FunctionType.None, keyColumn.Quoted, 0));
 					Node uni = opNode.AppendChild(new OperatorNode(OperatorType.Union));
 
 					uni.AppendChild(BuildNode(criteria, criterion.CriterionDescriptor, rcLike, 1));
@@ -639,25 +638,25 @@ namespace Search.Criterion
 			string entity = m.Groups["table"].Value;
 			string keyColumn = m.Groups["column"].Value;
 			CriterionDescriptor cd = _dictionary.Criteria["result"];
-			List<Criterion> result1 = new List<Criterion>();
+			List<Criterion> criterionSet = new List<Criterion>();
 			Criterion criterion = new Criterion(cd, new string[0], null) { Input = result };
-			result1.Add(criterion);
-			_workCriteriaSet.Add("result", result1);
+			criterionSet.Add(criterion);
+			_workCriteriaSet.Add("result", criterionSet);
 		}
 
 		internal static void SetColumnQualifiedName(Criterion criterion)
 		{
 			IList<EntityColumn> columns = criterion.CriterionDescriptor.EntityColumns;
 			string aliasName = criterion.Source.Alias;
-			foreach (ColumnNode colomnNode in criterion.ColumnNodes)
+			foreach (ColumnNode columnNode in criterion.ColumnNodes)
 			{
-				if (colomnNode is PseudoColumnNode) continue;
+				if (columnNode is PseudoColumnNode) continue;
 				// Column positions index the descriptor's EntityColumns; a Substitution format
 				// receives {0} as the alias and {1} as the column name.
-				colomnNode.Value = new string[] { aliasName, columns[colomnNode.ColumnPosition].Name };
+				columnNode.Value = new string[] { aliasName, columns[columnNode.ColumnPosition].Name };
 				if (!String.IsNullOrEmpty(criterion.CriterionDescriptor.Substitution) && ((criterion.CriterionDescriptor.ValueType & ValueType.EmbeddedExpr) != ValueType.EmbeddedExpr))
 				{
-					colomnNode.Value = new string[] { String.Format(criterion.CriterionDescriptor.Substitution, aliasName, columns[colomnNode.ColumnPosition].Name) };
+					columnNode.Value = new string[] { String.Format(criterion.CriterionDescriptor.Substitution, aliasName, columns[columnNode.ColumnPosition].Name) };
 				}
 			}
 		}
