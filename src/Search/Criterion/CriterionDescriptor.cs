@@ -20,22 +20,22 @@ namespace Search.Criterion
       RegexOptions.Compiled |
       RegexOptions.IgnorePatternWhitespace;
 
-    private static Regex re1 = new Regex(@"\s*\/\s*", _reo);
-    private static Regex re2 = new Regex(@"\s*\,\s*", _reo);
+    private static Regex reSlashSplit = new Regex(@"\s*\/\s*", _reo);
+    private static Regex reCommaSplit = new Regex(@"\s*\,\s*", _reo);
     /// <summary>
     /// Splits on commas not preceded by a backslash, so "a\,b, c" gives "a\,b" and "c".
     /// </summary>
-    private static Regex re3 = new Regex(@"\s*(?<!\\),\s*", _reo);
-    private static Regex re4 = new Regex(@"\\(?<sym>,)", _reo);
+    private static Regex reUnescapedCommaSplit = new Regex(@"\s*(?<!\\),\s*", _reo);
+    private static Regex reEscapedComma = new Regex(@"\\(?<sym>,)", _reo);
     /// <summary>
     /// Splits on colons not preceded by a backslash; the part before the colon is the key, the part
     /// after is the stored value.
     /// </summary>
-    private static Regex re5 = new Regex(@"\s*(?<!\\)\:\s*", _reo);
+    private static Regex reUnescapedColonSplit = new Regex(@"\s*(?<!\\)\:\s*", _reo);
     /// <summary>
     /// Captures the text between the outer parentheses, so "(A, B)" gives "A, B".
     /// </summary>
-    private static Regex re6 = new Regex(@"(?<=\()(?<sp>.+)(?=\))", _reo);
+    private static Regex reParenContent = new Regex(@"(?<=\()(?<sp>.+)(?=\))", _reo);
 
     private Search.Dictionary.Dictionary _dictionary;
     private string _name;
@@ -189,45 +189,45 @@ namespace Search.Criterion
 
       Entity currentEntity = null;
       Relation relation = null;
-      string[] et = re1.Split(this._route);
-      for (int i = 0; i < et.Length; i++)
+      string[] routeParts = reSlashSplit.Split(this._route);
+      for (int i = 0; i < routeParts.Length; i++)
       {
         if (i == 0)
         {
-          if (!this._dictionary.Entities.ContainsKey(et[i]))
+          if (!this._dictionary.Entities.ContainsKey(routeParts[i]))
           {
             throw new InvalidOperationException(
               string.Format("Entity {0} has not found!",
-                et[i]));
+                routeParts[i]));
           }
 
-          currentEntity = this._dictionary.Entities[et[i]];
+          currentEntity = this._dictionary.Entities[routeParts[i]];
           relation = Relation.MakeRelation(this._dictionary);
           relation.Target = currentEntity;
           this._parsedRoute.Add(relation);
         }
-        else if (i == et.Length - 1)
+        else if (i == routeParts.Length - 1)
         {
           //последняя запись
           //может или колонка или комбинация колонок
-          if (currentEntity.EntityColumns.ContainsKey(et[i]))
+          if (currentEntity.EntityColumns.ContainsKey(routeParts[i]))
           {
             // The columns of an earlier route were cleared above, so setting the route again
             // replaces them.
             this.EntityColumns.Add(
-              currentEntity.EntityColumns[et[i]]);
+              currentEntity.EntityColumns[routeParts[i]]);
           }
           else
           {
-            Match spm = re6.Match(et[i]);
+            Match spm = reParenContent.Match(routeParts[i]);
             if (!spm.Success)
             {
               throw new InvalidOperationException(
                 string.Format(
-                  "Entity's column {0} has not found!", et[i]));
+                  "Entity's column {0} has not found!", routeParts[i]));
             }
 
-            string[] spt = re2.Split(spm.Groups["sp"].Value);
+            string[] spt = reCommaSplit.Split(spm.Groups["sp"].Value);
             foreach (string sp in spt)
             {
               if (!currentEntity.EntityColumns.ContainsKey(sp))
@@ -245,14 +245,14 @@ namespace Search.Criterion
         }
         else
         {
-          if (!currentEntity.Relations.ContainsKey(et[i]))
+          if (!currentEntity.Relations.ContainsKey(routeParts[i]))
           {
             throw new InvalidOperationException(
               string.Format("Relation {0} has not found!",
-                et[i]));
+                routeParts[i]));
           }
 
-          Relation relMetadata = currentEntity.Relations[et[i]];
+          Relation relMetadata = currentEntity.Relations[routeParts[i]];
           // Each relation is cloned, so this route does not share relation objects with the
           // dictionary.
           relation = relMetadata.Clone() as Relation;
@@ -269,28 +269,28 @@ namespace Search.Criterion
     private void ParseEnum()
     {
       this._enum.Clear();
-      string[] tmp = re3.Split(this._enumValue);
-      if (tmp.Length == 0)
+      string[] members = reUnescapedCommaSplit.Split(this._enumValue);
+      if (members.Length == 0)
       {
         throw new InvalidOperationException(
           string.Format("Unknown enum format {0}", this._name));
       }
 
-      foreach (string item0 in tmp)
+      foreach (string member in members)
       {
         string key, value;
-        string enMember = re4.Replace(item0, "${sym}");
-        string[] tmp1 = re5.Split(enMember);
-        if (tmp1.Length == 0)
+        string enMember = reEscapedComma.Replace(member, "${sym}");
+        string[] keyValue = reUnescapedColonSplit.Split(enMember);
+        if (keyValue.Length == 0)
         {
           throw new InvalidOperationException("Internal error");
         }
 
-        key = re4.Replace(tmp1[0].Trim(), "${sym}");
+        key = reEscapedComma.Replace(keyValue[0].Trim(), "${sym}");
 
-        if (tmp1.Length == 2)
+        if (keyValue.Length == 2)
         {
-          value = re4.Replace(tmp1[1].Trim(), "${sym}");
+          value = reEscapedComma.Replace(keyValue[1].Trim(), "${sym}");
           this._enum.Add(key, value);
         }
         else
