@@ -105,8 +105,8 @@ namespace Search.Criterion
 		{
 			List<RangeCrit> result = new List<RangeCrit>();
 			// Options are separated by an unescaped "|"; "\|" stays inside an option and is
-			// unescaped by re2 below.
-			string[] options = re1.Split(value);
+			// unescaped by reEscapedBar below.
+			string[] options = reOptionSplit.Split(value);
 
 			// A criterion without the Many flag treats the whole string as one option, escaped
 			// bars included.
@@ -118,7 +118,7 @@ namespace Search.Criterion
 
 			foreach (string option in options)
 			{
-				string rangeStr = re2.Replace(option, "${sym}");
+				string rangeStr = reEscapedBar.Replace(option, "${sym}");
 
                 if (rangeStr.Length == 0)
                     continue;
@@ -141,7 +141,7 @@ namespace Search.Criterion
 					if ((c.ValueType & ValueType.Text) == ValueType.Text) 
 						data = new[] { rangeStr };
 					else
-						data = re3.Split(rangeStr);
+						data = reOperandSplit.Split(rangeStr);
 
 					// A leading "^" negates the option. Only the left operand is checked for it,
 					// and it is removed, with any whitespace before it, before the macro is expanded.
@@ -152,12 +152,12 @@ namespace Search.Criterion
 						data[0] = data[0].TrimStart().Substring(1);
 					}
 
-					string leftStr = re4.Replace(ExpandMacro(data[0], c.CriterionDescriptor.DataType), "${sym}");
+					string leftStr = reEscapedColon.Replace(ExpandMacro(data[0], c.CriterionDescriptor.DataType), "${sym}");
 					string rightStr = String.Empty;
 
 					if (data.Length != 1)
 					{
-						rightStr = re4.Replace(ExpandMacro(data[1], c.CriterionDescriptor.DataType), "${sym}");
+						rightStr = reEscapedColon.Replace(ExpandMacro(data[1], c.CriterionDescriptor.DataType), "${sym}");
 					}
 
 					// A non-empty right operand is a range, and a range is rejected unless the
@@ -321,11 +321,11 @@ namespace Search.Criterion
 		/// IgnorePatternWhitespace is set, so the literal spaces in these patterns are not matched;
 		/// the "\s*" parts consume the whitespace around delimiters.
 		/// </summary>
-		private static Regex re1 = new Regex(@"\s* (?<!\\)\|\s*", ro); //option delimiter
-		private static Regex re2 = new Regex(@"\\(?<sym>\|)", ro);
+		private static Regex reOptionSplit = new Regex(@"\s* (?<!\\)\|\s*", ro); //option delimiter
+		private static Regex reEscapedBar = new Regex(@"\\(?<sym>\|)", ro);
 
-		private static Regex re3 = new Regex(@"\s* (?<!\\)\: \s*", ro); //left and rignt operand delimiter
-		private static Regex re4 = new Regex(@"\\(?<sym>\:)", ro);
+		private static Regex reOperandSplit = new Regex(@"\s* (?<!\\)\: \s*", ro); //left and rignt operand delimiter
+		private static Regex reEscapedColon = new Regex(@"\\(?<sym>\:)", ro);
 
 		#endregion
 	}
