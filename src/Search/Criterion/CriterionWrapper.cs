@@ -59,7 +59,7 @@ namespace Search.Criterion
     private Type _dataType = typeof (string);
     private List<ColumnNode> _columnNodes = new List<ColumnNode>();
     private List<Search.Dictionary.Relation> _parsedRoute = new List<Search.Dictionary.Relation>();
-    private List<string> _branchCramps = new List<string>();
+    private List<string> _branches = new List<string>();
 
     public Criterion(CriterionDescriptor criterionDescriptor)
     {
@@ -77,7 +77,7 @@ namespace Search.Criterion
         this._parsedRoute.Add(criterionDescriptor.ParsedRoute[i]);
       }
 
-      this._branchCramps.Clear();
+      this._branches.Clear();
 
       this._valueType = this.CriterionDescriptor.ValueType;
       // The data type is taken from the descriptor only when its first entity column is set;
@@ -93,8 +93,8 @@ namespace Search.Criterion
       string[] branches)
       : this(criterionDescriptor)
     {
-      this._branchCramps.Clear();
-      this._branchCramps.AddRange(branches);
+      this._branches.Clear();
+      this._branches.AddRange(branches);
     }
 
     public Criterion(CriterionDescriptor criterionDescriptor,
@@ -336,7 +336,7 @@ namespace Search.Criterion
 
     public string GetBranch(int index)
     {
-      return this._branchCramps[index];
+      return this._branches[index];
     }
   }
 }
