@@ -255,7 +255,7 @@ namespace Search.Builder
 		{
 			// Only the five aggregate types are in the map; any other FunctionType throws
 			// KeyNotFoundException.
-			return Convert.ToString(_Aliases[ft], CultureInfo.InvariantCulture);
+			return _Aliases[ft];
 		}
 
 		#endregion Поддержка встроенных функций

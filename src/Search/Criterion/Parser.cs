@@ -33,7 +33,7 @@ namespace Search.Criterion
 				}
 				else if (value.GetType() == typeof(Guid))
 				{
-					return (Guid)value;
+					return value;
 				}
 			}
 			else if (conversionType == typeof(byte[]) && value.GetType() == typeof(string))

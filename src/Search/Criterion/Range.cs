@@ -197,7 +197,7 @@ namespace Search.Criterion
             Range other = obj as Range;
             if (other == null)
                 return 1;
-            int res = ((System.Enum)_ot).CompareTo(other.OperatorType);
+            int res = _ot.CompareTo(other.OperatorType);
             if (res != 0)
                 return res;
             res = _lbound.CompareTo(other.LBound);

@@ -162,14 +162,14 @@ namespace Search.Criterion
 
     public int CompareTo(object obj)
     {
-      BoundWrapper tmp = obj as BoundWrapper;
+      BoundWrapper other = obj as BoundWrapper;
       // A missing or non-wrapper operand sorts below this one.
-      if (tmp == (BoundWrapper) null)
+      if (other == null)
       {
         return 1;
       }
 
-      if (this._value == null && tmp.Value == null)
+      if (this._value == null && other.Value == null)
       {
         return 0;
       }
@@ -179,7 +179,7 @@ namespace Search.Criterion
         return -1;
       }
 
-      if (tmp.Value == null)
+      if (other.Value == null)
       {
         return 1;
       }
@@ -187,13 +187,13 @@ namespace Search.Criterion
       IComparable icomp = this._value as IComparable;
       if (icomp != null)
       {
-        return icomp.CompareTo(tmp.Value);
+        return icomp.CompareTo(other.Value);
       }
       else
       {
         // Values that are not comparable give only equal or -1, so their order depends on which
         // side is compared.
-        return Object.Equals(this._value, tmp.Value) ? 0 : -1;
+        return Object.Equals(this._value, other.Value) ? 0 : -1;
       }
     }
   }

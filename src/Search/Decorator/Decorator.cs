@@ -132,7 +132,7 @@ namespace Search.Decorator
         public virtual string GetKeyword(OperatorType ot)
         {
             // An operator type missing from the table throws KeyNotFoundException.
-            return Convert.ToString(_keywords[ot], CultureInfo.InvariantCulture);
+            return _keywords[ot];
         }
 
         /// <summary>
