@@ -17,18 +17,18 @@ namespace Search.Dictionary {
     private static RegexOptions _reo = RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant;
 
 
-    private static Regex _re = new Regex("\\s*;\\s*", _reo);
+    private static Regex _reSemicolonSplit = new Regex("\\s*;\\s*", _reo);
 
 
     /// <summary>
     /// A join condition must compare one side of the source entity (s) with one side of the target
     /// (t); the conditional group forces the right prefix to be the opposite of the left.
     /// </summary>
-    private static Regex _re1 = new Regex(InitializeJoinPattern(), _reo);
+    private static Regex _reJoinCondition = new Regex(InitializeJoinPattern(), _reo);
 
-    private static Regex _re2 = new Regex(Relation._Separator, _reo | RegexOptions.Compiled);
+    private static Regex _reFilterValueSplit = new Regex(Relation._Separator, _reo | RegexOptions.Compiled);
 
-    private static Regex _re3 = new Regex(Relation._Pattern, _reo | RegexOptions.Compiled);
+    private static Regex _reEscapedSemicolon = new Regex(Relation._Pattern, _reo | RegexOptions.Compiled);
     
 
     private static string InitializeJoinPattern() {
@@ -80,7 +80,7 @@ namespace Search.Dictionary {
     /// route and substitution.
     /// </summary>
     private void LoadCriterionDescriptor(CriteryElem el) {
-      foreach(string name in _re.Split(el.Name)) {
+      foreach(string name in _reSemicolonSplit.Split(el.Name)) {
         CriterionDescriptor cd = new CriterionDescriptor(this, name, el.Mask);
         // Type.GetType returns null for an unknown type name, so DataType may be null here.
         cd.DataType = Type.GetType(el.Type);
@@ -172,7 +172,7 @@ namespace Search.Dictionary {
       }
       else {
         if(el.Capacity == "*") {
-          relation.Capacity = 0x7FFFFFFF;
+          relation.Capacity = Int32.MaxValue;
         }
         else {
           if(!string.IsNullOrEmpty(el.Capacity)) {
@@ -190,9 +190,9 @@ namespace Search.Dictionary {
       relation.Target = Entities[el.Target];
 
       // Parse join conditions
-      string[] ar = _re.Split(el.Join);
-      foreach(string cond in ar) {
-        Match m = _re1.Match(cond);
+      string[] conditions = _reSemicolonSplit.Split(el.Join);
+      foreach(string cond in conditions) {
+        Match m = _reJoinCondition.Match(cond);
 
         if(!m.Success) {
           throw new InvalidOperationException(string.Format("Invalid syntax '{0}'", cond));
@@ -258,13 +258,13 @@ namespace Search.Dictionary {
 
         // Each filter value is trimmed and rewritten through the relation pattern before it is
         // stored.
-        string[] values = _re2.Split(el.Filter.Values.Trim());
+        string[] values = _reFilterValueSplit.Split(el.Filter.Values.Trim());
         for(int i = 0; i < values.Length; i++) {
-          values[i] = _re3.Replace(values[i].Trim(), Relation._Replacement);
+          values[i] = _reEscapedSemicolon.Replace(values[i].Trim(), Relation._Replacement);
           filter.Values.Add(values[i]);
         }
 
-        foreach(string column in _re.Split(el.Filter.Columns)) {
+        foreach(string column in _reSemicolonSplit.Split(el.Filter.Columns)) {
           if(!relation.Target.EntityColumns.ContainsKey(column)) {
             throw new InvalidOperationException(string.Format("Unknown column name {0}", column));
           }
