@@ -87,8 +87,7 @@ namespace Search.Decorator
             {
                 // Only the last part of the name is quoted, and the caller's array is changed in
                 // place.
-                string tmp = "\"" + value[value.Length - 1] + "\"";
-                value[value.Length - 1] = tmp;
+                value[value.Length - 1] = "\"" + value[value.Length - 1] + "\"";
             }
 
             return string.Join(".", value);

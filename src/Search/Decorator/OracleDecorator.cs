@@ -89,8 +89,7 @@ namespace Search.Decorator
         {
             if (quoted)
             {
-                string tmp = "\"" + value[value.Length - 1] + "\"";
-                value[value.Length - 1] = tmp;
+                value[value.Length - 1] = "\"" + value[value.Length - 1] + "\"";
             }
 
             return String.Join(".", value);

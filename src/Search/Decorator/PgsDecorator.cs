@@ -134,8 +134,7 @@ namespace Search.Decorator
             {
                 // Only the last segment is quoted, so {"t", "Name"} becomes t."Name"; the caller's
                 // array is changed in place and must not be empty.
-                string lsv = "\"" + value[value.Length - 1] + "\"";
-                value[value.Length - 1] = lsv;
+                value[value.Length - 1] = "\"" + value[value.Length - 1] + "\"";
             }
             return string.Join(".", value);
         }
