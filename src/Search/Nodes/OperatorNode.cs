@@ -160,8 +160,7 @@ namespace Search.Nodes
         case OperatorType.Exists:
         case OperatorType.NotExists:
           {
-            var s1 = ChildNodes[0].Decorate(decorator);
-            sb.AppendFormat("{0}({1})", decorator.GetKeyword(ot), s1);
+            sb.AppendFormat("{0}({1})", decorator.GetKeyword(ot), ChildNodes[0].Decorate(decorator));
             break;
           }
         case OperatorType.IsNull:
@@ -169,15 +168,14 @@ namespace Search.Nodes
           sb.AppendFormat("{0} {1}", ChildNodes[0].Decorate(decorator), decorator.GetKeyword(ot));
           break;
         case OperatorType.EmbeddedExpr:
-          var s2 = ChildNodes[0].Decorate(decorator);
+          var expr = ChildNodes[0].Decorate(decorator);
           // Operand i replaces every "$i" in the first child's text, so "$1" stands for the second
           // child. The highest number goes first, so "$1" does not rewrite the start of "$10".
           for (int i = ChildNodes.Count - 1; i >= 1; i--)
           {
-            var s3 = ChildNodes[i].Decorate(decorator);
-            s2 = s2.Replace(string.Format("${0}", i), s3);
+            expr = expr.Replace(string.Format("${0}", i), ChildNodes[i].Decorate(decorator));
           }
-          sb.Append(decorator.DecoreSpecific(s2));
+          sb.Append(decorator.DecoreSpecific(expr));
 
           break;
       }
