@@ -168,7 +168,7 @@ namespace Briraria.Delo.App
         _Args.InaccessibleCount = Convert.ToInt32(_Args["InaccessibleCount"]);
     }
 
-    private void SkipResult(DbDataReader reader, string[] resultNames)
+    private void BufferResult(DbDataReader reader, string[] resultNames)
     {
       for (int i = 0; i < reader.FieldCount; i++)
       {
@@ -199,7 +199,7 @@ namespace Briraria.Delo.App
       //т.к. при первом чтении результата баз, еще некоторые атрибуты остаются NULL с которыми дальше
       //нам работать не обойтись, получим результат в таблицу
       buf = new DataTable(_Args.Result);
-      Fill(desc, new TakeResult(SkipResult));
+      Fill(desc, new TakeResult(BufferResult));
       // количество записей от сервера получить не пытаемся.. ибо в sql2000 сложно :)
       _Args.TotalRecords = buf.Rows.Count;
 
@@ -290,8 +290,8 @@ namespace Briraria.Delo.App
         joins = joins.Replace("READ_PROT obf0 on ", "READ_PROT obf0 on  obf0.USER_ISN=" + WorkContext.Current.UserID + " and ");
       }
 
-      var sfp = subselect.IndexOf("FROM");
-      int i = subselect.IndexOf(resultAlias, sfp) + resultAlias.Length;
+      var fromPos = subselect.IndexOf("FROM");
+      int i = subselect.IndexOf(resultAlias, fromPos) + resultAlias.Length;
       subselect = subselect.Substring(0, i) + joins + (i != subselect.Length ? subselect.Substring(i) : "");
 
       _Args["obJoins"] = joins.Replace(resultAlias, "rt");
@@ -482,7 +482,7 @@ namespace Briraria.Delo.App
       String wSelect = from + ".*";
       String joins = "";
       //выбирать с учетом доступа к документу 
-      List<JoinCondition> wildcards = new List<JoinCondition>();
+      List<JoinCondition> joinedConditions = new List<JoinCondition>();
       foreach (var col in ent.EntityColumns)
       {
         //router-ы - идущие через точку 
@@ -503,12 +503,12 @@ namespace Briraria.Delo.App
             foreach (var joinc in r.JoinConditions)
             {
 
-              if (!firstParam || !wildcards.Exists(j => j.TargetColumn.Entity.Name.ToUpper().Equals(joinc.TargetColumn.Entity.Name.ToUpper())))
+              if (!firstParam || !joinedConditions.Exists(j => j.TargetColumn.Entity.Name.ToUpper().Equals(joinc.TargetColumn.Entity.Name.ToUpper())))
               {
                 joins += String.Format(firstParam ? " left join {0} on {0}.{1}={2}.{3}" : " and {0}.{1}={2}.{3}",
                     joinc.TargetColumn.Entity.Name, joinc.TargetColumn.Name, lastResult, joinc.SourceColumn.Name);
                 firstParam = false;
-                wildcards.Add(joinc);
+                joinedConditions.Add(joinc);
               }
             }
             lastResult = r.Target.Name;
@@ -656,9 +656,9 @@ namespace Briraria.Delo.App
 
 
     private static RegexOptions _correctCollationRegexOptions = RegexOptions.IgnoreCase | RegexOptions.Compiled;
-    private static Regex _correctCollationRegex1Pgs = new Regex(@"(.+\.(CLASSIF_NAME|NOTE))|(\s(ASC|DESC))", _correctCollationRegexOptions);
-    private static Regex _correctCollationRegex1Ora = new Regex(@"(.+\.(CLASSIF_NAME|CONTROL_STATE|CORRESP_NUM))|(\s(ASC|DESC))", _correctCollationRegexOptions);
-    private static Regex _correctCollationRegex1Mss = new Regex(@"(.+\.(CLASSIF_NAME|CONTROL_STATE|ITEM_NUMBER|CORRESP_NUM))|(\s(ASC|DESC))", _correctCollationRegexOptions);
+    private static Regex _correctCollationRegexPgs = new Regex(@"(.+\.(CLASSIF_NAME|NOTE))|(\s(ASC|DESC))", _correctCollationRegexOptions);
+    private static Regex _correctCollationRegexOra = new Regex(@"(.+\.(CLASSIF_NAME|CONTROL_STATE|CORRESP_NUM))|(\s(ASC|DESC))", _correctCollationRegexOptions);
+    private static Regex _correctCollationRegexMss = new Regex(@"(.+\.(CLASSIF_NAME|CONTROL_STATE|ITEM_NUMBER|CORRESP_NUM))|(\s(ASC|DESC))", _correctCollationRegexOptions);
 
 
 
@@ -673,10 +673,10 @@ namespace Briraria.Delo.App
       Regex regex = null;
       switch (_head.Alias.DbId())
       {
-        case "ora": regex = _correctCollationRegex1Ora; break;
-        case "mss": regex = _correctCollationRegex1Mss; break;
-        case "pgs": regex = _correctCollationRegex1Pgs; break;
-        default: regex = _correctCollationRegex1Mss; break;
+        case "ora": regex = _correctCollationRegexOra; break;
+        case "mss": regex = _correctCollationRegexMss; break;
+        case "pgs": regex = _correctCollationRegexPgs; break;
+        default: regex = _correctCollationRegexMss; break;
       }
 
       MatchCollection tokens = regex.Matches(obField);
@@ -715,8 +715,8 @@ namespace Briraria.Delo.App
     /// <returns>Вороченное поле для сортировки</returns>
     private string OrderByFunc(string obField)
     {
-      var obField1 = obField.Split(',')[0];
-      var fieldArr = obField1.Split(' ');
+      var firstField = obField.Split(',')[0];
+      var fieldArr = firstField.Split(' ');
 
       string[] FNs = new string[] { "MEETING_NUM", "FREE_NUM_DOS", "RSCONSISTS", "FREE_NUM_REESTR" };
       string[] FRFs = new string[] { "RES_FIRST_REPLY_FIRST" };  // очерердность по возрастанию
