@@ -44,25 +44,25 @@ namespace Briraria.Delo.Search
         {
             // The value is "tag:arg1:arg2". The date.hnd tag needs two arguments, and the n_ tags
             // need one.
-            var operands = value.Split(Convert.ToChar(":"));
+            var operands = value.Split(':');
             if (operands[0].StartsWith("date."))
             {
                 switch (operands[0])
                 {
                     case "date.hnd": return GetDatesPeriod(operands[1], operands[2]);
                     case "date.n_today":
-                        int n1;
+                        int daysAhead;
                         // If the number does not parse, it is treated as 0 days, giving today.
-                        int.TryParse(operands[1], out n1);
-                        return GetDatesPeriod(DateTime.Now, DateTime.Now.AddDays(n1));
+                        int.TryParse(operands[1], out daysAhead);
+                        return GetDatesPeriod(DateTime.Now, DateTime.Now.AddDays(daysAhead));
                     case "date.n_before":
-                        int n2;
-                        int.TryParse(operands[1], out n2);
-                        return GetDatesPeriod("null", DateTime.Now.AddDays(n2));
+                        int daysBefore;
+                        int.TryParse(operands[1], out daysBefore);
+                        return GetDatesPeriod("null", DateTime.Now.AddDays(daysBefore));
                     case "date.n_after":
-                        int n3;
-                        int.TryParse(operands[1], out n3);
-                        return GetDatesPeriod(DateTime.Now.AddDays(n3), "null");
+                        int daysAfter;
+                        int.TryParse(operands[1], out daysAfter);
+                        return GetDatesPeriod(DateTime.Now.AddDays(daysAfter), "null");
                     case "date.now": return GetDatesPeriod(DateTime.Now, DateTime.Now);
                     case "date.cur_week":
                         // The week starts on Monday, with Sunday counted as day 7. For example, on
