@@ -101,9 +101,9 @@ namespace Briraria.Delo.Search
 				// throws.
 				string resource = pair.Substring(0, pair.IndexOf(',')).Trim();
 				string assembly = pair.Substring(pair.IndexOf(',') + 1).Trim();
-				using (Stream manifESrteam = System.Reflection.Assembly.Load(assembly).GetManifestResourceStream(resource))
+				using (Stream manifestStream = System.Reflection.Assembly.Load(assembly).GetManifestResourceStream(resource))
 				{
-					dictionaryManager.LoadDictionary(name, manifESrteam);
+					dictionaryManager.LoadDictionary(name, manifestStream);
 				}
 			}
 			else
