@@ -202,13 +202,13 @@ namespace Search.Criterion
 				// Setting a name again replaces its earlier criteria completely.
 				if (_workCriteriaSet.ContainsKey(cname)) _workCriteriaSet.Remove(cname);
 
-				string function = String.Empty, cname1 = String.Empty;
+				string function = String.Empty, critName = String.Empty;
 				FunctionDescriptor fd = null;
 				m = reFunc.Match(cname);
 
 				if (!m.Success)
 				{
-					cname1 = cname;
+					critName = cname;
 				}
 				else
 				{
@@ -217,13 +217,13 @@ namespace Search.Criterion
 						throw new InvalidOperationException(
 							String.Format("Unknown function definition {0}", function));
 					fd = _Functions[function];
-					cname1 = m.Groups["arg"].Value;
+					critName = m.Groups["arg"].Value;
 				}
 
 				// "result" is stored as the target entity rather than as a condition; it must be
 				// set before any other criterion because AdjustCrit looks up the entity through
 				// GetValue("result").
-				if (0 == String.Compare("result", cname1, true))
+				if (0 == String.Compare("result", critName, true))
 				{
 					ParseResult(cvalue);
 				}
@@ -233,16 +233,16 @@ namespace Search.Criterion
 					List<string> routeList = new List<string>();
 					List<string> branchList = new List<string>();
 
-					String[] path = reHashSplit.Split(cname1);
+					String[] path = reHashSplit.Split(critName);
 					bool noBranchYet = true;
 					int position = 0;
 					for (int n = 0; n < path.Length; ++n)
 					{
 						string pathPart = reEscapedHash.Replace(path[n], "${sym}");
 						m = reCriterionName.Match(pathPart);
-						string cname2 = m.Groups["cname"].Value,
+						string segmentName = m.Groups["cname"].Value,
 							branch = m.Groups["branch"].Value;
-						if (cname2.ToLower() == "orderby")
+						if (segmentName.ToLower() == "orderby")
 						{
 							cd = new CriterionDescriptor(_dictionary.Criteria["orderby"], "orderby");
 						}
@@ -250,7 +250,7 @@ namespace Search.Criterion
 						{
 							// Throws KeyNotFoundException when "result" is not set yet, because
 							// the empty entity name is not in Entities.
-							cd = AdjustCrit(cname2, _dictionary.Entities[GetValue("result")]);
+							cd = AdjustCrit(segmentName, _dictionary.Entities[GetValue("result")]);
 						}
 						// Only the first non-empty branch label counts: it is back-filled into
 						// every branch already collected, and later labels apply only to their own
@@ -953,17 +953,17 @@ namespace Search.Criterion
 			switch (ft)
 			{
 				case FunctionType.None:
-					var x = new ColumnNode(quoted);
-					x.ColumnPosition = columnPosition;
-					return node.AppendChild(x);
+					var column = new ColumnNode(quoted);
+					column.ColumnPosition = columnPosition;
+					return node.AppendChild(column);
 				case FunctionType.Count:
 					// COUNT always counts "*", whatever the column position.
 					return node.AppendChild(new FunctionNode(ft))
 									.AppendChild(new PseudoColumnNode("*"));
 				default:
-					var y = new ColumnNode(quoted);
-					y.ColumnPosition = columnPosition;
-					return node.AppendChild(new FunctionNode(ft)).AppendChild(y);
+					var argColumn = new ColumnNode(quoted);
+					argColumn.ColumnPosition = columnPosition;
+					return node.AppendChild(new FunctionNode(ft)).AppendChild(argColumn);
 			}
 		}
 
