@@ -147,13 +147,13 @@ namespace Search.Nodes
       var ien = GetEnumerator();
       while (ien.MoveNext())
       {
-        var x = (Node)ien.Current;
+        var child = ien.Current;
 
         // Matches by Equals, which is reference equality unless a subclass overrides it, and also
         // by branch.
-        if (x.Equals(node) && object.Equals(x._branch, branch))
+        if (child.Equals(node) && object.Equals(child._branch, branch))
         {
-          return x;
+          return child;
         }
       }
 
