@@ -138,8 +138,8 @@ namespace Search.Criterion
 				uname = uname.Substring(i + 1);
 				if (entity.Name != en)
 				{
-					Entity e1 = relation != null ? relation.Target : entity;
-					if (!e1.Relations.TryGetValue(en, out relation))
+					Entity fromEntity = relation != null ? relation.Target : entity;
+					if (!fromEntity.Relations.TryGetValue(en, out relation))
 						throw new Exception("неизвестная ссылка" + en);
 					route = route + en + "/";
 				}

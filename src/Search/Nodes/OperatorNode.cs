@@ -132,14 +132,14 @@ namespace Search.Nodes
           if (decorator.GetType() == typeof(Search.Decorator.OracleDecorator))
             defaultMaxItems = 254;
           int count = defaultMaxItems;
-          var en1 = this.GetEnumerator();
+          var children = this.GetEnumerator();
           // Skips the first child, which is the tested expression rather than a list value.
-          en1.MoveNext();
+          children.MoveNext();
 
-          while (en1.MoveNext())
+          while (children.MoveNext())
           {
             count--;
-            lst.Add(en1.Current.Decorate(decorator));
+            lst.Add(children.Current.Decorate(decorator));
             if (count == 0)
             {
               count = defaultMaxItems;
