@@ -1,19 +1,7 @@
 using System;
-using System.Web.Script.Serialization;
 using System.Text;
 using Search.Nodes;
 
-namespace System.Web.Script.Serialization
-{
-  /// <summary>
-  /// Специальный атрибут для игнорирования атрибутов дата контракта в сериализуемых классах
-  /// </summary>
-  [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
-#if !UNITTEST
-    public
-#endif
-    sealed class ScriptIgnoreAttribute : Attribute { }
-}
 namespace Search.Utils
 {
   /// <summary>
