@@ -54,10 +54,10 @@ namespace Briraria.Delo.Wapi
             public ContentsAndHash(DbDataReader rdr)
             {
                 Hash = "";
-                var obj = rdr.GetValue(1);
-                if (obj == null || obj is DBNull)
+                var value = rdr.GetValue(1);
+                if (value == null || value is DBNull)
                     return;
-                var contents = (byte[])obj;
+                var contents = (byte[])value;
                 if (contents.SequenceEqual(empty_mss_blob))
                     return;
                 this.Contents = contents;
