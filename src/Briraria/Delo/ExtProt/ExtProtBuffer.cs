@@ -20,7 +20,7 @@ namespace Briraria.Delo.ExtProt
     public string Describe<T>(T ent, Func<T, ExtProtBuffer, string> decor) where T : EntityBase
     {
       string desc;
-      return (ObjDesc.TryGetValue(ent.Ref, out desc)) ? desc : decor(ent, this);
+      return ObjDesc.TryGetValue(ent.Ref, out desc) ? desc : decor(ent, this);
     }
 
     public string ParentDescribe<T>(T ent, Func<T, ExtProtBuffer, string> decor) where T : EntityBase

@@ -122,7 +122,7 @@ namespace Briraria.Delo.Wapi
             }
             public void RefreshContents()
             {
-                if ((Db == null || Db.Contents == null))
+                if (Db == null || Db.Contents == null)
                 {
                     // Reassigning only on a hash change keeps LastTime stable, so clients can keep
                     // their cached copy.
@@ -260,8 +260,7 @@ namespace Briraria.Delo.Wapi
         }
         public static byte[] GetImageItem(string name)
         {
-            var curr = Resources[name].CurrObj;
-            return (byte[])curr;
+            return (byte[])Resources[name].CurrObj;
         }
         public static DateTime GetResourceTime(string name)
         {
