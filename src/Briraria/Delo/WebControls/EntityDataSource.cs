@@ -239,10 +239,10 @@ namespace Briraria.Delo.WebControls
             return !EntityStateEnum.Deleted.Equals(SortKey(entity, "_State"));
         }
 
-        public static object SortKey(object entity, string expession)
+        public static object SortKey(object entity, string expression)
         {
             var pis = TypeDescriptor.GetProperties(entity);
-            var pi = pis.Find(expession, false);
+            var pi = pis.Find(expression, false);
             var val = pi.GetValue(entity);
             return val;
         }
