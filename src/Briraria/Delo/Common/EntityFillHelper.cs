@@ -75,34 +75,34 @@ namespace Briraria.Delo.Common
                 EntityBase entity = CreateEntity(reader, _entityType);
                 _buffer.Add(entity);
             }
-            int колResult = 0;
+            int resultIndex = 0;
             // Result set N after the first maps to names[N]; extra or missing sets throw, so names
             // must list one entry per set.
             while (reader.NextResult())
             {
-                колResult++;
-                if (колResult >= paths.Length)
+                resultIndex++;
+                if (resultIndex >= paths.Length)
                     throw AppTrace.Err("Команда вернула больше наборов данных, чем ожидалось.");
                 string entityName;
                 // Only the last path segment names the entity type, e.g. "DOC__FILE" gives "FILE".
-                int pathPos = paths[колResult].LastIndexOf(PATH_SEPARATOR);
+                int pathPos = paths[resultIndex].LastIndexOf(PATH_SEPARATOR);
                 if (pathPos == -1)
-                    entityName = paths[колResult];
+                    entityName = paths[resultIndex];
                 else
-                    entityName = paths[колResult].Substring(pathPos + 2);
+                    entityName = paths[resultIndex].Substring(pathPos + 2);
                 Type entityType = EntitiesFactory.GetEntityType(entityName);
                 // Lists are created on every owner before rows are added, so owners without
                 // children still get an empty list.
-                CreateCollections(_buffer, paths[колResult]);
+                CreateCollections(_buffer, paths[resultIndex]);
                 while (reader.Read())
                 {
                     EntityBase entity = CreateEntity(reader, entityType);
-                    AddEntity(_buffer, paths[колResult], entity);
+                    AddEntity(_buffer, paths[resultIndex], entity);
                 }
             }
             // With names of length 3 and only one extra set read, the counter is 1, which is below
             // 2, so this throws.
-            if (колResult < paths.Length - 1)
+            if (resultIndex < paths.Length - 1)
                 throw AppTrace.Err("Команда вернула меньше наборов данных, чем ожидалось.");
         }
 
